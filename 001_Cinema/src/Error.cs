@@ -1,0 +1,9 @@
+using System.Windows.Forms;
+
+namespace Cinema {
+    /// <summary>
+    /// Модуль обработки ошибок.
+    /// </summary>
+    public static class Error {
+    }
+}

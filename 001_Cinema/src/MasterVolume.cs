@@ -1,0 +1,41 @@
+using System;
+using System.Collections.Generic;
+
+namespace Cinema {
+	public static class MasterVolume {
+		private static List<int> ScrollList;
+
+		private static System.Windows.Forms.Timer ScrollTimer;
+
+		static MasterVolume() {
+			ScrollList = new List<int>();
+			ScrollTimer = new System.Windows.Forms.Timer();
+			// The Windows Forms timer ticks on the UI thread every 200 ms.
+			ScrollTimer.Interval = 200;
+			ScrollTimer.Enabled = true;
+			ScrollTimer.Tick += ScrollHandle;
+			ScrollTimer.Start();
+		}
+
+		public static int Value {
+			get {
+				return TCPnet.GetMasterVolume();
+			}
+			set {
+				ScrollList.Add(value);
+			}
+		}
+
+		private static void ScrollHandle(object sender, EventArgs e) {
+			// Sends only when two or more values are queued; the last one stays in the list, so
+			// each later request brings the count back to two and is sent on the next tick.
+			if (ScrollList.Count < 2) { return; }
+			while (ScrollList.Count > 1) { ScrollList.RemoveAt(0); }
+            TCPnet.MakroMasterVolume(ScrollList[0]);
+		}
+
+        public static void Leveling() {
+            TCPnet.MakroMasterVolume(TCPnet.GetMasterVolume());
+        }
+	}
+}
