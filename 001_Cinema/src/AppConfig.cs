@@ -24,6 +24,8 @@ namespace Cinema
             public SystemUnits SystemUnit;
             public bool ColorLight = true;
             public List<string> IpList = new List<string>();
+            /// <summary>Where UDP requests go: the broadcast address, or one module's address.</summary>
+            public string UdpAddress = "255.255.255.255";
         }
 
         /// <summary>

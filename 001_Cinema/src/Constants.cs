@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Windows.Forms;
 
+using AcousticBandTypes = Cinema.Drawing.BandTypes;
+
 namespace Cinema {
     /// <summary>
     /// Группа акустических систем.

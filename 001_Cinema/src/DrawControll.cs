@@ -17,11 +17,11 @@ namespace Cinema {
 
 		static List<string> typeList = new List<string>();
 
-		static TextList TypeBox;
-		static TextList FBox;
-		static TextList GBox;
-		public static TextList TextBoxGG;
-		static TextList QBox;
+		static SydaLix.TextList TypeBox;
+		static SydaLix.TextList FBox;
+		static SydaLix.TextList GBox;
+		public static SydaLix.TextList TextBoxGG;
+		static SydaLix.TextList QBox;
 		static TextBox DText;
 		static CheckBox CheckBoxInversion;
 
@@ -102,21 +102,21 @@ namespace Cinema {
 			Scale2.SelectedIndex = 2;
 			Scale2.SelectedIndexChanged += Scale2_SelectedIndexChanged;
 
-			TypeBox = new TextList("Type", Ttext, new string[] { 
+			TypeBox = new SydaLix.TextList("Type", Ttext, new string[] { 
 				Equalizer.BandTypes.Peak.ToString(), 
 				Equalizer.BandTypes.Low.ToString(), 
 				Equalizer.BandTypes.High.ToString() 
 			}, false);
 			TypeBox.UpdatedEvent += TypeBox_Handle;
 
-			FBox = new TextList("F", Ftext, Array.ConvertAll(Equalizer.FreqTable, new Converter<float, string>(floatToString)), false);
+			FBox = new SydaLix.TextList("F", Ftext, Array.ConvertAll(Equalizer.FreqTable, new Converter<float, string>(floatToString)), false);
 			FBox.UpdatedEvent += FBox_Handle;
 
-			GBox = new TextList("G", Gtext, false);
+			GBox = new SydaLix.TextList("G", Gtext, false);
 			GBox.CreateItemsFloat(12, -12, 0.5F, 1);
 			GBox.UpdatedEvent += GBox_Handle;
 
-			QBox = new TextList("Q", Qtext, false);
+			QBox = new SydaLix.TextList("Q", Qtext, false);
 			QBox.UpdatedEvent += QBox_Handle;
 
 			DText = Dtext;
@@ -129,7 +129,7 @@ namespace Cinema {
 				ggItems.Add(g.ToString("F1"));
 			}
 
-			TextBoxGG = new TextList("GG", GroupGaintext, ggItems.ToArray(), true);
+			TextBoxGG = new SydaLix.TextList("GG", GroupGaintext, ggItems.ToArray(), true);
 			TextBoxGG.UpdatedEvent += GroupGainBox_Handle;
 
 			CheckBoxInversion = CheckBoxInv;
@@ -222,30 +222,30 @@ namespace Cinema {
 		private static void SetDrawScale(int scaleN) {
 			switch (scaleN) {
 				case 0:
-					Draw.Scale = 6F;
+					Draw.Scale = 6;
 					break;
 				case 1:
-					Draw.Scale = 12F;
+					Draw.Scale = 12;
 					break;
 				case 2:
-					Draw.Scale = 24F;
+					Draw.Scale = 24;
 					break;
 			}
 		}
 		private static void TypeBox_Handle(Object sender, string value, int index) {
 			// The type list order is Peak, Low, High, so the list index plus one is passed as the
 			// byte type code.
-			Draw.BandType = Equalizer.ByteToType((byte)(((TextList)sender).Index + 1));
+			Draw.BandType = Equalizer.ByteToType((byte)(((SydaLix.TextList)sender).Index + 1));
 			LoadQual();
 			ControlToDraw();
 		}
 		
 		private static void FBox_Handle(Object sender, string value, int index) {
-			float val = ((TextList)sender).ValFloat;
+			float val = ((SydaLix.TextList)sender).ValFloat;
 			// Snaps the typed frequency to the nearest table entry and writes it back, so the box
 			// always shows a value the equalizer accepts.
 			val = Equalizer.FreqNear(val);
-			((TextList)sender).SetValue(val);
+			((SydaLix.TextList)sender).SetValue(val);
 			Draw.SetFreq(val);
 			ControlToDraw();
 		}
@@ -253,7 +253,7 @@ namespace Cinema {
 		private static void GBox_Handle(Object sender, string value, int index) {
 			float val;
 			// A failed parse leaves val at 0, so unreadable text sets the gain to 0.
-			float.TryParse(Functions.DigitSpliter(((TextList)sender).Text), out val);
+			float.TryParse(SydaLix.TextList.DigitSpliter(((SydaLix.TextList)sender).Text), out val);
 			Draw.SetGain(val);
 			ControlToDraw();
 		}
@@ -265,7 +265,7 @@ namespace Cinema {
 		private static void QBox_Handle(Object sender, string value, int index) {
 			float val;
 			// A failed parse leaves val at 0 before the real Q is applied.
-			float.TryParse(Functions.DigitSpliter(((TextList)sender).Text), out val);
+			float.TryParse(SydaLix.TextList.DigitSpliter(((SydaLix.TextList)sender).Text), out val);
 			Draw.SetRealQuality(val);
 			ControlToDraw();
 		}
@@ -357,7 +357,7 @@ namespace Cinema {
 				FBox.SetValue(Equalizer.Frequency(Draw.BandF).ToString("F2"));
 			}
 			if (GBox.ValFloat != Draw.BandG) {
-				GBox.SetValue(Functions.NearestFloat(Draw.BandG, GBox.ItemsFloat).Y);
+				GBox.SetValue(SydaLix.TextList.NearestFloat(Draw.BandG, GBox.ItemsFloat).Y);
 			}
 			if (QBox.Index != Draw.BandQn) {
 				QBox.Index = Draw.BandQn;

@@ -396,9 +396,9 @@ namespace Cinema
             return Color.Empty;
         }
 
-        public Entity GetGroup(SpeakerGroupTypes type)
+        public Group GetGroup(SpeakerGroupTypes type)
         {
-            foreach (Entity group in Data.GroupList)
+            foreach (Group group in Data.GroupList)
             {
                 if (group.Model.Trim().ToUpper() == type.ToString().Trim().ToUpper())
                 {

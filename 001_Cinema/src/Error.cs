@@ -5,5 +5,8 @@ namespace Cinema {
     /// Модуль обработки ошибок.
     /// </summary>
     public static class Error {
+        public static void Show(string text) {
+            Log.Show(text, "Error");
+        }
     }
 }

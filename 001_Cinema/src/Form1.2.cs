@@ -11,7 +11,6 @@ namespace Cinema
 {
     public partial class Form1 : Form
     {
-        private bool EthernetReset = false;
         ListBox listBox1;
         Button buttonSearch;
         DataGridView dataGridView1;
@@ -41,9 +40,6 @@ namespace Cinema
         DataGridView dataGridWampVirtual;
         Panel panelWRack;
         Button buttonColor;
-        Form3 EditDeviceForm;
-        Time time;
-        int Id;
 
         public void ShowTCPTest()
         {

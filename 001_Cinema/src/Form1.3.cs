@@ -104,8 +104,6 @@ namespace Cinema
         }
         #endregion
 
-        private TimeTicker time = new TimeTicker();
-
         private void buttonDebug_Click(object sender, EventArgs e)
         {
             ActivateDebug();

@@ -1,4 +1,3 @@
-using Telnotia;
 using SydaLix;
 using System;
 using System.Collections.Generic;

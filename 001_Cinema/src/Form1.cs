@@ -5,7 +5,6 @@ using System.Windows.Forms;
 using System.Drawing;
 using System.Threading;
 using SydaLix;
-using Cinema.Properties;
 
 namespace Cinema
 {

@@ -259,7 +259,8 @@ namespace Cinema
             Configuration,
             Wizard,
             Debug,
-            Test
+            Test,
+            Undefined
         }
 
 

@@ -3,9 +3,7 @@ using System.Drawing;
 using System.Windows.Forms;
 using System.IO;
 using System.Linq;
-using Ini;
 using System.Threading;
-using ServiceProcess;
 
 namespace Cinema
 {
@@ -281,7 +279,7 @@ namespace Cinema
         {
             trackBarControlVolume.Value = MasterVolume.Value;
 
-            CinemaAudio info = AudioSystem.Read();
+            AudioSystem.System info = AudioSystem.Read();
             string str = info == null ? null : info.Name;
 
             labelAudioSystem.Text = str;
@@ -379,10 +377,6 @@ namespace Cinema
                 textBoxComent.Text = FileConfig.Coment;
             }));
         }
-
-        bool testRun;
-        long testA;
-        Thread TestThread;
 
         /// <summary>
         /// The worker spins until testRun is set. The 20 ms sleep gives the thread time to start,

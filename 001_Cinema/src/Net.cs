@@ -1,4 +1,3 @@
-using Cinema.Properties;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -382,7 +382,8 @@ namespace Cinema
       {
         Analog,
         Digital,
-        DTSX
+        DTSX,
+        Unknown
       }
     }
 
@@ -394,7 +395,8 @@ namespace Cinema
     {
       Null = 0x0000, a20 = 0x0200, a21 = 0x0201, a40 = 0x0400, a51 = 0x0501, a71 = 0x0701, a16 = 0x0800,
       d20 = 0x4200, d21 = 0x4201, d40 = 0x4400, d51 = 0x4501, d71 = 0x4701, d16 = 0x4800,
-      x20 = 0x8200, x21 = 0x8201, x40 = 0x8400, x51 = 0x8501, x71 = 0x8701, x16 = 0x8800
+      x20 = 0x8200, x21 = 0x8201, x40 = 0x8400, x51 = 0x8501, x71 = 0x8701, x16 = 0x8800,
+      Unknown = -1, n40 = 0x0040, n80 = 0x0080
     };
     /// <summary>
     /// Names match AmpModeEnum and are sent as text in the "in" macro.

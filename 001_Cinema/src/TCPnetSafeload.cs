@@ -11,7 +11,7 @@ namespace Cinema
   {
     /*================== SAFELOAD ========================*/
 
-    public static bool WriteSafeLoad(int devID, byte[] data, byte[] addr, bool fast)
+    public static bool WriteSafeLoad(int devID, byte[] data, byte[] addr, bool fast = false)
     {
       return TCPnet.WriteSafeLoad(devID, data, addr, fast, 3000);
     }

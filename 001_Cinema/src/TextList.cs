@@ -205,7 +205,7 @@ namespace Cinema
             int idx = Lines.IndexOf(Tbox.Text);
             // Text that is not an exact line falls back to the nearest line.
             if (idx < 0)
-                idx = (int)Functions.NearestString(Tbox.Text, Lines.ToArray()).X;
+                idx = (int)SydaLix.TextList.NearestString(Tbox.Text, Lines.ToArray()).X;
             return idx;
         }
 
@@ -241,7 +241,7 @@ namespace Cinema
             HideScroll(sender, e);
             // Realigns to the line nearest the current text so that typed text steps from its
             // closest preset.
-            int idx = (int)Functions.NearestString(Tbox.Text, Lines.ToArray()).X;
+            int idx = (int)SydaLix.TextList.NearestString(Tbox.Text, Lines.ToArray()).X;
             if (Index != idx)
             {
                 Index = idx;

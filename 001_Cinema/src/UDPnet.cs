@@ -211,7 +211,7 @@ namespace Cinema
 			// The remote port selects the device type: 1500 means S2 and anything else is treated
 			// as E2.
 			connection.EtherType = remotePort == 1500 ? EtherTypes.S2 : EtherTypes.E2;
-			connection.RemoteEp = new IPEndPoint(IPAddress.Broadcast, remotePort);
+			connection.RemoteEp = new IPEndPoint(IPAddress.Parse(AppConfig.Data.UdpAddress), remotePort);
 
 			lock (connection.Data) { connection.Data = new List<byte[]>(); }
 
@@ -370,7 +370,7 @@ namespace Cinema
 			{
 				foreach (var con in UDPconnections)
 				{
-					con.RemoteEp = new IPEndPoint(IPAddress.Broadcast, con.remotePort);
+					con.RemoteEp = new IPEndPoint(IPAddress.Parse(AppConfig.Data.UdpAddress), con.remotePort);
 					Send(con, UDPnet.SearchData, "Search");
 				}
 			}
@@ -404,10 +404,10 @@ namespace Cinema
 			}
 			try
 			{
-				// Always sent to the broadcast address on the device's remote port, never unicast.
-				// Devices are therefore told apart by the MAC inside the payload, not by the
-				// destination address.
-				con.sender.Send(data, data.Length, new IPEndPoint(IPAddress.Broadcast, con.remotePort));
+				// Always sent to the search address (AppConfig, the broadcast address by default) on
+				// the device's remote port. Devices are therefore told apart by the MAC inside the
+				// payload, not by the destination address.
+				con.sender.Send(data, data.Length, new IPEndPoint(IPAddress.Parse(AppConfig.Data.UdpAddress), con.remotePort));
 				SendTime.Start();
 				UDPLog.Add($"Ok");
 			}
@@ -973,10 +973,10 @@ namespace Cinema
 			byte[] data = Encoding.UTF8.GetBytes(BlinkString);
 			try
 			{
-				// The blink string goes out by broadcast twice: once to the blink port and once to
+				// The blink string goes out to the search address twice: once to the blink port and once to
 				// the device's own protocol port.
-				con.sender.Send(data, data.Length, new IPEndPoint(IPAddress.Broadcast, BlinkPort));
-				con.sender.Send(data, data.Length, new IPEndPoint(IPAddress.Broadcast, con.remotePort));
+				con.sender.Send(data, data.Length, new IPEndPoint(IPAddress.Parse(AppConfig.Data.UdpAddress), BlinkPort));
+				con.sender.Send(data, data.Length, new IPEndPoint(IPAddress.Parse(AppConfig.Data.UdpAddress), con.remotePort));
 			}
 			catch
 			{

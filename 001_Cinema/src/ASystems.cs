@@ -1,0 +1,12 @@
+namespace Cinema
+{
+    /// <summary>
+    /// Audio system designs of a hall.
+    /// </summary>
+    public enum ASystems
+    {
+        None,
+        AS51,
+        AS71
+    }
+}

@@ -1,0 +1,4 @@
+namespace Cinema
+{
+    public delegate void ConnectionDataReceived(UDPnet.UDPconnection connection);
+}

@@ -1,0 +1,4 @@
+namespace Cinema
+{
+    public delegate void DeviceDataReceived(UDPnet.Device device);
+}

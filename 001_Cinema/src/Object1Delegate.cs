@@ -1,0 +1,4 @@
+namespace Cinema
+{
+    public delegate void Object1Delegate(object param1);
+}
