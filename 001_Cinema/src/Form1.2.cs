@@ -292,10 +292,9 @@ namespace Cinema
             {
                 foreach (TCPnet.Device.Channel ch in dev.CL)
                 {
-                    // Any channel whose preset number is not 50 ends the whole fill, including for
-                    // the devices after it, because this is a return and not a continue.
-                    if (ch.PresetN != 50)
-                        return;
+                    // A preset number past the 50 slots means no preset; that channel is skipped.
+                    if (ch.PresetN >= 50)
+                        continue;
                     Presets.Preset p = Presets.GetPresetByName(dev.PresetNames[ch.PresetN], 0);
                     if (p != null)
                     {

@@ -1,0 +1,44 @@
+using System.Windows.Forms;
+using Xunit;
+
+namespace Cinema.Tests
+{
+    [Collection("App")]
+    public class StartTests
+    {
+        private readonly AppHost app;
+
+        public StartTests(AppHost app)
+        {
+            this.app = app;
+        }
+
+        [Fact]
+        public void StartsOnNetworkWithSectionsDisabled()
+        {
+            app.Click("buttonNetwork");
+            Assert.Equal("tabSearch", app.Ui(() => app.Get<TabControl>("tabControl1").SelectedTab.Name));
+            foreach (string b in new[] { "buttonRoom", "buttonMaping", "buttonControl", "buttonEQ" })
+                Assert.False(app.Ui(() => app.Get<Button>(b).Enabled), b);
+            Assert.True(app.Ui(() => app.Get<Button>("buttonWizard").Visible));
+        }
+
+        [Theory]
+        [InlineData("buttonRoom", "tabRoom")]
+        [InlineData("buttonMaping", "tabMap")]
+        [InlineData("buttonControl", "tabControl")]
+        [InlineData("buttonEQ", "tabEqualizer")]
+        [InlineData("buttonUpdate", "tabUpdate")]
+        [InlineData("buttonConfig", "tabConfig")]
+        [InlineData("buttonDebug", "tabDebug")]
+        [InlineData("buttonTest", "tabTest")]
+        [InlineData("buttonWizard", "tabWizard")]
+        [InlineData("buttonNetwork", "tabSearch")]
+        public void NavigationButtonSelectsItsPage(string button, string page)
+        {
+            app.Connect();
+            app.Click(button);
+            AppHost.WaitFor(() => app.Ui(() => app.Get<TabControl>("tabControl1").SelectedTab.Name).StartsWith(page));
+        }
+    }
+}
