@@ -125,13 +125,11 @@ namespace Cinema
 				public int StrType;
 				public bool On;
 				public float F;
-				[XmlIgnore]
 				public int Fn;
 				public float G;
 				[XmlIgnore]
 				public int Gn;
 				public float Q;
-				[XmlIgnore]
 				public int Qn;
 
 				public Band Clone()
@@ -145,7 +143,6 @@ namespace Cinema
 				public int PresetN;
 				[XmlIgnore]
 				public bool DataInFile;
-				[XmlIgnore]
 				public bool DataInHex;
 				/// <summary>
 				/// Массив содержащий все данные по пресету в бинарном формате
@@ -738,6 +735,8 @@ namespace Cinema
 						// If reading the preset data fails, the load stops here. The connection is
 						// flagged as cancelled, and AMPlist holds only the amplifiers read so far.
 						if((preset.BinData = TCPnet.GetPresetData(i, devCh.PresetN)) == null) { Interface.ConnectionCancel = true; return; }
+						// The body read here is what Apply writes to an amplifier that lacks this preset.
+						preset.DataInHex = true;
 						preset.Name = dev.PresetNames[devCh.PresetN];
 						// Preset Ids run 0, 1, 2... in the order they are added. This means a
 						// channel's PresetId is also its index in amp.PL, and Apply relies on
@@ -968,12 +967,13 @@ namespace Cinema
 
 		/// <summary>
 		/// The first channel of each type that is seen sets the EQ data and input gain for that
-		/// type. Every later channel of the same type receives them. EQparamList is kept between
-		/// calls, so types recorded in earlier runs still apply.
+		/// type. Every later channel of the same type receives them. EQparamList starts empty on
+		/// each call, so types recorded in earlier runs do not override this one.
 		/// </summary>
 		public void CheckEQ()
 		{
 			// Унификация EQ типов каналов.
+			EQparamList.Clear();
 			foreach (var dev in TCPnet.DeviceList.Values)
 			{
 				foreach (var chan in dev.CL)
@@ -1047,9 +1047,9 @@ namespace Cinema
 					var TpresetId = Tamp.CL[targetParams.ChId].PresetId;
 					int CFW = Tamp.Fw;
 					if (Tsample != Ssample) { LogShow("Error. Incompatible amplifiers model."); return ExitStatus.DifferentModel; }
-					// The target now refers to the same channel object as the source, so later
-					// edits to either one affect both.
-					Tamp.CL[targetParams.ChId] = Samp.CL[sourceParams.ChId];
+					// The target gets its own copy of the channel, so pointing it at its new preset
+					// below leaves the source channel's PresetId as it was.
+					Tamp.CL[targetParams.ChId] = Samp.CL[sourceParams.ChId].Clone();
 					// The copied preset is appended to the target, and the channel is pointed at
 					// its new index.
 					Tamp.PL.Add(PresetClone(Samp.PL[Samp.CL[sourceParams.ChId].PresetId], Samp.Fw, Tamp.Fw, Samp.AmpModel));
@@ -1130,8 +1130,8 @@ namespace Cinema
 		{
 			if (Tamp.AmpModel != Samp.AmpModel) { LogShow("Error. Incompatible amplifiers model."); return; }
 			Tamp.Alias = Samp.Alias;
-			// The channel list is shared by reference with the source amplifier, not copied.
-			Tamp.CL = Samp.CL;
+			// Each channel is copied, so a later copy onto one side leaves the other as it was.
+			Tamp.CL = Samp.CL.Select(c => c.Clone()).ToList();
 			Tamp.PL = new List<AMP.Preset>();
 			foreach (var p in Samp.PL)
 			{

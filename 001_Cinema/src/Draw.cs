@@ -394,6 +394,7 @@ namespace Cinema
 			{
 				if (bandN == -1) return;
 				DrawEQ.BandList[bandN].Type = value;
+				DrawEQ.Update();
 
 				if (ShelfOn())
 					Marker.Center(GetPointShelf(), "");

@@ -129,6 +129,7 @@ namespace Cinema
         private void ConnectToGroupIP(string ip, string name)
         {
             Interface.IpListAddToTop(ip);
+            Interface.AmpIp = ip;
             IpListUpdate();
             Hint = "Double click - device parameters.";
             // When returning from source selection or with the passport already loaded, only the
@@ -509,9 +510,8 @@ namespace Cinema
         void FillCellsComm(TCPnet.Device dev, int count, int cN)
         {
             var item = new string[count + 2];
-            // The label uses the raw Id and always says Ch.1, unlike the cinema grid, which uses
-            // Id + 1 and the real channel.
-            item[0] = dev.Id + "  " + dev.Model + "   (" + dev.Alias + ") - Ch.1";
+            // The label uses the raw Id, unlike the cinema grid, which uses Id + 1.
+            item[0] = dev.Id + "  " + dev.Model + "   (" + dev.Alias + ") - Ch." + (cN + 1);
             item[1] = Presets.GetPresetName(dev.CL[cN]);
             int curColumn = 2;
             int sel = dev.DSelector;
@@ -679,9 +679,6 @@ namespace Cinema
                 return;
             }
             EditDeviceForm.dev = TCPnet.DeviceList[id];
-            // A handler is added on every open. Repeated edits add more subscriptions to
-            // UpdateGroupList if Form3 keeps them.
-            EditDeviceForm.FormClosedEvent += new Form3.FormClosedDelegate(UpdateGroupList);
             Interface.ActiveForm = EditDeviceForm;
 
             EditDeviceForm.ShowDialog();

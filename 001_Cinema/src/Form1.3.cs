@@ -1008,9 +1008,9 @@ namespace Cinema
         private void MenuItem1_Click(object sender, EventArgs e)
         {
             panel2.BackColor = Color.LightSeaGreen;
-            Image img = Image.FromFile("images\\1.jpg");
+            Image img = Image.FromFile("images/1.jpg");
             panel2.Size = img.Size;
-            panel2.BackgroundImage = Image.FromFile("images\\1.jpg");
+            panel2.BackgroundImage = Image.FromFile("images/1.jpg");
             panel2.BackgroundImageLayout = ImageLayout.Stretch;
         }
     }

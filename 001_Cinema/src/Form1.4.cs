@@ -13,13 +13,13 @@ namespace Cinema
         private void MenuItem2_Click(object sender, EventArgs e)
         {
             this.panel2.BackColor = Color.LightPink;
-            this.panel2.BackgroundImage = Image.FromFile("images\\2.jpg");
+            this.panel2.BackgroundImage = Image.FromFile("images/2.jpg");
             this.panel2.BackgroundImageLayout = ImageLayout.Zoom;
         }
         private void MenuItem3_Click(object sender, EventArgs e)
         {
             this.panel2.BackColor = Color.LightSkyBlue;
-            this.panel2.BackgroundImage = Image.FromFile("images\\3.jpg");
+            this.panel2.BackgroundImage = Image.FromFile("images/3.jpg");
             this.panel2.BackgroundImageLayout = ImageLayout.Zoom;
         }
         private void button44_Click(object sender, EventArgs e)
@@ -385,6 +385,9 @@ namespace Cinema
                                 break;
                             }
                         }
+                        // Under Mono the cell setter above inserts rather than replaces, which
+                        // shifts the name out of column 5, so it is set again.
+                        this.LastRow(this.dataGridWHallParams).Cells[5].Value = par.Name;
                         this.LastRow(this.dataGridWHallParams).Cells[0].Style.BackColor = colorR;
                     }
                 }
@@ -721,6 +724,7 @@ namespace Cinema
         {
             int.TryParse(this.textBox8.Text, out int id);
             TCPnet.SwitchToBL(id);
+            Firmware.XMEGA.Amp.Id = id;
             Firmware.XMEGA.CheckBLmode();
             this.textBox9.Text = Firmware.XMEGA.Amp.BLmode.ToString();
         }

@@ -723,6 +723,7 @@ namespace Cinema
             {
                 newspeaker.Ranges.AddRange(match.Distinct());
             }
+            newspeaker.Group = Interface.Project.ActiveGroup;
             newspeaker.CalcPorts();
             Interface.Project.ActiveGroup.AddSpeaker(newspeaker);
             SpeakerGridUpdate();

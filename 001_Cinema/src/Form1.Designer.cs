@@ -2082,6 +2082,7 @@ namespace Cinema
             this.panelWSpeaker.MouseDown += new System.Windows.Forms.MouseEventHandler(this.panelWSpeaker_MouseDown);
             this.panelWSpeaker.MouseMove += new System.Windows.Forms.MouseEventHandler(this.panelWSpeaker_MouseMove);
             this.panelWSpeaker.MouseUp += new System.Windows.Forms.MouseEventHandler(this.panelWSpeaker_MouseUp);
+            this.panelWSpeaker.Paint += new System.Windows.Forms.PaintEventHandler(this.button28_Click);
             this.labelWSHint.AutoSize = true;
             this.labelWSHint.Location = new System.Drawing.Point(10, 10);
             this.labelWSHint.Name = "labelWSHint";

@@ -19,7 +19,7 @@ namespace Cinema
 			// AudioSystemDesign always reflects what the system reports.
 			if(name.Command.ToUpper() != "D51" && name.Command.ToUpper() != "D71")
 			{
-				AudioSystem.Set(TCPnet.AmpModeEnumStr.d51.ToString());
+				AudioSystem.Set(AudioSystem.Parce(TCPnet.AmpModeEnumStr.d51.ToString()).Name);
 				name = AudioSystem.Read();
 			}
 

@@ -82,6 +82,7 @@ namespace Cinema
         public Form1()
         {
             InitializeComponent();
+            EditDeviceForm.FormClosedEvent += new Form3.FormClosedDelegate(UpdateGroupList);
             Transmiter.Start();
             dataGridUpdate.ColumnHeadersDefaultCellStyle.Alignment = DataGridViewContentAlignment.MiddleCenter;
             Version v = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;

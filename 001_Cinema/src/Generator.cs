@@ -34,10 +34,11 @@ namespace Cinema
             }
             else
             {
-                // Busy-waits on the UI thread until RotateGroups clears RotateNoise after seeing
-                // GroupsNoise false.
+                // Waits on the UI thread until RotateGroups clears RotateNoise after seeing
+                // GroupsNoise false, running the UI work its SelectGroup may be waiting for.
                 while (RotateNoise)
                 {
+                    Application.DoEvents();
                 }
                 // Stays muted while generators are switched off, then unmutes and resends the
                 // audio state.

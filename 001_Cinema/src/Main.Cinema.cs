@@ -305,15 +305,14 @@ namespace Cinema
             int val = trackBarControlVolume.Value;
             Log.Add("- user Control-MasterVolume = " + (val / 10.0).ToString("f1"));
             MasterVolume.Value = val;
-            // The tenths value is shown with three characters. For example, 50 becomes "5" + ".0"
-            // = "5.0", and 5 becomes "0.5" + ".0", cut to "0.5".
-            label3.Text = (Math.Round((double)(val / 10.0), 1).ToString() + ".0").Substring(0, 3);
+            // The tenths value is shown with one decimal: 50 as "5.0", 5 as "0.5", 100 as "10.0".
+            label3.Text = (val / 10.0).ToString("f1");
         }
 
         private void trackBar1_ValueChanged(object sender, EventArgs e)
         {
             int val = trackBarControlVolume.Value;
-            label3.Text = (Math.Round((double)(val / 10.0), 1).ToString() + ".0").Substring(0, 3);
+            label3.Text = (val / 10.0).ToString("f1");
         }
 
         private void buttonDeviceIP_Click(object sender, EventArgs e)
@@ -360,7 +359,8 @@ namespace Cinema
                 Log.Add("- user Configuration-Load from " + fileName);
                 textBox6.Text = Path.GetFileName(fileName);
                 // The tree view is filled from the Loaded event, not right after LoadFromFile
-                // returns.
+                // returns. Unsubscribing first keeps one handler however many files are loaded.
+                FileConfig.Loaded -= LoadedHandle;
                 FileConfig.Loaded += LoadedHandle;
                 treeViewFileConfig.Nodes[0].Text = "Load...";
                 FileConfig.LoadFromFile(fileName);
@@ -684,8 +684,7 @@ namespace Cinema
                 int id = (int)i.Cells["Id"].Value;
                 object _CP = i.Cells["CPupdate"].Value;
                 Firmware.Update.AmpDict[id].MegaUpdate = (_CP != null && (bool)_CP);
-                // HWupdate and FWupdate are only OR-ed here, never reset, so they stay true once
-                // any run has set them.
+                // HWupdate and FWupdate are OR-ed here; the updater resets them when its run ends.
                 Firmware.Update.HWupdate |= Firmware.Update.AmpDict[id].MegaUpdate;
 
                 object _AP = i.Cells["APupdate"].Value;

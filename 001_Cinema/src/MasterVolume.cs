@@ -27,11 +27,11 @@ namespace Cinema {
 		}
 
 		private static void ScrollHandle(object sender, EventArgs e) {
-			// Sends only when two or more values are queued; the last one stays in the list, so
-			// each later request brings the count back to two and is sent on the next tick.
-			if (ScrollList.Count < 2) { return; }
+			// Sends only the last value queued since the previous tick, once.
+			if (ScrollList.Count < 1) { return; }
 			while (ScrollList.Count > 1) { ScrollList.RemoveAt(0); }
             TCPnet.MakroMasterVolume(ScrollList[0]);
+            ScrollList.Clear();
 		}
 
         public static void Leveling() {

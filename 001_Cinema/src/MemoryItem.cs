@@ -203,8 +203,8 @@ namespace Cinema
             if (AddressBoot.Enable)
             {
                 Log.Add(Name + " do SaveToBoot() val=" + _value + " data=" + Functions.BytesToHex(ValueBin));
-                // Guarded by AddressBoot but writes to AddressSL.
-                TCPnet.WriteEEPROM(DevID, AddressSL.Int, ValueBin);
+                // The EEPROM copy of the DSP parameter, where Load reads it (70 + 4·AddressBoot).
+                TCPnet.WriteEEPROM(DevID, AddressBoot.Int * 4 + 70, ValueBin);
             }
 
             if (AddressSL.Enable)

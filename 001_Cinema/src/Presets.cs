@@ -527,6 +527,9 @@ namespace Cinema
         {
             Preset p = new Preset();
             var text = Functions.Cleen(name);
+            // A name without a type keyword or range letter ("empty", say) leaves them empty, not
+            // null: the Wizard's lists take every entry's type and connection into combo boxes.
+            p.Type = p.Connection = "";
             if (text.Contains("FLAT"))
                 p.Type = "ALL-PURPOSE";
             if (text.Contains("SCR"))

@@ -156,7 +156,10 @@ namespace Cinema
             Stage(100);
             System.Threading.Thread.Sleep(100);
             // Close is sent to the UI thread; Finaliser then runs on the worker thread, possibly
-            // before the form has closed.
+            // before the form has closed. A short handler can end before ShowDialog has created
+            // the form's handle, which BeginInvoke needs.
+            while (!ProgressForm.IsHandleCreated && !Interface.AppExit)
+                System.Threading.Thread.Sleep(10);
             ProgressForm.BeginInvoke(new MethodInvoker(() => {
                 ProgressForm.Close();
             }));

@@ -282,7 +282,7 @@ namespace Cinema
         return;
       if (Connected())
       {
-        Log.Add("Send: [" + data.Length + "] " + Functions.BytesToHex(data));
+        Log.Add("Send: [" + data.Length + "]> " + Functions.BytesToHex(data));
         ClearData();
         PCconCount = 0;
         StartReceve();
@@ -438,7 +438,7 @@ namespace Cinema
           Client.Receive(buffer);
           lock (Data)
             Data.Add(PacketSpliter(buffer));
-          Log.Add("Receve [0x" + buffer.Length.ToString("x4") + "] " + Functions.BytesToHex(buffer));
+          Log.Add("Receve [0x" + buffer.Length.ToString("x4") + "]> " + Functions.BytesToHex(buffer));
         }
       }
     }

@@ -212,12 +212,12 @@ namespace Cinema
       {
         Answer answer = TCPnet.ReadEEPROM(devId, 8760, 4);
         if (answer.Error == true) return;
-        Data = answer.Data;
         Off();
+        Data = answer.Data;
         Volume = (sbyte)Data[0];
         sinusFreqBin[0] = Data[1];
         sinusFreqBin[1] = Data[2];
-        FreqVal = Functions.BytesToInt(sinusFreqBin, true);
+        FreqVal = Functions.BytesToInt(sinusFreqBin, false);
         noiseOn = Functions.GetBit(Data[3], 3);
         sinusOn = Functions.GetBit(Data[3], 2);
         sinusSelect = Functions.GetBit(Data[3], 1);

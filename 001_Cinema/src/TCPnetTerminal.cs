@@ -84,8 +84,12 @@ namespace Cinema
       // Byte 14 of the template is replaced by '1' or '0'.
       TCPnet.Send(Functions.Update(TCPnet.CinemaModeData, data, 14));
       Thread.Sleep(500);
+      // The channels' own flags follow too: a channel's TypeN names its type only in cinema mode.
       foreach (var dev in DeviceList.Values)
+      {
         dev.TData.CinemaMode = cm;
+        dev.CinemaMode = cm;
+      }
     }
 
     public class DeviceChanges

@@ -59,6 +59,7 @@ namespace Cinema
 			private static List<string> log = new List<string>();
 			public static void Add(string text)
 			{
+				log.Add(text);
 				Cinema.Log.Add("UDP:" + text);
 			}
 			public static void Clear()
@@ -179,8 +180,9 @@ namespace Cinema
 				{
 					con.sender.Dispose();
 				}
+				// Emptied under the lock, so the receiver thread never polls a disposed socket.
+				UDPconnections.Clear();
 			}
-			UDPconnections.Clear();
 		}
 		/// <summary>
 		/// Tries to bind local ports starting at localPort and counting up until a bind on the
@@ -206,7 +208,7 @@ namespace Cinema
 				}
 			}
 
-			connection.localPort = localPort;
+			connection.localPort = localPort++;
 			connection.remotePort = remotePort;
 			// The remote port selects the device type: 1500 means S2 and anything else is treated
 			// as E2.

@@ -25,11 +25,12 @@ namespace FakeAmp
         // Stand-in-private XMEGA registers for the terminal answer (the code does not map them).
         public const int XmegaControl = 0, XmegaReboot = 1, XmegaStatus = 2, XmegaAmpMode = 6;
         public const int XmegaMeasure = 0x10, XmegaBootLoader = 167;
+        /// <summary>Boot loader block size and the address of its check and exit (Boot).</summary>
+        public const int BootBlock = 128, BootCheck = 0xFFFF;
 
         /// <summary>
         /// DSP parameter numbers stored in the indirect table at 0x23A2, in the table's order
-        /// (TCPnetSafeload.cs:431-472). All are at least 0x200, so the program's PhaseInv write to
-        /// EEPROM address = parameter number (MemoryItem.cs:207) never hits a copy in use.
+        /// (TCPnetSafeload.cs:431-472).
         /// </summary>
         public static readonly int[] Parameters =
         {
@@ -43,6 +44,7 @@ namespace FakeAmp
             0x2A7, 0x2A8, 0x2A9, 0x2AA           // PHASE_INV ch0, ch1, MUTE_CH ch0, ch1
         };
         public const int PDspSelect0 = 5, PDspSelect1 = 6, PInputGain0 = 8, PInputGain1 = 9, PPhaseInv0 = 21, PPhaseInv1 = 22;
+        public const int PNoisePwr = 0, PSinusFrq = 1, PSinusPwr = 2, PNoiseVol = 3, PSinusVol = 4, PAmpSelect = 7;
 
         /// <summary>Channel types of ChannelTypes.cs, two per amplifier (pair = amplifier index mod 4).</summary>
         public const string Types = "L  R  C  LFELSSRSSLRSRRS";
@@ -58,6 +60,10 @@ namespace FakeAmp
         public readonly byte[] Serial = new byte[6];
         /// <summary>Current bus id; 0x80 after an X frame until an id is assigned.</summary>
         public int Id;
+        /// <summary>In the boot loader (Boot) from the switch (XMEGA 167 &lt;- E9) until it is left.</summary>
+        public bool BootLoader;
+        /// <summary>The images the boot loader has received: CP (XMEGA), AP (ADAU).</summary>
+        public readonly byte[][] Received = { new byte[0], new byte[0] };
         public readonly int Index;
 
         public Amplifier(Options o, int index)
@@ -111,7 +117,7 @@ namespace FakeAmp
             PutName(AddrNames + 22, "AMP" + (Index + 1));
             // Preset slots stay 0: name length 0 reads as "empty".
 
-            // Build6: format not used by the code (only stored); plain 01 00 00 01 00 00 (stand-in choice).
+            // Build6: CP build then AP build, 3 bytes each (Firmware.FindUpdatesHandle); 01 00 00 each (stand-in choice).
             Put(Eeprom, AddrBuild, 1, 0, 0, 1, 0, 0);
             Eeprom[AddrId] = (byte)Index;
 
@@ -198,11 +204,102 @@ namespace FakeAmp
                     note("preset buffer -> slot " + n);
                 }
             }
+            if (chip == ChipEeprom && (Xmega[XmegaStatus] & 0x02) != 0 && (addr == AddrNames || addr == AddrNames + 11))
+                Route((addr - AddrNames) / 11, note);
             if (chip == ChipXmega && addr == XmegaReboot && data[0] == 1)
                 note("XMEGA reboot requested (stored only)");
             if (chip == ChipXmega && addr == XmegaBootLoader && data[0] == 0xE9)
-                note("XMEGA boot loader flag set (stored only)");
+            {
+                // The amplifier restarts in its boot loader, unacknowledged (ModuleTcp.Answer).
+                BootLoader = true;
+                Received[0] = Received[1] = new byte[0];
+                note("XMEGA restarts in its boot loader");
+            }
             return 0;
+        }
+
+        /// <summary>
+        /// In cinema mode the program writes only a channel's type, never its digital selectors
+        /// (Configuration.Apply, Form1 DragChannelCinema), and reads the selectors back to place the
+        /// channel; the code leaves open how the amplifier routes then. Chosen: a type of L..RRS
+        /// sets the amplifier's digital pair and the channel's element, as WriteChannelSelectors
+        /// would for that input (CS8416 register 4, EEPROM 0x223C, DSP selector and its copy).
+        /// </summary>
+        private void Route(int ch, Action<string> note)
+        {
+            int t = Types.IndexOf(Encoding.UTF8.GetString(Eeprom, AddrNames + 11 * ch + 1, Math.Min(3, (int)Eeprom[AddrNames + 11 * ch])));
+            if (t < 0 || t % 3 != 0)
+                return;
+            int pair = t / 6, element = t / 3 % 2;
+            Cs8416[4] = (byte)(0x80 | ((3 - pair) << 3));
+            Eeprom[AddrDSelector] = (byte)(pair * 2 + element + 2);
+            int p = Parameters[PDspSelect0 + ch];
+            Put(Eeprom, p * 4 + 70, 0, 0, 0, (byte)(2 + element));
+            Put(Adau, p * 4, 0, 0, 0, (byte)(2 + element));
+            note("cinema mode: channel " + ch + " routed to pair " + pair + " element " + element);
+        }
+
+        /// <summary>
+        /// The boot loader, as Firmware.XMEGA in the program drives it (the code leaves its
+        /// protocol open; chosen there): R XMEGA 167 gives E9; W to XMEGA (CP) or ADAU (AP) at
+        /// block n stores the block at n*128 of that chip's image; R of 3 bytes at 0xFFFF gives
+        /// the image's CRC-24; W XMEGA 0xFFFF leaves it: each image received is installed and its
+        /// first 3 bytes, its build, go to EEPROM 0x7FE0 (CP) or 0x7FE3 (AP). Returns the
+        /// answer's data, or null for no answer (any other frame).
+        /// </summary>
+        public byte[] Boot(char cmd, byte chip, int addr, int len, byte[] f, Action<string> note)
+        {
+            int c = chip == ChipXmega ? 0 : chip == ChipAdau ? 1 : -1;
+            if (c < 0)
+                return null;
+            if (cmd == 'R' && c == 0 && addr == XmegaBootLoader && len == 1)
+                return new[] { Xmega[XmegaBootLoader] };
+            if (cmd == 'R' && addr == BootCheck && len == 3)
+            {
+                int crc = Crc24(Received[c]);
+                return new[] { (byte)(crc >> 16), (byte)(crc >> 8), (byte)crc };
+            }
+            if (cmd == 'W' && c == 0 && addr == BootCheck)
+            {
+                for (int i = 0; i < 2; i++)
+                    if (Received[i].Length >= 3)
+                    {
+                        Array.Copy(Received[i], 0, Eeprom, AddrBuild + 3 * i, 3);
+                        note((i == 0 ? "CP" : "AP") + " image of " + Received[i].Length + " bytes installed");
+                        Received[i] = new byte[0];
+                    }
+                Xmega[XmegaBootLoader] = 0;
+                BootLoader = false;
+                note("boot loader left");
+                return new byte[1];
+            }
+            if (cmd == 'W')
+            {
+                byte[] image = Received[c];
+                if (image.Length < addr * BootBlock + len)
+                    Array.Resize(ref image, addr * BootBlock + len);
+                Array.Copy(f, 16, image, addr * BootBlock, len);
+                Received[c] = image;
+                return new byte[1];
+            }
+            return null;
+        }
+
+        /// <summary>CRC-24 as the program's Crc24 computes it.</summary>
+        public static int Crc24(byte[] data)
+        {
+            int crc = 0xB704CE;
+            foreach (byte b in data)
+            {
+                crc ^= b << 16;
+                for (int i = 0; i < 8; i++)
+                {
+                    crc <<= 1;
+                    if ((crc & 0x1000000) != 0)
+                        crc ^= 0x1864CFB;
+                }
+            }
+            return crc;
         }
 
         private static byte Check(byte[] mem, byte chip, int addr, int len)
@@ -241,7 +338,31 @@ namespace FakeAmp
             t[0] = Xmega[XmegaControl];
             t[1] = Xmega[XmegaStatus];
             Array.Copy(Xmega, XmegaMeasure, t, 2, 10);
+            // The code leaves open what V and I read. Chosen: with the test generator's noise or
+            // sine selected (AMP_SELECT word 1 or 2, NGenerator) and switched on (its PWR word),
+            // each unmuted channel reads its level (5.23 gain of the VOL word) times 4000 counts as
+            // V and half that as I; otherwise the stored readings.
+            int sel = Word(PAmpSelect);
+            if ((sel == 1 || sel == 2) && Word(sel == 1 ? PNoisePwr : PSinusPwr) != 0)
+            {
+                int v = (int)(4000L * Word(sel == 1 ? PNoiseVol : PSinusVol) >> 23);
+                for (int ch = 0; ch < 2; ch++)
+                    if ((t[0] >> ch & 1) == 1)
+                    {
+                        t[2 + 4 * ch] = (byte)v;
+                        t[3 + 4 * ch] = (byte)(v >> 8);
+                        t[4 + 4 * ch] = (byte)(v / 2);
+                        t[5 + 4 * ch] = (byte)(v / 2 >> 8);
+                    }
+            }
             return t;
+        }
+
+        /// <summary>DSP parameter of the indirect table's entry p, as a big-endian word.</summary>
+        public int Word(int p)
+        {
+            int a = Parameters[p] * 4;
+            return Adau[a] << 24 | Adau[a + 1] << 16 | Adau[a + 2] << 8 | Adau[a + 3];
         }
     }
 }

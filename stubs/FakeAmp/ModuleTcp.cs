@@ -21,6 +21,14 @@ namespace FakeAmp
             { "x20", 0x8200 }, { "x21", 0x8201 }, { "x40", 0x8400 }, { "x51", 0x8501 }, { "x71", 0x8701 }, { "x16", 0x8800 }
         };
 
+        /// <summary>
+        /// The amplifier whose terminal payload each connection streams, from a T request in
+        /// stream mode (byte 16 = 0) until one in single mode. The code leaves the device's rate
+        /// open; TermRecever waits 100 ms for each frame, so one goes every StreamMs.
+        /// </summary>
+        private readonly Dictionary<Socket, Amplifier> streams = new Dictionary<Socket, Amplifier>();
+        public const int StreamMs = 40;
+
         /// <summary>An answer frame and how long to wait before sending it.</summary>
         public struct Reply
         {
@@ -33,10 +41,23 @@ namespace FakeAmp
             string where = "tcp:" + port + " " + s.RemoteEndPoint;
             var buf = new List<byte>();
             var chunk = new byte[4096];
+            DateTime streamed = DateTime.Now;
             try
             {
                 while (running)
                 {
+                    Amplifier stream;
+                    lock (streams)
+                        streams.TryGetValue(s, out stream);
+                    if (stream != null && (DateTime.Now - streamed).TotalMilliseconds >= StreamMs)
+                    {
+                        byte[] t;
+                        lock (Sync)
+                            t = Frame(stream, 'T', 0, stream.Terminal());
+                        s.Send(t);
+                        Log("out", where, t, t.Length);
+                        streamed = DateTime.Now;
+                    }
                     if (!s.Poll(50000, SelectMode.SelectRead))
                     {
                         // A lone "MAG-" that stayed alone for 50 ms is the keep-alive.
@@ -64,6 +85,8 @@ namespace FakeAmp
             }
             lock (connections)
                 connections.Remove(s);
+            lock (streams)
+                streams.Remove(s);
             s.Close();
         }
 
@@ -106,6 +129,9 @@ namespace FakeAmp
                 List<Reply> replies;
                 lock (Sync)
                     replies = Answer(frame);
+                if (frame[9] == 'T')
+                    lock (streams)
+                        streams[s] = frame[16] == 0 ? Amplifiers.FirstOrDefault(a => a.Id == frame[8]) : null;
                 foreach (var r in replies)
                 {
                     if (r.DelayMs > 0)
@@ -174,6 +200,13 @@ namespace FakeAmp
             Amplifier amp = Amplifiers.FirstOrDefault(a => a.Id == id);
             if (amp == null)
                 return replies;
+            if (amp.BootLoader)
+            {
+                byte[] answer = amp.Boot(cmd, chip, addr, len, f, t => Note("amp " + amp.Id + ": " + t));
+                if (answer != null)
+                    replies.Add(new Reply { Frame = Frame(amp, cmd, block, answer) });
+                return replies;
+            }
             byte error;
             switch (cmd)
             {
@@ -189,15 +222,17 @@ namespace FakeAmp
                         Array.Copy(f, 16, data, 0, len);
                         error = amp.Write(chip, addr, data, t => Note("amp " + amp.Id + ": " + t));
                         // The acknowledgement's data byte is not read by the program; 00 (stand-in choice).
-                        replies.Add(new Reply { Frame = error == 0 ? Frame(amp, 'W', block, new byte[1]) : Frame(amp, 'F', block, new[] { error }) });
+                        // None when the write started the boot loader.
+                        if (!amp.BootLoader)
+                            replies.Add(new Reply { Frame = error == 0 ? Frame(amp, 'W', block, new byte[1]) : Frame(amp, 'F', block, new[] { error }) });
                     }
                     break;
                 case 'S':
                     replies.Add(new Reply { Frame = Frame(amp, 'S', block, Encoding.ASCII.GetBytes(amp.Model)) });
                     break;
                 case 'T':
-                    // Single and Streem both get one answer per request: Terminal.Start, the only
-                    // user of the stream, has no caller (stand-in choice).
+                    // Single and Streem both get one answer now; a Streem request also starts the
+                    // stream (Serve, streams).
                     replies.Add(new Reply { Frame = Frame(amp, 'T', block, amp.Terminal()) });
                     break;
                 default:

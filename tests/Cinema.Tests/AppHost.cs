@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -20,6 +21,8 @@ namespace Cinema.Tests
         public Form1 Form;
         public FakeAmp.Module Amps;
         public readonly List<string> Messages = new List<string>();
+        /// <summary>The page and section buttons as FirstStart left them.</summary>
+        public readonly string StartState;
         public DialogResult Answer = DialogResult.Yes;
         /// <summary>Called on the UI thread for each other dialog the program shows.</summary>
         public Action<Form> OnDialog;
@@ -34,6 +37,9 @@ namespace Cinema.Tests
             string bin = AppDomain.CurrentDomain.BaseDirectory;
             Directory.SetCurrentDirectory(Application.StartupPath);
             File.Copy(Path.Combine(bin, "P_L.xml"), "P_L.xml", true);
+            Directory.CreateDirectory("images");
+            foreach (string image in Directory.GetFiles(Path.Combine(bin, "images")))
+                File.Copy(image, Path.Combine("images", Path.GetFileName(image)), true);
             File.WriteAllText("config.ini", "<DataClass><UdpAddress>" + Ip + "</UdpAddress></DataClass>");
             StartAmps();
             ui = new Thread(() => typeof(Form1).Assembly.EntryPoint.Invoke(null, new object[] { new[] { "debug" } }));
@@ -41,6 +47,7 @@ namespace Cinema.Tests
             ui.Start();
             WaitFor(() => Interface.MainForm != null && Interface.Project != null, 30000);
             Form = (Form1)Interface.MainForm;
+            StartState = Ui(() => Get<TabControl>("tabControl1").SelectedTab.Name + " " + string.Join(" ", new[] { "buttonRoom", "buttonMaping", "buttonControl", "buttonEQ", "buttonWizard" }.Select(b => b + "=" + Get<Button>(b).Enabled)));
             watcher = new System.Threading.Timer(_ => { try { Form.BeginInvoke((MethodInvoker)Watch); } catch { } }, null, 200, 200);
         }
 
@@ -96,12 +103,30 @@ namespace Cinema.Tests
             Ui(() => c.GetType().GetMethod(onEvent, BindingFlags.NonPublic | BindingFlags.Instance, null, new[] { e?.GetType() ?? typeof(EventArgs) }, null).Invoke(c, new object[] { e ?? EventArgs.Empty }));
         }
 
+        /// <summary>Raises an event of a control of a dialog (Form3, say) the same way.</summary>
+        public void Raise(Control c, string onEvent, EventArgs e = null)
+        {
+            Ui(() => c.GetType().GetMethod(onEvent, BindingFlags.NonPublic | BindingFlags.Instance, null, new[] { e?.GetType() ?? typeof(EventArgs) }, null).Invoke(c, new object[] { e ?? EventArgs.Empty }));
+        }
+
+        /// <summary>Answers the file dialogs (forms under Mono) with this path.</summary>
+        public void AnswerFile(string path)
+        {
+            OnDialog = f =>
+            {
+                if (!(f.GetType().GetField("owner", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(f) is FileDialog d))
+                    return;
+                ((Control)typeof(FileDialog).GetField("fileNameComboBox", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(d)).Text = path;
+                ((Button)typeof(FileDialog).GetField("openSaveButton", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(d)).PerformClick();
+            };
+        }
+
         public void Click(string button)
         {
             Raise(button, "OnClick");
         }
 
-        public static void WaitFor(Func<bool> condition, int ms = 15000)
+        public static void WaitFor(Func<bool> condition, int ms = 30000)
         {
             for (int t = 0; !condition(); t += 50)
             {

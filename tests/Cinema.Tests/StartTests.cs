@@ -16,11 +16,7 @@ namespace Cinema.Tests
         [Fact]
         public void StartsOnNetworkWithSectionsDisabled()
         {
-            app.Click("buttonNetwork");
-            Assert.Equal("tabSearch", app.Ui(() => app.Get<TabControl>("tabControl1").SelectedTab.Name));
-            foreach (string b in new[] { "buttonRoom", "buttonMaping", "buttonControl", "buttonEQ" })
-                Assert.False(app.Ui(() => app.Get<Button>(b).Enabled), b);
-            Assert.True(app.Ui(() => app.Get<Button>("buttonWizard").Visible));
+            Assert.Equal("tabSearch buttonRoom=False buttonMaping=False buttonControl=False buttonEQ=False buttonWizard=True", app.StartState);
         }
 
         [Theory]
