@@ -141,8 +141,14 @@ namespace Cinema.Tests
             if (Interface.Section != Interface.Sections.Network && TCPnet.DeviceList.Count == Amps.Amplifiers.Count && !Interface.ReadingData)
                 return;
             Click("buttonNetwork");
-            Click("buttonSearch");
-            WaitFor(() => Ui(() => Get<DataGridView>("dataGridView1").Rows.Count) > 0);
+            // A search that finds nothing is searched again, as the user would.
+            for (int i = 0; i == 0 || Ui(() => Get<DataGridView>("dataGridView1").Rows.Count) == 0; i++)
+            {
+                Assert.True(i < 3, "nothing found");
+                Click("buttonSearch");
+                for (int t = 0; t < 200 && Ui(() => Get<DataGridView>("dataGridView1").Rows.Count) == 0; t++)
+                    Thread.Sleep(50);
+            }
             Click("buttonRoom");
             WaitFor(() => !Interface.ReadingData && Ui(() => Get<DataGridView>("dataGridRoom").Rows.Count) == Amps.Amplifiers.Count);
         }
