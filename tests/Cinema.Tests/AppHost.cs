@@ -135,7 +135,7 @@ namespace Cinema.Tests
             }
         }
 
-        /// <summary>Searches and connects to the stand-in's group from the grid, unless that group is already shown.</summary>
+        /// <summary>Searches, picks the stand-in's module and connects to its group, unless that group is already shown.</summary>
         public void Connect()
         {
             if (Interface.Section != Interface.Sections.Network && TCPnet.DeviceList.Count == Amps.Amplifiers.Count && !Interface.ReadingData)
@@ -149,7 +149,8 @@ namespace Cinema.Tests
                 for (int t = 0; t < 200 && Ui(() => Get<DataGridView>("dataGridView1").Rows.Count) == 0; t++)
                     Thread.Sleep(50);
             }
-            Click("buttonRoom");
+            Raise("dataGridView1", "OnClick");
+            Click("buttonConnect");
             WaitFor(() => !Interface.ReadingData && Ui(() => Get<DataGridView>("dataGridRoom").Rows.Count) == Amps.Amplifiers.Count);
         }
 

@@ -92,6 +92,10 @@ namespace Cinema.Tests
                     Assert.Equal("Hall2", System.Text.Encoding.ASCII.GetString(app.Amps.Cloud, 2, 5));
                 }
                 Assert.Equal("Hall2", UDPnet.DeviceList["02:00:00:00:00:01"].RoomName);
+                // The rescan enables Room, which connects to the group from the grid.
+                Assert.True(app.Ui(() => app.Get<Button>("buttonRoom").Enabled));
+                app.Click("buttonRoom");
+                AppHost.WaitFor(() => Interface.ConnectedToGroup && !Interface.ReadingData && app.Ui(() => app.Get<DataGridView>("dataGridRoom").Rows.Count) == 2);
             }
             finally
             {
