@@ -36,6 +36,8 @@ namespace Cinema
 		private static UdpClient _udp = new UdpClient();
 
 		private static byte[] PassErrorData { get { return new byte[] { 0xff, 0x01, 0x03, 0x50 }; } }
+		/// <summary>Where UDP requests go (config.ini): the broadcast address, or one module's address.</summary>
+		private static IPAddress SearchAddress { get { return IPAddress.Parse(AppConfig.Data.UdpAddress); } }
 		public enum EtherTypes { S2 = 1500, E2 = 1901, ED2 = 1901 }
 		public enum WorkMode { UDP = 0, TCP_Client = 1, UDP_Server = 2, TCP_Server = 3, HTTPD_Client = 4 }
 		private static byte[] SearchData { get { return new byte[] { 0xff, 0x01, 0x01, 0x02 }; } }
@@ -213,7 +215,7 @@ namespace Cinema
 			// The remote port selects the device type: 1500 means S2 and anything else is treated
 			// as E2.
 			connection.EtherType = remotePort == 1500 ? EtherTypes.S2 : EtherTypes.E2;
-			connection.RemoteEp = new IPEndPoint(IPAddress.Parse(AppConfig.Data.UdpAddress), remotePort);
+			connection.RemoteEp = new IPEndPoint(SearchAddress, remotePort);
 
 			lock (connection.Data) { connection.Data = new List<byte[]>(); }
 
@@ -372,7 +374,7 @@ namespace Cinema
 			{
 				foreach (var con in UDPconnections)
 				{
-					con.RemoteEp = new IPEndPoint(IPAddress.Parse(AppConfig.Data.UdpAddress), con.remotePort);
+					con.RemoteEp = new IPEndPoint(SearchAddress, con.remotePort);
 					Send(con, UDPnet.SearchData, "Search");
 				}
 			}
@@ -409,7 +411,7 @@ namespace Cinema
 				// Always sent to the search address (AppConfig, the broadcast address by default) on
 				// the device's remote port. Devices are therefore told apart by the MAC inside the
 				// payload, not by the destination address.
-				con.sender.Send(data, data.Length, new IPEndPoint(IPAddress.Parse(AppConfig.Data.UdpAddress), con.remotePort));
+				con.sender.Send(data, data.Length, new IPEndPoint(SearchAddress, con.remotePort));
 				SendTime.Start();
 				UDPLog.Add($"Ok");
 			}
@@ -977,8 +979,8 @@ namespace Cinema
 			{
 				// The blink string goes out to the search address twice: once to the blink port and once to
 				// the device's own protocol port.
-				con.sender.Send(data, data.Length, new IPEndPoint(IPAddress.Parse(AppConfig.Data.UdpAddress), BlinkPort));
-				con.sender.Send(data, data.Length, new IPEndPoint(IPAddress.Parse(AppConfig.Data.UdpAddress), con.remotePort));
+				con.sender.Send(data, data.Length, new IPEndPoint(SearchAddress, BlinkPort));
+				con.sender.Send(data, data.Length, new IPEndPoint(SearchAddress, con.remotePort));
 			}
 			catch
 			{
