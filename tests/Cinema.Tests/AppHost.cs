@@ -80,6 +80,13 @@ namespace Cinema.Tests
             return (T)typeof(Form1).GetField(name, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance).GetValue(Form);
         }
 
+        /// <summary>A copy of len bytes at addr of one of amplifier amp's memories in the stand-in (chip picks which).</summary>
+        public byte[] Mem(int amp, Func<FakeAmp.Amplifier, byte[]> chip, int addr, int len)
+        {
+            lock (Amps.Sync)
+                return chip(Amps.Amplifiers[amp]).Skip(addr).Take(len).ToArray();
+        }
+
         /// <summary>Runs a private method of Form1 (a handler, say) on the UI thread and waits for it.</summary>
         public object Call(string method, params object[] args)
         {

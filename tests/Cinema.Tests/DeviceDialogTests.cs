@@ -53,15 +53,9 @@ namespace Cinema.Tests
             Body(name).CopyTo(a.Eeprom, Amplifier.AddrPresets + Amplifier.PresetSize * slot);
         }
 
-        private byte[] Mem(int amp, int addr, int len)
-        {
-            lock (app.Amps.Sync)
-                return app.Amps.Amplifiers[amp].Eeprom.Skip(addr).Take(len).ToArray();
-        }
-
         private byte[] Slot(int amp, int slot)
         {
-            return Mem(amp, Amplifier.AddrPresets + Amplifier.PresetSize * slot, Amplifier.PresetSize);
+            return app.Mem(amp, a => a.Eeprom, Amplifier.AddrPresets + Amplifier.PresetSize * slot, Amplifier.PresetSize);
         }
 
         /// <summary>A .prst file as the program reads it: model, FW, build, then the preset body.</summary>
@@ -154,7 +148,7 @@ namespace Cinema.Tests
             });
             Click("buttonSave");
             AppHost.WaitFor(() => opened.IsCompleted);
-            Assert.Equal("\u0007L  Main\u0003LFE\u0007H8 HALL", Encoding.ASCII.GetString(Mem(0, Amplifier.AddrNames, 33)).Replace("\0", ""));
+            Assert.Equal("\u0007L  Main\u0003LFE\u0007H8 HALL", Encoding.ASCII.GetString(app.Mem(0, a => a.Eeprom, Amplifier.AddrNames, 33)).Replace("\0", ""));
             DataGridView room = app.Get<DataGridView>("dataGridRoom");
             AppHost.WaitFor(() => app.Ui(() => (string)room[5, 0].Value) == "LFE");
         }
@@ -180,7 +174,7 @@ namespace Cinema.Tests
             File.Delete(path);
             Assert.Contains("No preset SCR12 8F in amplifier. Do you want to load preset from file?", MessagesAfter(m));
             Assert.Equal(Body("SCR12 8F"), Slot(1, 1));
-            Assert.Equal(new byte[] { 0, 1 }, Mem(1, Amplifier.AddrPresetN, 2));
+            Assert.Equal(new byte[] { 0, 1 }, app.Mem(1, a => a.Eeprom, Amplifier.AddrPresetN, 2));
             Assert.Equal("SCR12", TCPnet.DeviceList[1].CL[1].Speaker);
         }
 
@@ -234,7 +228,7 @@ namespace Cinema.Tests
             Click("buttonPaste1");
             Close();
             Assert.Equal(Slot(0, 2), Slot(1, 1));
-            Assert.Equal(new byte[] { 0, 1 }, Mem(1, Amplifier.AddrPresetN, 2));
+            Assert.Equal(new byte[] { 0, 1 }, app.Mem(1, a => a.Eeprom, Amplifier.AddrPresetN, 2));
         }
 
         [Fact]
@@ -280,7 +274,7 @@ namespace Cinema.Tests
             app.Raise(panel, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 5, h - 4, 0));
             app.Raise(panel, "OnMouseMove", new MouseEventArgs(MouseButtons.Left, 0, 5, 4, 0));
             app.Raise(panel, "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, 5, 4, 0));
-            Assert.Equal(new byte[] { 0, 0x03, 0xE8, 0x06 }, Mem(0, Amplifier.AddrGenerator, 4));
+            Assert.Equal(new byte[] { 0, 0x03, 0xE8, 0x06 }, app.Mem(0, m => m.Eeprom, Amplifier.AddrGenerator, 4));
             Amplifier a = app.Amps.Amplifiers[0];
             lock (app.Amps.Sync)
                 Assert.Equal(new[] { 1000 * 349, 2, 0x800000 }, new[] { a.Word(Amplifier.PSinusFrq), a.Word(Amplifier.PAmpSelect), a.Word(Amplifier.PSinusVol) });
@@ -289,7 +283,7 @@ namespace Cinema.Tests
             Open("dataGridRoom", 0);
             Assert.Equal("0 dB", app.Ui(() => C<Label>("labelVolume").Text));
             Assert.True(app.Ui(() => C<RadioButton>("radioButtonOff").Checked));
-            Assert.Equal(new byte[] { 0, 0x03, 0xE8, 0 }, Mem(0, Amplifier.AddrGenerator, 4));
+            Assert.Equal(new byte[] { 0, 0x03, 0xE8, 0 }, app.Mem(0, m => m.Eeprom, Amplifier.AddrGenerator, 4));
             Close();
         }
     }

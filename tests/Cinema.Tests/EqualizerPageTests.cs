@@ -18,12 +18,6 @@ namespace Cinema.Tests
             this.app = app;
         }
 
-        private byte[] Mem(int amp, Func<Amplifier, byte[]> chip, int addr, int len)
-        {
-            lock (app.Amps.Sync)
-                return chip(app.Amps.Amplifiers[amp]).Skip(addr).Take(len).ToArray();
-        }
-
         /// <summary>Byte address of a DSP parameter's EEPROM copy (n*4+70) or, with adau, of the parameter itself.</summary>
         private static int Dsp(byte[] param, int add, bool adau = false)
         {
@@ -57,9 +51,9 @@ namespace Cinema.Tests
             {
                 Equalizer.Band b = p.Chan.EQ.BandList[band];
                 byte[] ab = b.ABBin(TCPnet.Chip.EEPROM_0xA0);
-                Assert.Equal(b.TFGQData(), Mem(p.Device.Id, a => a.Eeprom, Amplifier.AddrEq + 24 * p.Chan.Id + 4 * band, 4));
-                Assert.Equal(ab, Mem(p.Device.Id, a => a.Eeprom, Dsp(p.Chan.ADDR_EQ_ADAU, 5 * band), 20));
-                Assert.Equal(ab, Mem(p.Device.Id, a => a.Adau, Dsp(p.Chan.ADDR_EQ_ADAU, 5 * band, true), 20));
+                Assert.Equal(b.TFGQData(), app.Mem(p.Device.Id, a => a.Eeprom, Amplifier.AddrEq + 24 * p.Chan.Id + 4 * band, 4));
+                Assert.Equal(ab, app.Mem(p.Device.Id, a => a.Eeprom, Dsp(p.Chan.ADDR_EQ_ADAU, 5 * band), 20));
+                Assert.Equal(ab, app.Mem(p.Device.Id, a => a.Adau, Dsp(p.Chan.ADDR_EQ_ADAU, 5 * band, true), 20));
             }
         }
 
@@ -82,7 +76,7 @@ namespace Cinema.Tests
             app.Ui(() => app.Get<ComboBox>("comboBox3").SelectedIndex = 2);
             Assert.Equal(new[] { "Low", "1000.00", "6.00" }, new[] { "textBoxEQ_Type", "textBoxEQ_F", "textBoxEQ_G" }.Select(t => app.Ui(() => app.Get<TextBox>(t).Text)));
             EQParam first = DrawControll.ChList[0];
-            Assert.Equal(new byte[] { 128 + 2, 136, 128 + 12 }, Mem(first.Device.Id, a => a.Eeprom, Amplifier.AddrEq + 24 * first.Chan.Id, 3));
+            Assert.Equal(new byte[] { 128 + 2, 136, 128 + 12 }, app.Mem(first.Device.Id, a => a.Eeprom, Amplifier.AddrEq + 24 * first.Chan.Id, 3));
             AssertBand(0);
             // the curve drawn is the one written: a Low shelf, not the Peak the band was
             Assert.Equal(first.Chan.EQ.BandList[0].AFC[0].Y, Draw.DrawEQ.BandList[0].AFC[0].Y, 0.2);
@@ -99,9 +93,9 @@ namespace Cinema.Tests
             foreach (EQParam p in DrawControll.ChList)
             {
                 byte[] vol = Functions.VolumeTo4Bytes(want);
-                Assert.Equal(new[] { (byte)(sbyte)want, (byte)0 }, Mem(p.Device.Id, a => a.Eeprom, Amplifier.AddrGroupGain + p.Chan.Id, 3).Where((x, k) => k != 1));
-                Assert.Equal(vol, Mem(p.Device.Id, a => a.Eeprom, Dsp(p.Chan.ADDR_INPUT_GAIN_ADAU, 0), 4));
-                Assert.Equal(vol, Mem(p.Device.Id, a => a.Adau, Dsp(p.Chan.ADDR_INPUT_GAIN_ADAU, 0, true), 4));
+                Assert.Equal(new[] { (byte)(sbyte)want, (byte)0 }, app.Mem(p.Device.Id, a => a.Eeprom, Amplifier.AddrGroupGain + p.Chan.Id, 3).Where((x, k) => k != 1));
+                Assert.Equal(vol, app.Mem(p.Device.Id, a => a.Eeprom, Dsp(p.Chan.ADDR_INPUT_GAIN_ADAU, 0), 4));
+                Assert.Equal(vol, app.Mem(p.Device.Id, a => a.Adau, Dsp(p.Chan.ADDR_INPUT_GAIN_ADAU, 0, true), 4));
             }
         }
 
@@ -122,7 +116,7 @@ namespace Cinema.Tests
                 AppConfig.Data.SystemUnit = SystemUnits.Metric;
             }
             foreach (EQParam p in DrawControll.ChList)
-                Assert.Equal(new[] { (byte)samples, (byte)(samples >> 8) }, Mem(p.Device.Id, a => a.Eeprom, Amplifier.AddrDelay + 2 * p.Chan.Id, 2));
+                Assert.Equal(new[] { (byte)samples, (byte)(samples >> 8) }, app.Mem(p.Device.Id, a => a.Eeprom, Amplifier.AddrDelay + 2 * p.Chan.Id, 2));
         }
 
         [Fact]
@@ -138,8 +132,8 @@ namespace Cinema.Tests
                 Assert.Equal(on != 0, app.Ui(() => cb.Checked));
                 foreach (EQParam p in DrawControll.ChList)
                 {
-                    Assert.Equal(new byte[] { on, 0x80, 0, 0 }, Mem(p.Device.Id, a => a.Eeprom, Dsp(p.Chan.ADDR_PHASE_INV_ADAU, 0), 4));
-                    Assert.Equal(new byte[] { on, 0x80, 0, 0 }, Mem(p.Device.Id, a => a.Adau, Dsp(p.Chan.ADDR_PHASE_INV_ADAU, 0, true), 4));
+                    Assert.Equal(new byte[] { on, 0x80, 0, 0 }, app.Mem(p.Device.Id, a => a.Eeprom, Dsp(p.Chan.ADDR_PHASE_INV_ADAU, 0), 4));
+                    Assert.Equal(new byte[] { on, 0x80, 0, 0 }, app.Mem(p.Device.Id, a => a.Adau, Dsp(p.Chan.ADDR_PHASE_INV_ADAU, 0, true), 4));
                 }
             }
         }
@@ -157,7 +151,7 @@ namespace Cinema.Tests
             {
                 app.Click(want == copied ? "buttonEQpaste" : "buttonEQreset");
                 foreach (EQParam p in DrawControll.ChList)
-                    Assert.Equal(want, Mem(p.Device.Id, a => a.Eeprom, Amplifier.AddrEq + 24 * p.Chan.Id, 24));
+                    Assert.Equal(want, app.Mem(p.Device.Id, a => a.Eeprom, Amplifier.AddrEq + 24 * p.Chan.Id, 24));
                 AssertBand(5);
             }
         }
@@ -175,8 +169,8 @@ namespace Cinema.Tests
             app.Ui(() => dlg.Close());
             EQParam p = DrawControll.ChList[0];
             Assert.Equal(-2.5f, p.Chan.InGain.Value);
-            Assert.Equal(Functions.VolumeTo4Bytes(-2.5f), Mem(p.Device.Id, a => a.Adau, Dsp(p.Chan.ADDR_INPUT_GAIN_ADAU, 0, true), 4));
-            Assert.Equal(Functions.VolumeTo4Bytes(-2.5f), Mem(p.Device.Id, a => a.Eeprom, Dsp(p.Chan.ADDR_INPUT_GAIN_ADAU, 0), 4));
+            Assert.Equal(Functions.VolumeTo4Bytes(-2.5f), app.Mem(p.Device.Id, a => a.Adau, Dsp(p.Chan.ADDR_INPUT_GAIN_ADAU, 0, true), 4));
+            Assert.Equal(Functions.VolumeTo4Bytes(-2.5f), app.Mem(p.Device.Id, a => a.Eeprom, Dsp(p.Chan.ADDR_INPUT_GAIN_ADAU, 0), 4));
         }
 
         private static string Names(IEnumerable<TCPnet.Device.Channel> chans)
@@ -188,8 +182,8 @@ namespace Cinema.Tests
         private string Playing()
         {
             var chans = TCPnet.DeviceList.Values.SelectMany(d => d.CL);
-            var gens = TCPnet.DeviceList.Keys.Select(id => Mem(id, a => a.Eeprom, Amplifier.AddrGenerator, 4)).ToList();
-            return Names(chans.Where(c => (Mem(c.Device.Id, a => a.Xmega, Amplifier.XmegaControl, 1)[0] >> c.Id & 1) == 1))
+            var gens = TCPnet.DeviceList.Keys.Select(id => app.Mem(id, a => a.Eeprom, Amplifier.AddrGenerator, 4)).ToList();
+            return Names(chans.Where(c => (app.Mem(c.Device.Id, a => a.Xmega, Amplifier.XmegaControl, 1)[0] >> c.Id & 1) == 1))
                 + (gens.All(g => g.SequenceEqual(new byte[] { 0xF3, 0, 0, 9 })) ? " noise" : gens.Any(g => g[3] != 0) ? " some" : "");
         }
 
@@ -205,7 +199,7 @@ namespace Cinema.Tests
             string group = Names(DrawControll.ChList.Select(p => p.Chan));
             app.Click("buttonOneGroupNoise");
             Assert.Equal(group + " noise", Playing());
-            Assert.Equal(70, Mem(0, a => a.Eeprom, Amplifier.AddrVolume, 1)[0]);
+            Assert.Equal(70, app.Mem(0, a => a.Eeprom, Amplifier.AddrVolume, 1)[0]);
             app.Click("buttonOneGroupNoise");
             Assert.Equal(Restored(), Playing());
             Assert.False(Interface.OneGroupNoise);

@@ -18,15 +18,9 @@ namespace Cinema.Tests
             this.app = app;
         }
 
-        private byte[] Mem(int amp, Func<Amplifier, byte[]> chip, int addr, int len)
-        {
-            lock (app.Amps.Sync)
-                return chip(app.Amps.Amplifiers[amp]).Skip(addr).Take(len).ToArray();
-        }
-
         private string TypeName(int amp, int ch)
         {
-            byte[] b = Mem(amp, a => a.Eeprom, Amplifier.AddrNames + 11 * ch, 11);
+            byte[] b = app.Mem(amp, a => a.Eeprom, Amplifier.AddrNames + 11 * ch, 11);
             return Encoding.UTF8.GetString(b, 1, b[0]);
         }
 
@@ -85,7 +79,7 @@ namespace Cinema.Tests
             Assert.Equal("Form4", asked);
             Assert.Equal(new[] { "L  ", "R  " }, new[] { TypeName(1, 0), TypeName(1, 1) });
             Assert.Equal(new[] { 2, 3 }, new[] { Mark(g, 2), Mark(g, 3) });
-            Assert.Equal(0, Mem(1, a => a.Eeprom, Amplifier.AddrGroupGain, 1)[0]);
+            Assert.Equal(0, app.Mem(1, a => a.Eeprom, Amplifier.AddrGroupGain, 1)[0]);
 
             Drag("dataGridMapCinema", 2, 4);    // and back to C; LFE follows it
             Assert.Equal(new[] { "C  ", "LFE" }, new[] { TypeName(1, 0), TypeName(1, 1) });
@@ -101,7 +95,7 @@ namespace Cinema.Tests
             DataGridView g = app.Get<DataGridView>("dataGridMapCinema");
             Drag("dataGridMapCinema", 0, 10);   // L of the first amplifier onto AN1
             Assert.Equal("AN1", TypeName(0, 0));
-            Assert.Equal(0, Mem(0, a => a.Eeprom, Amplifier.Parameters[Amplifier.PDspSelect0] * 4 + 73, 1)[0]);
+            Assert.Equal(0, app.Mem(0, a => a.Eeprom, Amplifier.Parameters[Amplifier.PDspSelect0] * 4 + 73, 1)[0]);
             Assert.Equal(new[] { 10, 3 }, new[] { Mark(g, 0), Mark(g, 1) });
             Drag("dataGridMapCinema", 0, 2);
             Assert.Equal(new[] { 2, 3 }, new[] { Mark(g, 0), Mark(g, 1) });
@@ -117,10 +111,10 @@ namespace Cinema.Tests
             DataGridView g = app.Get<DataGridView>("dataGridMapCommon");
             Assert.EndsWith("Ch.2", app.Ui(() => (string)g[0, 1].Value));
             Drag("dataGridMapCommon", 0, 6);
-            Assert.Equal(6, Mem(0, a => a.Eeprom, Amplifier.AddrDSelector, 1)[0]);
+            Assert.Equal(6, app.Mem(0, a => a.Eeprom, Amplifier.AddrDSelector, 1)[0]);
             Assert.Equal(new[] { 6, 7 }, new[] { Mark(g, 0), Mark(g, 1) });
             Drag("dataGridMapCommon", 0, 2);
-            Assert.Equal(2, Mem(0, a => a.Eeprom, Amplifier.AddrDSelector, 1)[0]);
+            Assert.Equal(2, app.Mem(0, a => a.Eeprom, Amplifier.AddrDSelector, 1)[0]);
             Assert.Equal(new[] { 2, 3 }, new[] { Mark(g, 0), Mark(g, 1) });
         }
 
@@ -135,12 +129,12 @@ namespace Cinema.Tests
                 app.Raise("trackBarControlVolume", "OnScroll");
                 return app.Get<Label>("label3").Text;
             }));
-            AppHost.WaitFor(() => Mem(0, a => a.Eeprom, Amplifier.AddrVolume, 1)[0] == 100 && Mem(1, a => a.Eeprom, Amplifier.AddrVolume, 1)[0] == 100);
+            AppHost.WaitFor(() => app.Mem(0, a => a.Eeprom, Amplifier.AddrVolume, 1)[0] == 100 && app.Mem(1, a => a.Eeprom, Amplifier.AddrVolume, 1)[0] == 100);
             lock (app.Amps.Sync)
                 app.Amps.Amplifiers[1].Eeprom[Amplifier.AddrVolume] = 10;
             app.Click("buttonNetwork");
             Control(false);
-            Assert.Equal(100, Mem(1, a => a.Eeprom, Amplifier.AddrVolume, 1)[0]);
+            Assert.Equal(100, app.Mem(1, a => a.Eeprom, Amplifier.AddrVolume, 1)[0]);
             Assert.Equal(100, Ui("trackBarControlVolume", c => ((TrackBar)c).Value));
         }
 
@@ -149,19 +143,19 @@ namespace Cinema.Tests
         {
             Control(false);
             app.Click("button9");
-            Assert.All(new[] { 0, 1 }, i => Assert.Equal(3, Mem(i, a => a.Xmega, 0, 1)[0] & 3));
+            Assert.All(new[] { 0, 1 }, i => Assert.Equal(3, app.Mem(i, a => a.Xmega, 0, 1)[0] & 3));
             app.Click("buttonMasterMute");
-            Assert.All(new[] { 0, 1 }, i => Assert.Equal(0, Mem(i, a => a.Xmega, 0, 1)[0] & 3));
+            Assert.All(new[] { 0, 1 }, i => Assert.Equal(0, app.Mem(i, a => a.Xmega, 0, 1)[0] & 3));
             Assert.Equal(Color.Red, Ui("buttonMasterMute", c => c.BackColor));
             app.Click("buttonMasterMute");
-            Assert.All(new[] { 0, 1 }, i => Assert.Equal(3, Mem(i, a => a.Xmega, 0, 1)[0] & 3));
+            Assert.All(new[] { 0, 1 }, i => Assert.Equal(3, app.Mem(i, a => a.Xmega, 0, 1)[0] & 3));
             Assert.Equal(Color.LightGreen, Ui("buttonMasterMute", c => c.BackColor));
             app.Click("button7");
-            Assert.All(new[] { 0, 1 }, i => Assert.Equal(0, Mem(i, a => a.Xmega, 0, 1)[0] & 3));
+            Assert.All(new[] { 0, 1 }, i => Assert.Equal(0, app.Mem(i, a => a.Xmega, 0, 1)[0] & 3));
             app.Click("button9");
             app.Click("buttonEQ");
             app.Click("button42");
-            Assert.All(new[] { 0, 1 }, i => Assert.Equal(0, Mem(i, a => a.Xmega, 0, 1)[0] & 3));
+            Assert.All(new[] { 0, 1 }, i => Assert.Equal(0, app.Mem(i, a => a.Xmega, 0, 1)[0] & 3));
             app.Click("button9");
         }
 
@@ -170,9 +164,9 @@ namespace Cinema.Tests
         {
             Control(false);
             app.Click("button3");
-            Assert.All(new[] { 0, 1 }, i => Assert.Equal(4, Mem(i, a => a.Xmega, 0, 1)[0] & 4));
+            Assert.All(new[] { 0, 1 }, i => Assert.Equal(4, app.Mem(i, a => a.Xmega, 0, 1)[0] & 4));
             app.Click("buttonSBoff");
-            Assert.All(new[] { 0, 1 }, i => Assert.Equal(0, Mem(i, a => a.Xmega, 0, 1)[0] & 4));
+            Assert.All(new[] { 0, 1 }, i => Assert.Equal(0, app.Mem(i, a => a.Xmega, 0, 1)[0] & 4));
         }
 
         [Fact]
@@ -181,12 +175,12 @@ namespace Cinema.Tests
             Control(false);
             Assert.Equal("Off", Ui("labelCinemaOnOff", c => c.Text));
             Assert.False(Ui("buttonA20", c => c.Enabled));
-            Assert.All(new[] { 0, 1 }, i => Assert.Equal(0, Mem(i, a => a.Xmega, 2, 1)[0] & 2));
+            Assert.All(new[] { 0, 1 }, i => Assert.Equal(0, app.Mem(i, a => a.Xmega, 2, 1)[0] & 2));
             lock (app.Messages) app.Messages.Clear();
             app.Click("buttonCinemaOn");
             Assert.Equal("On", Ui("labelCinemaOnOff", c => c.Text));
             Assert.True(Ui("buttonD71", c => c.Enabled));
-            Assert.All(new[] { 0, 1 }, i => Assert.Equal(2, Mem(i, a => a.Xmega, 2, 1)[0] & 2));
+            Assert.All(new[] { 0, 1 }, i => Assert.Equal(2, app.Mem(i, a => a.Xmega, 2, 1)[0] & 2));
             AppHost.WaitFor(() => app.Messages.Any(m => m.Contains("AudioSystem")));
         }
 
@@ -194,14 +188,14 @@ namespace Cinema.Tests
         public void AudioSystem_OnlyInCinemaMode()
         {
             Control(false);
-            byte[] before = Mem(0, a => a.Xmega, 6, 2);
+            byte[] before = app.Mem(0, a => a.Xmega, 6, 2);
             lock (app.Messages) app.Messages.Clear();
             app.Click("buttonA20");
             AppHost.WaitFor(() => app.Messages.Any(m => m.Contains("not in CinemaMode")));
-            Assert.Equal(before, Mem(0, a => a.Xmega, 6, 2));
+            Assert.Equal(before, app.Mem(0, a => a.Xmega, 6, 2));
             app.Click("buttonCinemaOn");
             app.Click("buttonA20");
-            Assert.All(new[] { 0, 1 }, i => Assert.Equal(new byte[] { 2, 0 }, Mem(i, a => a.Xmega, 6, 2)));
+            Assert.All(new[] { 0, 1 }, i => Assert.Equal(new byte[] { 2, 0 }, app.Mem(i, a => a.Xmega, 6, 2)));
             Assert.Equal("Analog 2.0", Ui("labelAudioSystem", c => c.Text));
             app.Click("buttonD51");
         }
@@ -230,7 +224,7 @@ namespace Cinema.Tests
             var e = new MouseEventArgs(MouseButtons.Left, 1, Ui("panel10", c => c.Width) / 2, 0, 0);
             app.Ui(() => { app.Raise("panel10", "OnMouseDown", e); app.Raise("panel10", "OnMouseUp", e); });
             Assert.Equal(8, Ui("listBox2", c => ((ListBox)c).Items.Count));
-            Func<int, int, float> metres = (amp, ch) => { byte[] b = Mem(amp, a => a.Eeprom, Amplifier.AddrDelay + 2 * ch, 2); return (b[0] + b[1] * 256) / 139.9f; };
+            Func<int, int, float> metres = (amp, ch) => { byte[] b = app.Mem(amp, a => a.Eeprom, Amplifier.AddrDelay + 2 * ch, 2); return (b[0] + b[1] * 256) / 139.9f; };
             Assert.Equal(15.62f, metres(0, 0), 1);
             Assert.Equal(15.62f, metres(0, 1), 1);
             Assert.Equal(20.62f, metres(1, 0), 1);

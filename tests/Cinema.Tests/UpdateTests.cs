@@ -24,8 +24,7 @@ namespace Cinema.Tests
         /// <summary>The build the amplifier keeps for chip 0 (CP) or 1 (AP).</summary>
         byte[] Build(int amp, int chip)
         {
-            lock (app.Amps.Sync)
-                return Amp(amp).Eeprom.Skip(Amplifier.AddrBuild + 3 * chip).Take(3).ToArray();
+            return app.Mem(amp, a => a.Eeprom, Amplifier.AddrBuild + 3 * chip, 3);
         }
 
         static byte[] Newer(byte[] b) => new byte[] { b[0], b[1], (byte)(b[2] + 1) };

@@ -142,12 +142,6 @@ namespace Cinema.Tests
             Encoding.ASCII.GetBytes(name).CopyTo(a.Eeprom, Amplifier.AddrPresets + Amplifier.PresetSize * slot + 1);
         }
 
-        private byte[] Mem(int amp, Func<Amplifier, byte[]> chip, int addr, int len)
-        {
-            lock (app.Amps.Sync)
-                return chip(app.Amps.Amplifiers[amp]).Skip(addr).Take(len).ToArray();
-        }
-
         [Fact]
         public void Hall_ChangedCountRecountsItsGroupAndRedrawsTheHall()
         {
@@ -292,7 +286,7 @@ namespace Cinema.Tests
             Assert.Equal(new[] { "L", "R", "C", "LFE" }, D.Data.GroupList.Select(g => g.Model.Trim()));
             Assert.Equal(4, D.Data.LineList.Count);
             Assert.Equal("5.1", D.GetParameter(P.AudioSystemDesign).Value);
-            Assert.Equal(new byte[] { 0x45, 0x01 }, Mem(0, a => a.Xmega, Amplifier.XmegaAmpMode, 2));
+            Assert.Equal(new byte[] { 0x45, 0x01 }, app.Mem(0, a => a.Xmega, Amplifier.XmegaAmpMode, 2));
         }
 
         [Fact]
@@ -317,9 +311,9 @@ namespace Cinema.Tests
             Assert.Equal(new[] { Color.Pink, Color.Empty }, app.Ui(() => new[] { Grid("dataGridWampReal")[6, 0].Style.BackColor, Grid("dataGridWampReal")[6, 1].Style.BackColor }));
 
             app.Click("buttonCopyVirtAMP");
-            Assert.Equal(new byte[] { 0, 0 }, Mem(0, a => a.Eeprom, Amplifier.AddrPresetN, 2));
-            Assert.Equal("L  ", Encoding.ASCII.GetString(Mem(0, a => a.Eeprom, Amplifier.AddrNames + 1, 3)));
-            Assert.Equal(new byte[] { 0x45, 0x01 }, Mem(0, a => a.Xmega, Amplifier.XmegaAmpMode, 2));
+            Assert.Equal(new byte[] { 0, 0 }, app.Mem(0, a => a.Eeprom, Amplifier.AddrPresetN, 2));
+            Assert.Equal("L  ", Encoding.ASCII.GetString(app.Mem(0, a => a.Eeprom, Amplifier.AddrNames + 1, 3)));
+            Assert.Equal(new byte[] { 0x45, 0x01 }, app.Mem(0, a => a.Xmega, Amplifier.XmegaAmpMode, 2));
         }
 
         [Fact]
