@@ -370,7 +370,6 @@ namespace Cinema
       dummy.HW_serial = supposed_hw;
       dummy.Names = new TCPnet.Device.NamesClass("Names", dummy.Id, AddrChTypeName.StartInt, 33);
       dummy.Names.Load();
-      dummy.TData = new Terminal.Data(dummy);
       Log.Add("device=" + dummy.Model + " id=" + dummy.Id + " HW=" + dummy.Pasport.Hw + " Ser=" + Functions.BytesToHex(dummy.Pasport.Serial));
       TCPnet.DeviceList.Add(dummy.Id, dummy);
       if (outdatedHw)

@@ -153,10 +153,14 @@ namespace Cinema.Tests
             app.Click("button7");
             Assert.All(new[] { 0, 1 }, i => Assert.Equal(0, app.Mem(i, a => a.Xmega, 0, 1)[0] & 3));
             app.Click("button9");
+            app.Click("button3");
+            app.Click("buttonControl");     // reads the control bits back, standby with them
             app.Click("buttonEQ");
             app.Click("button42");
-            Assert.All(new[] { 0, 1 }, i => Assert.Equal(0, app.Mem(i, a => a.Xmega, 0, 1)[0] & 3));
+            Assert.All(new[] { 0, 1 }, i => Assert.Equal(4, app.Mem(i, a => a.Xmega, 0, 1)[0] & 7));
             app.Click("button9");
+            Assert.All(new[] { 0, 1 }, i => Assert.Equal(7, app.Mem(i, a => a.Xmega, 0, 1)[0] & 7));
+            app.Click("buttonSBoff");
         }
 
         [Fact]
