@@ -549,8 +549,7 @@ namespace Cinema
             this.tabControl.Size = new System.Drawing.Size(1036, 638);
             this.tabControl.TabIndex = 2;
             this.tabControl.Text = "Control";
-            this.tabControl.Enter += new System.EventHandler(this.tabControl_Enter);
-            this.tabControl.Leave += new System.EventHandler(this.tabControl_Leave);
+            this.tabControl.VisibleChanged += (s, e) => { if (this.tabControl.Visible) this.tabControl_Enter(s, e); else this.tabControl_Leave(s, e); };
             this.tabMapCinema.Controls.Add(this.dataGridMapCinema);
             this.tabMapCinema.Location = new System.Drawing.Point(4, 22);
             this.tabMapCinema.Name = "tabMapCinema";
@@ -1452,12 +1451,12 @@ namespace Cinema
             this.labelRestore.Name = "labelRestore";
             this.labelRestore.TabIndex = 4;
             this.labelRestore.Text = "Restore CP firmware of amplifier ID:";
-            this.textBox28.Location = new System.Drawing.Point(200, 518);
+            this.textBox28.Location = new System.Drawing.Point(215, 518);
             this.textBox28.Name = "textBox28";
             this.textBox28.Size = new System.Drawing.Size(50, 20);
             this.textBox28.TabIndex = 5;
             this.textBox28.KeyPress += new System.Windows.Forms.KeyPressEventHandler(this.textBox28_KeyPress);
-            this.button24.Location = new System.Drawing.Point(260, 513);
+            this.button24.Location = new System.Drawing.Point(275, 513);
             this.button24.Name = "button24";
             this.button24.Size = new System.Drawing.Size(100, 30);
             this.button24.TabIndex = 6;
@@ -1640,7 +1639,7 @@ namespace Cinema
             this.labelEeprom.Location = new System.Drawing.Point(725, 170);
             this.labelEeprom.Name = "labelEeprom";
             this.labelEeprom.TabIndex = 15;
-            this.labelEeprom.Text = "Read EEPROM: device, register, ID";
+            this.labelEeprom.Text = "Read EEPROM: address, length, ID";
             this.textBox4.Location = new System.Drawing.Point(725, 190);
             this.textBox4.Name = "textBox4";
             this.textBox4.Size = new System.Drawing.Size(50, 20);
@@ -2368,7 +2367,7 @@ namespace Cinema
             this.panelWRack.Size = new System.Drawing.Size(890, 590);
             this.panelWRack.TabIndex = 0;
             this.AutoScaleDimensions = new System.Drawing.SizeF(6F, 13F);
-            this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
+            this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.None;
             this.ClientSize = new System.Drawing.Size(1184, 721);
             this.Controls.Add(this.buttonNetwork);
             this.Controls.Add(this.buttonRoom);

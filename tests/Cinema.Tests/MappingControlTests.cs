@@ -164,6 +164,21 @@ namespace Cinema.Tests
         }
 
         [Fact]
+        public void ControlPoll_RunsOnlyWhileTheControlPageIsShown()
+        {
+            Control(false);
+            Func<bool> polling = () => app.Ui(() => app.Get<Timer>("ControlUpdateTimer").Enabled);
+            Action<string> press = b => { app.Ui(() => app.Get<Button>(b).Focus()); app.Click(b); };   // as a mouse click does
+            Assert.True(polling());
+            press("buttonMaping");
+            Assert.False(polling());
+            press("buttonControl");
+            Assert.True(polling());
+            press("buttonEQ");
+            Assert.False(polling());
+        }
+
+        [Fact]
         public void Standby_OnAndOff()
         {
             Control(false);

@@ -152,6 +152,21 @@ namespace Cinema.Tests
         }
 
         [Fact]
+        public void Hall_EverySideAndRearSpeakerOfA71HallLiesOnTheDrawing()
+        {
+            Hall(0);
+            SetHall(P.AudioSystemDesign, "7.1");
+            SetHall(P.LeftWallSurroundSpeakers, "4");
+            SetHall(P.RightWallSurroundSpeakers, "3");
+            SetHall(P.RearWallLeftSurroundSpeakers, "2");
+            SetHall(P.RearWallRightSurroundSpeakers, "2");
+            var speakers = new[] { SpeakerGroupTypes.LSS, SpeakerGroupTypes.RSS, SpeakerGroupTypes.LRS, SpeakerGroupTypes.RRS }.SelectMany(g => G(g).Speakers).ToList();
+            Assert.Equal(11, speakers.Count);
+            // The hall is drawn on a 500 x 500 picture (CreateGbuf).
+            Assert.All(speakers, s => Assert.True(new Rectangle(0, 0, 500, 500).Contains(new Rectangle(s.Location, s.Size)), s.Location.ToString()));
+        }
+
+        [Fact]
         public void Hall_CheckBoxAndCollapseReshapeTheGrid()
         {
             Hall(0);
