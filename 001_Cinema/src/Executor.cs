@@ -12,28 +12,21 @@ namespace Cinema
     public static class Executor
     {
         /// <summary>
-        /// Delegate and arguments sit in shared static fields, so a second Execute before the first
-        /// thread reads them replaces what the first thread runs.
+        /// Each thread is handed its own delegate and arguments, so a second Execute before the
+        /// first thread starts does not change what the first thread runs.
         /// </summary>
-        private static Object1Delegate _procedure1;
-        private static Object2Delegate _procedure2;
-        private static Object _param1;
-        private static Object _param2;
-
         public static Thread Execute(Object1Delegate procedure, Object param1)
         {
-            _procedure1 = procedure;
-            _param1 = param1;
-            Thread thread = new Thread(Procedure1);
+            Thread thread = new Thread(() => Procedure1(procedure, param1));
             Interface.ThreadList.Add(thread);
             thread.Name = "Executor";
             thread.Start();
             return thread;
         }
 
-        private static void Procedure1()
+        private static void Procedure1(Object1Delegate procedure, Object param1)
         {
-            _procedure1?.Invoke(_param1);
+            procedure?.Invoke(param1);
             // During app exit the list is left as it is, so only a running application removes
             // finished threads.
             if (!Interface.AppExit)
@@ -44,19 +37,16 @@ namespace Cinema
 
         public static Thread Execute(Object2Delegate procedure, Object param1, Object param2)
         {
-            _procedure2 = procedure;
-            _param1 = param1;
-            _param2 = param2;
-            Thread thread = new Thread(Procedure2);
+            Thread thread = new Thread(() => Procedure2(procedure, param1, param2));
             Interface.ThreadList.Add(thread);
             thread.Name = "Executor2";
             thread.Start();
             return thread;
         }
 
-        private static void Procedure2()
+        private static void Procedure2(Object2Delegate procedure, Object param1, Object param2)
         {
-            _procedure2?.Invoke(_param1, _param2);
+            procedure?.Invoke(param1, param2);
             if (!Interface.AppExit)
             {
                 Interface.ThreadList.Remove(Thread.CurrentThread);

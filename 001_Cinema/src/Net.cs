@@ -20,7 +20,7 @@ namespace Cinema
 
             /// <summary>
             /// With a single unicast address that one is returned; otherwise the second entry in
-            /// the collection is returned.
+            /// the collection is returned. Mask follows the same rule.
             /// </summary>
             public IPAddress IP
             {
@@ -35,6 +35,7 @@ namespace Cinema
             {
                 get
                 {
+                    if (IPs.Count == 1) return IPs[0].IPv4Mask;
                     return IPs[1].IPv4Mask;
                 }
             }

@@ -46,8 +46,7 @@ namespace Cinema
         /// <param name="finaliser">Called after the work is done</param>
         public static void Show(Control parent, string text, HandleDelegate handler, FinalDelegate finaliser)
         {
-            // Finaliser is cleared only by a later Show call, so the two-argument Show still runs
-            // the finaliser set by an earlier call.
+            // Finaliser belongs to this job alone: the worker takes it and clears it as it starts.
             Finaliser = finaliser;
             Show(parent, text, handler);
         }
@@ -148,6 +147,8 @@ namespace Cinema
         /// </summary>
         static private void Executer()
         {
+            FinalDelegate finaliser = Finaliser;
+            Finaliser = null;
             ExitStatus es = Handler(Stage);
 
 
@@ -157,14 +158,15 @@ namespace Cinema
             System.Threading.Thread.Sleep(100);
             // Close is sent to the UI thread; Finaliser then runs on the worker thread, possibly
             // before the form has closed. A short handler can end before ShowDialog has created
-            // the form's handle, which BeginInvoke needs.
+            // the form's handle, which BeginInvoke needs; after app exit the form is never shown.
             while (!ProgressForm.IsHandleCreated && !Interface.AppExit)
                 System.Threading.Thread.Sleep(10);
-            ProgressForm.BeginInvoke(new MethodInvoker(() => {
-                ProgressForm.Close();
-            }));
-            if (Finaliser != null)
-                Finaliser(es);
+            if (ProgressForm.IsHandleCreated)
+                ProgressForm.BeginInvoke(new MethodInvoker(() => {
+                    ProgressForm.Close();
+                }));
+            if (finaliser != null)
+                finaliser(es);
         }
 
         /// <summary>
@@ -192,9 +194,10 @@ namespace Cinema
         {
             if (Interface.AppExit)
                 return;
-            Parent.BeginInvoke(new MethodInvoker(() => {
-                Parent.Controls.Remove(caption);
-                Parent.Controls.Remove(greenPanel);
+            // Show may have had no parent; the progress form then takes the call.
+            (Parent ?? ProgressForm).BeginInvoke(new MethodInvoker(() => {
+                Parent?.Controls.Remove(caption);
+                Parent?.Controls.Remove(greenPanel);
                 caption.Dispose();
                 greenPanel.Dispose();
                 ProgressForm.Close();

@@ -515,7 +515,7 @@ namespace Cinema
 			return Send(con, data, "SendNoWait");
 		}
 		private enum SendMode { Search, Read, WriteBasic, WritePort, WriteCloud, Reset, Storage }
-		private enum SendAnswer { SendSearch = 36, SendRead_1500 = 130, SendRead_1901 = 193, SendWrite = 4, SendReset = 4, SendStorage = 4 }
+		private enum SendAnswer { SendSearch = 36, SendRead_1500 = 130, SendRead_1901 = 256, SendWrite = 4, SendReset = 4, SendStorage = 4 }
 
 		/// <summary>
 		/// Sends the request, then polls the connection queue every millisecond until a matching
@@ -645,6 +645,9 @@ namespace Cinema
 		//Reset при применении изменений, если изменился тип девайса, его ip маска или шлюз 
 		public static bool ReadDevice(Device udev)
 		{
+			// The flags of an earlier read are cleared, so only the replies to this read count.
+			udev.connection.BasicPackOk = false;
+			udev.connection.CloudPackOk = false;
 			SendRead(udev);
 			Time timeout = new Time();
 			timeout.Start();

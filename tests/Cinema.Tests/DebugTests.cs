@@ -95,6 +95,14 @@ namespace Cinema.Tests
             Assert.Equal(left + 20, app.Ui(() => panel.Left));
             app.Click("button54");
             AppHost.WaitFor(() => Text("textBox10") == "start ++++++++++ done");
+            // The progress demo runs no finaliser of an earlier job, here the connect's, which
+            // fills the group grid and sets the hint.
+            app.Connect();
+            app.Click("buttonTest");
+            string hint = app.Ui(() => app.Get<Label>("label1").Text);
+            app.Click("button40");
+            System.Threading.Thread.Sleep(1000);
+            Assert.Equal(hint, app.Ui(() => app.Get<Label>("label1").Text));
         }
     }
 }

@@ -59,12 +59,17 @@ namespace Cinema.Tests
         public void DeviceIpDialogWritesTheModulesPacks()
         {
             Search();
+            // Renamed after the search read it: the dialog reads the module afresh.
+            lock (app.Amps.Sync)
+                System.Text.Encoding.ASCII.GetBytes("Hall3").CopyTo(app.Amps.Cloud, 2);
             byte[] basic = (byte[])app.Amps.Basic.Clone(), cloud = (byte[])app.Amps.Cloud.Clone();
             bool ok = false;
+            string shown = null;
             app.OnDialog = f =>
             {
                 FieldInfo[] fields = typeof(Form2).GetFields(BindingFlags.NonPublic | BindingFlags.Instance);
                 Control Field(string name) => (Control)fields.First(x => x.Name == name).GetValue(f);
+                shown = shown ?? Field("textBoxRoomName").Text;
                 if (ok)
                 {
                     Field("textBoxIP").Text = "127.0.0.1";
@@ -77,6 +82,7 @@ namespace Cinema.Tests
             try
             {
                 app.Click("buttonDeviceIP");
+                Assert.Equal("Hall3", shown);
                 lock (app.Amps.Sync)
                 {
                     Assert.Equal(basic, app.Amps.Basic);
