@@ -76,9 +76,8 @@ namespace Cinema
 
         public override int GetHashCode()
         {
-            // Hashes the array reference, so Builds that are Equal usually hash differently and do
-            // not work as dictionary keys.
-            return _build.GetHashCode();
+            // Hashes the three bytes, as Equals compares them, so equal Builds hash alike.
+            return _build[0] << 16 | _build[1] << 8 | _build[2];
         }
 
         public static bool operator <=(Build par1, Build par2)

@@ -83,7 +83,7 @@ namespace Cinema
             public void Activate()
             {
                 // Clears every other active button first so only this one shows as selected; the
-                // click handler sets _active without doing this.
+                // click handler goes through here too.
                 foreach (IButton b in ButtonList)
                 {
                     if (b.Active)
@@ -105,12 +105,12 @@ namespace Cinema
                 set
                 {
                     _colors = value;
-                    // Hover is derived, not copied: Normal + 20 per channel. A channel above 235
-                    // makes FromArgb throw, e.g. R 240 → 260.
+                    // Hover is derived, not copied: Normal + 20 per channel, at most 255, e.g.
+                    // R 240 → 255.
                     _colors.Hover = Color.FromArgb(
-                        _colors.Normal.R + 20,
-                        _colors.Normal.G + 20,
-                        _colors.Normal.B + 20);
+                        Math.Min(_colors.Normal.R + 20, 255),
+                        Math.Min(_colors.Normal.G + 20, 255),
+                        Math.Min(_colors.Normal.B + 20, 255));
                     Update();
                 }
             }
@@ -194,8 +194,7 @@ namespace Cinema
                 if (!_enable)
                     return;
 
-                _active = true;
-                Update();
+                Activate();
 
                 if (_action != null)
                 {

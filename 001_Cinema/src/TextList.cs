@@ -42,9 +42,9 @@ namespace Cinema
 
         public TextList(string name, TextBox tbox, string[] lines, bool resultOnLeave)
         {
-            Init(name, tbox, resultOnLeave);
             ScrollBox.Items.AddRange(lines);
             Lines.AddRange(lines);
+            Init(name, tbox, resultOnLeave);
         }
         public TextList(string name, TextBox tbox, bool resultOnLeave)
         {
@@ -153,7 +153,8 @@ namespace Cinema
 
             set
             {
-                // A length mismatch is ignored. Only Lines is rewritten, each with one decimal.
+                // A length mismatch is ignored. Each line is rewritten with one decimal, then the
+                // drop-down items and labels are rebuilt from the lines.
                 if (value.Count() != Lines.Count)
                     return;
 
@@ -161,6 +162,7 @@ namespace Cinema
                 {
                     Lines[ii] = (value[ii].ToString("f1"));
                 }
+                ItemsString = Lines.ToArray();
             }
         }
 
@@ -203,8 +205,9 @@ namespace Cinema
         private int FindIndex()
         {
             int idx = Lines.IndexOf(Tbox.Text);
-            // Text that is not an exact line falls back to the nearest line.
-            if (idx < 0)
+            // Text that is not an exact line falls back to the nearest line; with no lines it
+            // stays -1, which selects nothing.
+            if (idx < 0 && Lines.Count > 0)
                 idx = (int)SydaLix.TextList.NearestString(Tbox.Text, Lines.ToArray()).X;
             return idx;
         }
@@ -317,7 +320,8 @@ namespace Cinema
             }
         }
 
-        public void IndexToText() => Text = ItemsString[_index];
+        // Through the Index setter, which clamps an index left stale by a shorter list.
+        public void IndexToText() => Index = _index;
 
         public void SetValue(float val) => Tbox.Text = val.ToString(FloatFormat);
         public void SetValue(string val) => Tbox.Text = val;

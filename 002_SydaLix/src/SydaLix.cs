@@ -339,7 +339,8 @@ namespace SydaLix
         }
 
         /// <summary>
-        /// Leaves Parent null until TabCollection.Add sets it; Activate and Remove read Parent.
+        /// Leaves Parent null until TabCollection.Add, AddRange or Insert sets it; Activate and
+        /// Remove read Parent.
         /// </summary>
         public Tab(string text)
         {
@@ -519,6 +520,7 @@ namespace SydaLix
             Parent.LocalControl = true;
             foreach (Tab tab in tabRange)
             {
+                tab.Parent = Parent;
                 Parent.Controls.Add(tab.ButtonActivate);
                 Parent.Controls.Add(tab.Panel);
             }
@@ -526,13 +528,13 @@ namespace SydaLix
             Parent.ShowControl();
         }
         /// <summary>
-        /// Parent.Controls.Clear also takes away the "+" new-tab button and any other direct child
-        /// of MyTabs.
+        /// Removes and destroys every tab as Remove does; the "+" new-tab button and any other
+        /// direct child of MyTabs stay.
         /// </summary>
         public virtual void Clear()
         {
-            Tabs.Clear();
-            Parent.Controls.Clear();
+            foreach (Tab tab in Items)
+                Remove(tab);
             Parent.ShowControl();
         }
         public bool Contains(Tab tab)
@@ -587,6 +589,7 @@ namespace SydaLix
         }
         public void Insert(int index, Tab tab)
         {
+            tab.Parent = Parent;
             Tabs.Insert(index, tab);
             Parent.LocalControl = true;
             Parent.Controls.Add(tab.ButtonActivate);
@@ -595,7 +598,8 @@ namespace SydaLix
             Parent.ShowControl();
         }
         /// <summary>
-        /// After Destroy the tab's controls are disposed, so the tab cannot be added again.
+        /// After Destroy the tab's controls are disposed, so the tab cannot be added again. When
+        /// the selected tab goes, the first tab left, if any, is selected.
         /// </summary>
         public void Remove(Tab tab)
         {
@@ -603,6 +607,11 @@ namespace SydaLix
             Parent.Controls.Remove(tab.ButtonActivate);
             Parent.Controls.Remove(tab.Panel);
             tab.Destroy();
+            if (Parent.SelectedTab == tab)
+            {
+                Parent.SelectedTab = null;
+                Tabs.FirstOrDefault()?.Activate();
+            }
             Parent.ShowControl();
         }
         /// <summary>

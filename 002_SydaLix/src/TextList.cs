@@ -23,14 +23,13 @@ namespace SydaLix
             
         }
         /// <summary>
-        /// Init runs before Lines is filled, so Init builds no labels and sets Index 0 while the
-        /// list is still empty, which clears the text box.
+        /// Lines is filled before Init, so Init builds the labels and Index 0 shows the first line.
         /// </summary>
         public TextList(string name, TextBox tbox, string[] lines, bool resultOnLeave)
         {
-            Init(name, tbox, resultOnLeave);
             ScrollBox.Items.AddRange(lines);
             Lines.AddRange(lines);
+            Init(name, tbox, resultOnLeave);
         }
         public TextList(string name, TextBox tbox, bool resultOnLeave)
         {
@@ -159,7 +158,7 @@ namespace SydaLix
                 return arReturn;
             }
             // Sets values only when the count matches the current item count, and writes one
-            // decimal place; the ListBox items and labels are not rebuilt.
+            // decimal place; the ListBox items and labels are then rebuilt from the lines.
             set
             {
                 if (value.Count() != Lines.Count)
@@ -168,6 +167,7 @@ namespace SydaLix
                 {
                     Lines[i] = value[i].ToString("f1");
                 }
+                ItemsString = Lines.ToArray();
             }
         }
 
@@ -206,13 +206,13 @@ namespace SydaLix
         }
 
         /// <summary>
-        /// An exact match wins; otherwise it takes the nearest number, and 0 when there are no
-        /// items.
+        /// An exact match wins; otherwise it takes the nearest number, and -1 (nothing selected)
+        /// when there are no items.
         /// </summary>
         int FindIndex()
         {
             int i = Lines.IndexOf(Tbox.Text);
-            if (i < 0)
+            if (i < 0 && Lines.Count > 0)
             {
                 i = (int)NearestString(Tbox.Text, Lines.ToArray()).X;
             }
@@ -350,9 +350,12 @@ namespace SydaLix
                 }
             }
         }
+        /// <summary>
+        /// Goes through the Index setter, which clamps an index left stale by a shorter list.
+        /// </summary>
         public void IndexToText()
         {
-            this.Text = ItemsString[_index];
+            this.Index = _index;
         }
         public void SetValue(float val)
         {
