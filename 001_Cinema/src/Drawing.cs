@@ -462,7 +462,8 @@ namespace Cinema
             if (aSystem != ASystems.AS51 && aSystem != ASystems.AS71) { return; }
 
             // Ids restart at 0 on each rebuild. GroupsAdd keeps the id of a group that already
-            // exists, so only newly created groups get the fresh ids.
+            // exists, so only newly created groups get the fresh ids, and NewId skips the ids
+            // that existing groups hold.
             ResetId();
             if (GetParameter(ParameterNames.ScreenWallLeft).ValueInt > 0)
             {
@@ -704,6 +705,7 @@ namespace Cinema
         private int NewId()
         {
             Id++;
+            while (Data.GroupList.Exists(group => group.Id == Id)) { Id++; }
             return Id;
         }
 
@@ -763,8 +765,8 @@ namespace Cinema
         }
 
         /// <summary>
-        /// Removes the last group of that type. When none exists, removing null from the list does
-        /// nothing.
+        /// Removes the last group of that type, with the lines wired to its speakers. When none
+        /// exists, nothing happens.
         /// </summary>
         private void GroupsRemove(SpeakerGroupTypes type)
         {
@@ -776,7 +778,7 @@ namespace Cinema
                     group = item;
                 }
             }
-            Data.GroupList.Remove(group);
+            if (group != null) { Remove(group); }
         }
 
         private void RackMenuList_MouseMove(object sender, MouseEventArgs e)
@@ -945,7 +947,9 @@ namespace Cinema
                 gbufRack.DrawArc(new Pen(coldot, 2), new Rectangle(p2, s2), 0, 360);
             }
 
-            if (Data.AmpList.Count > 0)
+            // An amp whose id was cleared to -1 leaves a gap in the ids: the feed needs amp 0, and
+            // the chain skips a link that has no amp at either end.
+            if (GetAmpById(0) != null)
             {
                 var po_list = new List<Point>();
                 Point po = BottomCenter(rec3);
@@ -966,6 +970,7 @@ namespace Cinema
                 // port.
                 for (int i = 1; i < Data.AmpList.Count; i++)
                 {
+                    if (GetAmpById(i - 1) == null || GetAmpById(i) == null) { continue; }
                     po_list.Clear();
                     switch (i)
                     {
@@ -1830,8 +1835,8 @@ namespace Cinema
                 return Data.EnableAES_9_16;
             }
 
-            // Turning AES 9-16 on adds groups with ids 8–15 on channels 8–15. Turning it off
-            // deletes those ids.
+            // Turning AES 9-16 on adds groups "Group 9" to "Group 16" with ids 8–15 on channels
+            // 8–15. Turning it off deletes those ids.
             set
             {
                 if (Data.EnableAES_9_16 == value) { return; }
@@ -1846,7 +1851,7 @@ namespace Cinema
                 {
                     for (int id = 8; id <= 15; id++)
                     {
-                        GroupsAdd(id, "Group", id, ObjectTypes.Group, HallSideColor);
+                        GroupsAdd(id, "Group " + (id + 1), id, ObjectTypes.Group, HallSideColor);
                     }
                 }
                 Data.EnableAES_9_16 = value;
@@ -1893,29 +1898,30 @@ namespace Cinema
                     {
                         select -= 3;
                         if (select < 0) { return; }
+                        string type = TCPnet.DeviceList[select].Model.ToString() + "A";
+                        // Device 0 gets the extra "E" suffix, matching the label built in
+                        // RightClick.
+                        if (select == 0)
+                        {
+                            type += "E";
+                        }
                         foreach (Entity amp in Data.AmpList)
                         {
-                            string type = TCPnet.DeviceList[select].Model.ToString() + "A";
-                            // Device 0 gets the extra "E" suffix, matching the label built in
-                            // RightClick.
-                            if (select == 0)
-                            {
-                                type += "E";
-                            }
                             if (amp.Id == select)
                             {
                                 if (amp == entity) { continue; }
                                 // Assigning an id already used by another amp clears that amp's id
-                                // to -1 and its model, after confirmation.
+                                // to -1 and its model, after confirmation. Cancel changes nothing.
                                 if (MessageBox.Show($"Amplifier {select + 1}-{type}" + " already in the connection diagram. Сontinuing will replace the amplifier.", "Warning", MessageBoxButtons.OKCancel) == DialogResult.OK)
                                 {
                                     amp.Id = -1;
                                     amp.Model = "";
                                 }
+                                else { return; }
                             }
-                            entity.Id = select;
-                            entity.Model = type;
                         }
+                        entity.Id = select;
+                        entity.Model = type;
                     }
                     break;
                 // Menu rows 0–2 are Parallel-2..4 (select + 2 outputs), rows 3–5 are Serial-2..4
@@ -2296,12 +2302,10 @@ namespace Cinema
                     }
                     else
                     {
-                        if (selection.Port.Node == null)
+                        // A drop on a free port wires nothing without a line in progress or a
+                        // source port; the drag still ends below.
+                        if (selection.Port.Node == null && ActiveNode != null && ActiveNode.OtherNode().Port != null)
                         {
-                            // A drop on a free port is ignored without a drag in progress or a
-                            // source port.
-                            if (ActiveNode == null) { return; }
-                            if (ActiveNode.OtherNode().Port == null) { return; }
                             if (!CompatiblePorts(selection.Port, ActiveNode.OtherNode().Port))
                             {
                                 selection.Port.Disconnect();
@@ -3092,6 +3096,8 @@ namespace Cinema
                         port = Ports[i];
                     }
                     Presets.SetFilter(Type, Model, ((int)Resist).ToString(), Connection);
+                    // A speaker that no catalogue entry matches gets no ports.
+                    if (Presets.Filtered.Count == 0) { break; }
                     string presetName = Presets.Filtered[0].Name(Ranges[i]);
                     if (port.PresetName != presetName)
                     {
@@ -3569,11 +3575,14 @@ namespace Cinema
 
             /// <summary>
             /// Ports are stacked 25 px apart from Y = 25, and the group height is 25·(ports + 1).
+            /// The entity's port list is taken again from the speakers, so that removing a speaker
+            /// or the group reaches the lines wired to its current ports.
             /// </summary>
             public void UpdateGroupPorts()
             {
                 int i;
                 List<Port> ports = Ports();
+                base.Ports = ports;
                 for (i = 0; i < ports.Count; i++)
                 {
                     ports[i].Location.Y = PortSpace * (i + 1);
@@ -3586,7 +3595,8 @@ namespace Cinema
 
             /// <summary>
             /// Returns the first free port with a matching preset. When none exists, a speaker is
-            /// built from the preset, added to the group, and the search is repeated.
+            /// built from the preset, added to the group, and the search is repeated. A preset
+            /// that the catalogue cannot decode or match gives no port (null).
             /// </summary>
             public Port GetFreeSpeakerPort(string presetName)
             {
@@ -3603,6 +3613,8 @@ namespace Cinema
 
                 
                     Presets.Preset preset = Presets.GetPresetByName(presetName, 0);
+                    // A name the catalogue cannot decode ("empty", say) builds no speaker.
+                    if (preset == null) { return null; }
                     Presets.GetRangeByName(presetName);
                     var speaker = new Speaker();
                     speaker.Type = preset.Type;
@@ -3657,6 +3669,7 @@ namespace Cinema
 
             public Connector(int id, string model, ConnectorTypes type) : base(id, model, ObjectTypes.Connector)
             {
+                ConType = type;
             }
 
             /// <summary>

@@ -200,6 +200,8 @@ namespace Cinema
             g.Clear(panel.BackColor);
             var pen = new Pen(Color.Red);
             g.DrawArc(pen, e.Location.X - 5, e.Location.Y - 5, 10, 10, 0, 360);
+            pen.Dispose();
+            g.Dispose();
             float.TryParse(this.textBoxWidth.Text, out float w);
             float.TryParse(this.textBoxHeight.Text, out float h);
             // Panel pixels are scaled to room metres separately on each axis, so the sketch may be

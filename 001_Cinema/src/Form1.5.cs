@@ -418,9 +418,11 @@ namespace Cinema
 
         private void button31_Click(object sender, EventArgs e)
         {
-            panelWSpeaker_MouseMove(null, null);
-            panelWSpeaker_MouseDown(null, null);
-            panelWSpeaker_MouseUp(null, null);
+            // The handlers read the pointer's place and button: a left click at the corner.
+            var click = new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0);
+            panelWSpeaker_MouseMove(null, click);
+            panelWSpeaker_MouseDown(null, click);
+            panelWSpeaker_MouseUp(null, click);
         }
 
         private void panelWSpeaker_MouseMove(object sender, MouseEventArgs e)
@@ -483,7 +485,8 @@ namespace Cinema
 
         private void panelWSpeaker_MouseDown(object sender, MouseEventArgs e)
         {
-            panelWSpeakerMouseDown = true;
+            // Only the left button starts a drag, as only the left button ends one.
+            if (e.Button == MouseButtons.Left) { panelWSpeakerMouseDown = true; }
 
             SpeakerSelectionBegin = e.Location;
             SpeakerSelectionRect = Rectangle.Empty;
@@ -711,6 +714,8 @@ namespace Cinema
 
         private void buttonWAddSpeaker_Click(object sender, EventArgs e)
         {
+            // With no preset matching the filter, nothing is added.
+            if (Presets.Filtered.Count == 0) { return; }
             Drawing.Speaker newspeaker = new Drawing.Speaker();
             newspeaker.Type = Presets.Filtered[0].Type;
             newspeaker.Model = Presets.Filtered[0].Speaker;
@@ -825,12 +830,15 @@ namespace Cinema
         private void button58_Click(object sender, EventArgs e)
         {
             // test
-            IPEndPoint localEndPoint = new IPEndPoint(Dns.GetHostEntry(Dns.GetHostName()).AddressList[1], 11000);
+            IPEndPoint localEndPoint = new IPEndPoint(Dns.GetHostEntry(Dns.GetHostName()).AddressList.First(a => a.AddressFamily == AddressFamily.InterNetwork), 11000);
             Socket socket = new Socket(SocketType.Stream, ProtocolType.Tcp);
             socket.Bind(localEndPoint);
             socket.Listen(0);
 
             UdpClient udpClient = new UdpClient(localEndPoint.Port);
+            // Both are released, so that the port is free for the next test.
+            udpClient.Close();
+            socket.Close();
         }
 
         private void button59_Click(object sender, EventArgs e)

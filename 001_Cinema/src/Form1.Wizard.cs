@@ -85,10 +85,12 @@ namespace Cinema
 					PAmp2.Node = node;
 					PAmp2.AesN = ch.TypeN;
 
+					// A preset the catalogue cannot place gives no speaker port, and the amplifier's
+					// port then stays unwired.
 					var P1 = g.GetFreeSpeakerPort(PresetName);
-					node = new Drawing.Node(P1.Location);
-					if(node != null)
+					if(P1 != null)
 					{
+						node = new Drawing.Node(P1.Location);
 						node.Port = P1;
 						node.Location = Geometry.PointSum(P1.Entity.Location, P1.Location);
 						P1.Node = node;
@@ -104,6 +106,8 @@ namespace Cinema
 						line.delete = false;
 						Interface.Project.Drawing.Data.LineList.Add(line);
 					}
+					else
+						PAmp2.Node = null;
 				}
 			}
 
@@ -278,7 +282,7 @@ namespace Cinema
 			foreach(DataGridViewRow r in dataGridWampVirtual.Rows)
 			{
 				// A cell that doesn't parse gives 0, which becomes -1 after the decrement, and the
-				// bounds check skips that row.
+				// bounds checks skip that row, as they skip a channel beyond the amplifier's.
 				int.TryParse(r.Cells[AmpAddressColumn].Value.ToString(), out ampaddr);
 				ampaddr--;
 
@@ -289,7 +293,7 @@ namespace Cinema
 
 				// The same index is used for DeviceList and the drawing's AmpList, so both must
 				// list amplifiers in the same order.
-				if(0 <= ampaddr && ampaddr < TCPnet.DeviceList.Count)
+				if(0 <= ampaddr && ampaddr < TCPnet.DeviceList.Count && 0 <= ch && ch < TCPnet.DeviceList[ampaddr].CL.Count)
 				{
 					TCPnet.WriteChPresetName(TCPnet.DeviceList[ampaddr], ch, PresetName);  // preset name
 

@@ -95,6 +95,10 @@ namespace Cinema.Tests
             Assert.Equal(left + 20, app.Ui(() => panel.Left));
             app.Click("button54");
             AppHost.WaitFor(() => Text("textBox10") == "start ++++++++++ done");
+            app.Click("buttonWSpeakerTest");
+            // The socket test binds the program's one address; a second test finds the port free.
+            app.Click("button58");
+            app.Click("button58");
             // The progress demo runs no finaliser of an earlier job, here the connect's, which
             // fills the group grid and sets the hint.
             app.Connect();

@@ -149,6 +149,14 @@ namespace Cinema.Tests
             SetHall(P.ScreenWallLeft, "3");
             Assert.Equal(3, G(SpeakerGroupTypes.L).Speakers.Count);
             Assert.All(G(SpeakerGroupTypes.L).Speakers, s => Assert.NotEqual(Point.Empty, s.Location));
+
+            // A group added after another was removed takes an id that no other group holds.
+            foreach (var p in new[] { P.ScreenWallCenter, P.ScreenWallLFE, P.LeftWallSurroundSpeakers })
+                SetHall(p, "0");
+            SetHall(P.ScreenWallRight, "1");
+            SetHall(P.ScreenWallLeft, "0");
+            SetHall(P.LeftWallSurroundSpeakers, "1");
+            Assert.Equal(D.Data.GroupList.Count, D.Data.GroupList.Select(g => g.Id).Distinct().Count());
         }
 
         [Fact]
@@ -174,7 +182,17 @@ namespace Cinema.Tests
             AppHost.WaitFor(() => app.Ui(() => HallRow(P.SurroundSpeakersEachSideWall) != null && HallRow(P.LeftWallSurroundSpeakers) == null));
             SetHall(P.SurroundSpeakersEachSideWall, "2");
             Assert.Equal(new[] { 2, 2 }, new[] { G(SpeakerGroupTypes.LSS).Speakers.Count, G(SpeakerGroupTypes.RSS).Speakers.Count });
+            // Emptying the walls drops their groups together with the lines wired to them.
+            Apply(SpeakerGroupTypes.LSS, "SURROUND", "SUR8", "8");
+            app.Click("buttonWConnections");
+            app.Click("button8");
+            var amp = D.Data.AmpList.Single();
+            Wire(amp, amp.Ports[0], G(SpeakerGroupTypes.LSS), G(SpeakerGroupTypes.LSS).Ports()[0]);
+            Assert.Single(D.Data.LineList);
             SetHall(P.SurroundSpeakersEachSideWall, "0");
+            app.Click("buttonWConnections");
+            Assert.Empty(D.Data.LineList);
+            Assert.Null(amp.Ports[0].Node);
             SetHall(P.SymmetricRoom, "False");
             AppHost.WaitFor(() => app.Ui(() => HallRow(P.LeftWallSurroundSpeakers) != null));
 
@@ -196,6 +214,13 @@ namespace Cinema.Tests
             app.Ui(() => app.Get<Panel>("panelWcolor").BackColor = Color.Blue);
             app.Click("button53");
             Assert.Equal(Color.Blue.ToArgb(), G(SpeakerGroupTypes.L).Color.ToArgb());
+
+            // A right click starts no selection: moving the pointer afterwards selects nothing.
+            var s0 = G(SpeakerGroupTypes.L).Speakers;
+            Mouse("panelWSpeaker", "OnMouseDown", new Point(s0.Min(x => x.Location.X) - 3, s0.Min(x => x.Location.Y) - 3), MouseButtons.Right);
+            Mouse("panelWSpeaker", "OnMouseUp", new Point(s0.Min(x => x.Location.X) - 3, s0.Min(x => x.Location.Y) - 3), MouseButtons.Right);
+            Mouse("panelWSpeaker", "OnMouseMove", new Point(s0.Max(x => x.Location.X) + 13, s0.Max(x => x.Location.Y) + 13), MouseButtons.None);
+            Assert.False(app.Ui(() => app.Get<Button>("buttonWspeakerAply").Enabled));
         }
 
         [Fact]
@@ -223,6 +248,9 @@ namespace Cinema.Tests
             Assert.Equal(2, l.Speakers.Count);
             Assert.Equal(new[] { "SUR8 16D", "SUR8 16D" }, l.Speakers[1].Ports.Select(p => p.PresetName));
             Assert.Equal(2, Rows("dataGridSpeakerList", 0).Length);
+            Pick("SURROUND", "SUR8", "99");     // no preset has that impedance
+            app.Click("buttonWAddSpeaker");
+            Assert.Equal(2, l.Speakers.Count);
 
             app.Ui(() => Grid("dataGridSpeakerList").CurrentCell = Grid("dataGridSpeakerList")[0, 0]);
             app.Click("button35");
@@ -253,6 +281,14 @@ namespace Cinema.Tests
             Assert.Null(amp.Ports[0].Node);
             app.Click("buttonWArrange");
             Assert.Empty(D.Data.LineList);
+
+            // A case let go over a free port stays where it was let go.
+            Mouse("panel20", "OnMouseDown", At(amp));
+            Mouse("panel20", "OnMouseMove", At(l, l.Ports()[0]));
+            Mouse("panel20", "OnMouseUp", At(l, l.Ports()[0]));
+            var dropped = amp.Location;
+            Mouse("panel20", "OnMouseMove", At(l, l.Ports()[0]) + new Size(0, 60), MouseButtons.None);
+            Assert.Equal(dropped, amp.Location);
         }
 
         [Fact]
@@ -305,6 +341,27 @@ namespace Cinema.Tests
         }
 
         [Fact]
+        public void Import_ChannelsOnPresetsOutsideTheCatalogueStayUnwired()
+        {
+            // Amplifier 1: channel 1 on an empty slot, channel 2 on a preset the catalogue
+            // decodes but no entry matches (no impedance digit).
+            Amps(a =>
+            {
+                if (a.Index != 0) return;
+                PutPreset(a, 3, "CUSTOMF");
+                new byte[] { 2, 3 }.CopyTo(a.Eeprom, Amplifier.AddrPresetN);
+            });
+            Hall(0);
+            app.Click("buttonWOnLine");
+            app.Click("buttonCopyRealAMP");
+            app.Click("buttonWHall");
+            app.Click("button43");
+
+            Assert.Equal(2, D.Data.LineList.Count);
+            Assert.Equal(new[] { false, false, true, true }, D.Data.AmpList.SelectMany(a => a.Ports).Select(p => p.Node != null));
+        }
+
+        [Fact]
         public void OnLine_MismatchIsPinkAndWritingSetsPresetTypeAndSystem()
         {
             Amps(a =>
@@ -334,6 +391,7 @@ namespace Cinema.Tests
         [Fact]
         public void Rack_RightClickChoosesTheAesLine()
         {
+            Amps();
             Hall(0);
             app.Click("buttonWConnections");
             app.Click("button8");
@@ -343,6 +401,19 @@ namespace Cinema.Tests
             var items = Menu("RackMenuList", "panelWRack", amp.RackPanel.Location + new Size(5, 5), "AES 9-16");
             Assert.Equal(new[] { "AES 1-8", "AES 9-16", "None" }, items);
             Assert.Equal(Drawing.AESModes.AES_9_16, amp.AESMode);
+
+            // Amplifier 2 given amplifier 1's device: Cancel keeps both; OK clears amplifier 1's
+            // id, and the rack is drawn with the one amplifier left in the chain.
+            app.Click("buttonWConnections");
+            app.Answer = DialogResult.Cancel;
+            Menu("MenuList", "panel20", At(amp), "1 - DC600AE");
+            Assert.Equal(new[] { 0, 1 }, D.Data.AmpList.Select(a => a.Id));
+            app.Answer = DialogResult.OK;
+            Menu("MenuList", "panel20", At(amp), "1 - DC600AE");
+            app.Answer = DialogResult.Yes;
+            Assert.Equal(new[] { -1, 0 }, D.Data.AmpList.Select(a => a.Id));
+            app.Click("buttonWRack");
+            Assert.Equal(new Point(50, 130), amp.RackPanel.Location);
         }
 
         [Fact]
