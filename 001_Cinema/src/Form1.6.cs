@@ -89,10 +89,9 @@ namespace Cinema
             }
 
             /// <summary>
-            /// Depth-first walk over the tree. An opening tag such as AMP, CH, BAND or PRESET first
-            /// stores the previous object of that kind, then starts a new one. The object still
-            /// open when the document ends is never added. With two AMP elements, for example, only
-            /// the first reaches AMPlist.
+            /// Depth-first walk over the tree. An opening tag such as AMP, CH, BAND or PRESET starts
+            /// a new object of that kind and adds it to its list at once; the elements after it fill
+            /// it in. With two AMP elements, for example, both reach AMPlist.
             /// </summary>
             private static void ReadXMLelement(XmlElement item)
             {
@@ -101,21 +100,21 @@ namespace Cinema
                 switch (item.LocalName)
                 {
                     case "SYSTEM":
-                        // SYSTEM must come before any AMP. Without it Counter.Amp starts at 0, and
-                        // the first AMP would add a null amp to the list.
+                        // SYSTEM must come before any AMP. Without it Counter.Amp keeps its last
+                        // value, and the amplifiers' IDs would not start at 0.
                         AMPlist.Clear();
                         Counter.ResetAmp();
                         break;
                     case "AMP":
-                        // Channel and preset counters restart for each amplifier. As a result the
-                        // first CH or PRESET inside it adds nothing, and the last channel of the
-                        // previous amplifier is dropped.
+                        // Channel and preset counters restart for each amplifier. Amplifiers are
+                        // numbered 0, 1, 2... in file order, which is the ID CheckConfigData looks
+                        // for in the group.
                         Counter.ResetChannel();
                         Counter.ResetPreset();
-                        if (Counter.Amp > -1)
-                            AMPlist.Add(amp);
                         amp = new AMP();
+                        AMPlist.Add(amp);
                         Counter.Amp++;
+                        amp.ID = Counter.Amp;
                         section = Sections.Amp;
                         break;
                     case "MODEL":
@@ -131,13 +130,11 @@ namespace Cinema
                     case "FW":
                         int.TryParse(item.InnerText, out amp.Fw);
                         break;
-                    // Band counting restarts for every channel, so a channel's last band is never
-                    // added to EqBands.
+                    // Band counting restarts for every channel.
                     case "CH":
                         Counter.ResetBand();
-                        if (Counter.Channel > -1)
-                            amp.CList.Add(channel);
                         channel = new Channel();
+                        amp.CList.Add(channel);
                         Counter.Channel++;
                         section = Sections.Channel;
                         break;
@@ -186,10 +183,9 @@ namespace Cinema
                         break;
                     case "BAND":
                         // Expects a preceding UEQ, or the default list created with the channel.
-                        if (Counter.Band > -1)
-                            channel.EqBands.Add(band);
                         Counter.Band++;
                         band = new AMP.Band();
+                        channel.EqBands.Add(band);
                         section = Sections.Band;
                         break;
                     case "TYPE":
@@ -206,10 +202,9 @@ namespace Cinema
                         preset.SEQ = item.InnerText;
                         break;
                     case "PRESET":
-                        if (Counter.Preset > -1)
-                            amp.PList.Add(preset);
                         Counter.Preset++;
                         preset = new AMP.Preset();
+                        amp.PList.Add(preset);
                         section = Sections.Preset;
                         break;
                     case "PICKLIMIT":
@@ -236,8 +231,8 @@ namespace Cinema
             }
 
             /// <summary>
-            /// Configuration model of one amplifier as read from XML. ID is never set by the
-            /// parser, so it stays 0.
+            /// Configuration model of one amplifier as read from XML. The parser sets ID to the
+            /// amplifier's position in the file, 0 for the first.
             /// </summary>
             public class AMP
             {
@@ -287,8 +282,7 @@ namespace Cinema
 
             /// <summary>
             /// Each counter is -1 before the first element of its kind and counts elements seen
-            /// afterwards. The "&gt; -1" checks use it to skip storing the not-yet-created first
-            /// object.
+            /// afterwards, so it holds the index of the object last started.
             /// </summary>
             private static class Counter
             {
@@ -342,8 +336,8 @@ namespace Cinema
                 for (int i = 0; i < AMPlist.Count; i++)
                 {   // сравнение двух групп
                     AMP cfAmp = AMPlist[i];
-                    // The membership test is by ID, but the lookup below uses position i as the
-                    // key. The two agree only when IDs equal list positions.
+                    // The membership test is by ID and the lookup below uses position i as the key;
+                    // the parser numbers IDs by position, so the two agree.
                     if (!TCPnet.DeviceList.ContainsKey(cfAmp.ID))
                     {
                         errCaption = "Group have no amplifier with ID " + cfAmp.ID;
@@ -381,11 +375,12 @@ namespace Cinema
                             }
                         }
                         // исправление типа канала
-                        string type = cfAmp.CList[j].Type;
+                        string type = cfAmp.CList[j].Type ?? "";
                         // Pads the type to exactly 3 characters with spaces, e.g. "L" becomes "L
-                        // ". Longer types are left unchanged.
+                        // ". Longer types are left unchanged. The parser reads no type, so a
+                        // missing one counts as empty and becomes three spaces.
                         if (type.Length < 3)
-                            cfAmp.CList[j].Type = (type + "  ").Substring(0, 3);
+                            cfAmp.CList[j].Type = (type + "   ").Substring(0, 3);
                     }
                 }
 
