@@ -162,10 +162,11 @@ namespace Cinema
 					set
 					{
 						string v = value;
-						// Names longer than 10 characters are cut to 10, because only 10 bytes are
-						// reserved after the length byte.
-						if (v.Length > 10) { v = v.Substring(0, 10); }
-						BinData[0] = (byte)v.Length;
+						// Names longer than 10 bytes in UTF-8 are cut by whole characters to fit,
+						// because only 10 bytes are reserved after the length byte, which holds
+						// the byte count. A Cyrillic letter takes 2 bytes, for example.
+						while (Encoding.UTF8.GetByteCount(v) > 10) { v = v.Substring(0, v.Length - 1); }
+						BinData[0] = (byte)Encoding.UTF8.GetByteCount(v);
 						BinData = Functions.Update(BinData, Encoding.UTF8.GetBytes(v), 1);
 					}
 				}
@@ -629,7 +630,7 @@ namespace Cinema
 
 						// на случай когда хранится тип связанный с отсутствием имени
 						string type = amp.CL[ch].Type;
-						if (type.Length < 3) { amp.CL[ch].Type = (type + "  ").Substring(0, 3); }
+						if (type.Length < 3) { amp.CL[ch].Type = (type + "   ").Substring(0, 3); }
 					}
 				}
 			}
@@ -920,6 +921,8 @@ namespace Cinema
 							if (!dev.PresetNames.Contains(p.Name))
 							{
 								int freePresetN = Presets.PresetFreeN(dev);
+								// PresetFreeN gives -1 when every cell is in use; nothing is written then.
+								if (freePresetN == -1) { LogShow("Error. No free preset cell in amplifier " + dev.Id + " for preset " + p.Name); return ExitStatus.WriteError; }
 								TCPnet.WritePresetToDevice(dev, p.BinData, freePresetN, p.Name);
 								ch.PresetN = freePresetN;
 							}
@@ -986,14 +989,14 @@ namespace Cinema
 
 		#region CopyPart
 		/// <summary>
-		/// This looks only at the first root node. Clear keeps a "System" root so that this check
-		/// stays valid.
+		/// This looks only at the first root node. Clear keeps a "System" root; a tree without one,
+		/// as a new configuration has before it is shown, is empty too.
 		/// </summary>
 		public bool Empty()
 		{
 			// Функция вычисления пустоты конфигурации
 
-			return Tree.Nodes == null || Tree.Nodes[0].Nodes.Count == 0;
+			return Tree.Nodes.Count == 0 || Tree.Nodes[0].Nodes.Count == 0;
 		}
 
 		public class CopyParameters
@@ -1051,12 +1054,13 @@ namespace Cinema
 					// below leaves the source channel's PresetId as it was.
 					Tamp.CL[targetParams.ChId] = Samp.CL[sourceParams.ChId].Clone();
 					// The copied preset is appended to the target, and the channel is pointed at
-					// its new index.
+					// its new index. Its PickLimit is converted there, leaving the target's
+					// earlier preset as it was.
 					Tamp.PL.Add(PresetClone(Samp.PL[Samp.CL[sourceParams.ChId].PresetId], Samp.Fw, Tamp.Fw, Samp.AmpModel));
 					Tamp.CL[targetParams.ChId].PresetId = Tamp.PL.Count() - 1;
 					if (CFW != NFW)
 					{
-						Tamp.PL[TpresetId].PickLimitStr = Presets.PickLimitConverter(Samp.PL[SpresetId].PickLimitStr, NFW, CFW, Ssample);
+						Tamp.PL[Tamp.CL[targetParams.ChId].PresetId].PickLimitStr = Presets.PickLimitConverter(Samp.PL[SpresetId].PickLimitStr, NFW, CFW, Ssample);
 					}
 					break;
 

@@ -1036,10 +1036,10 @@ namespace Cinema
                     {
                         return ExitStatus.DifferentFW;
                     }
-                    // PresetFreeN returns -1 when the device has no empty cell, and that value is
-                    // passed straight to the write.
+                    // PresetFreeN returns -1 when the device has no empty cell; then nothing is
+                    // written and the paste fails as a write error.
                     int pN = PresetFreeN(dev);
-                    if (TCPnet.WritePresetToDevice(dev, PresetData.Body, pN, PresetData.Name) == false)
+                    if (pN == -1 || TCPnet.WritePresetToDevice(dev, PresetData.Body, pN, PresetData.Name) == false)
                     {
                         Log.Add("Error : WritePresetToDevice devId=" + dev.Id + " PresetName=" + PresetData.Name + " pN=" + pN);
                         return ExitStatus.WriteError;

@@ -70,9 +70,9 @@ namespace Cinema.Tests
         /// <summary>
         /// A new stand-in, set unlike its defaults when tuned (cinema mode, Digital 2.0, and on the
         /// first amplifier EQ, delay, group and input gains, type and name, alias and preset
-        /// RTRIP1 in slot 2), and the program connected to it by its address.
+        /// RTRIP1 in slot 2), then set by prepare, and the program connected to it by its address.
         /// </summary>
-        private void Reconnect(bool tuned)
+        private void Reconnect(bool tuned, Action<Amplifier, Amplifier> prepare = null)
         {
             app.StartAmps();
             if (tuned)
@@ -99,6 +99,8 @@ namespace Cinema.Tests
                         a.Eeprom[slot + i] = (byte)(i * 7);
                     Put(a, slot, Encoding.ASCII.GetBytes("\u0006RTRIP1"));
                 }
+            lock (app.Amps.Sync)
+                prepare?.Invoke(app.Amps.Amplifiers[0], app.Amps.Amplifiers[1]);
             app.Click("buttonNetwork");
             app.Ui(() => app.Get<ComboBox>("comboBoxIP").Text = AppHost.Ip);
             app.Click("buttonConnect");
@@ -176,6 +178,13 @@ namespace Cinema.Tests
             Select("treeViewAmpConfig", 0);
             Select("treeViewFileConfig", 0);
             app.Click("button17");
+            Configuration file = app.Get<Configuration>("FileConfig");
+            byte[] shared = (byte[])file.AMPlist[1].PL[0].BinData.Clone();
+            file.AMPlist[1].Fw = 3;                         // the file's second amplifier of other firmware
+            Select("treeViewAmpConfig", 0, 0, 0);
+            Select("treeViewFileConfig", 0, 1, 1);
+            app.Click("button17");
+            Assert.Equal(shared, file.AMPlist[1].PL[0].BinData);    // its first channel's preset untouched
             string first = Memory(0);
             foreach (int ch in new[] { 0, 1 })
             {
@@ -194,16 +203,43 @@ namespace Cinema.Tests
         }
 
         [Fact]
-        public void ApplyKeepsTheInputGainsOfThisConfigurationNotOfAnEarlierOne()
+        public void ApplyFindsAPresetNamedInCyrillicAndKeepsTheInputGainsOfThisConfigurationNotOfAnEarlierOne()
         {
-            Reconnect(true);
+            // RTRIP1 renamed in Cyrillic (5 letters, 10 bytes), as the amplifier keeps it
+            Reconnect(true, (a, b) => Put(a, Amplifier.AddrPresets + Amplifier.PresetSize * 2, Encoding.UTF8.GetBytes("\u000aДИНАМ")));
+            string before = Memory(0);
             app.Click("buttonConfig");
             app.Click("button20");
+            Assert.Equal(before, Memory(0));                // the preset is found by its name, not written again
             Reconnect(false);
             app.Click("buttonConfig");
             app.Click("button20");
             lock (app.Amps.Sync)
                 Assert.Equal("00-80-00-00", BitConverter.ToString(app.Amps.Amplifiers[0].Eeprom, 0x209 * 4 + 70, 4));
+            Reconnect(false);
+        }
+
+        [Fact]
+        public void ApplyOfAPresetToAnAmplifierWithNoFreeCellStopsWithAMessage()
+        {
+            Reconnect(true, (a, b) =>
+            {
+                for (int s = 0; s < Amplifier.PresetCount; s++)
+                    Put(b, Amplifier.AddrPresets + Amplifier.PresetSize * s, Encoding.ASCII.GetBytes("\u0006FULL" + s.ToString("00")));
+            });
+            byte[] presets = app.Mem(1, a => a.Eeprom, Amplifier.AddrPresets, Amplifier.PresetSize * Amplifier.PresetCount);
+            app.Click("buttonConfig");
+            Select("treeViewAmpConfig", 0);
+            Select("treeViewFileConfig", 0);
+            app.Click("button17");
+            Select("treeViewFileConfig", 0, 0, 0);
+            Select("treeViewAmpConfig", 0, 1, 0);
+            app.Click("button16");
+            IAsyncResult applied = app.Form.BeginInvoke((Action)(() => app.Click("button20")));
+            AppHost.WaitFor(() => applied.IsCompleted);     // the apply's window closes, its thread has not died
+            Assert.Contains("Error. No free preset cell in amplifier 1 for preset RTRIP1", app.Messages);
+            Assert.Equal(presets, app.Mem(1, a => a.Eeprom, Amplifier.AddrPresets, Amplifier.PresetSize * Amplifier.PresetCount));
+            Assert.Equal(new byte[] { 0, 0 }, app.Mem(1, a => a.Eeprom, Amplifier.AddrPresetN, 2));
             Reconnect(false);
         }
     }

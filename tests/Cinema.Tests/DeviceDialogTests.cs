@@ -216,9 +216,16 @@ namespace Cinema.Tests
         }
 
         [Fact]
-        public void CopiesAPresetIntoAFreeSlotOfTheOtherAmplifiersChannel()
+        public void CopiesAPresetIntoAFreeSlotOfTheOtherAmplifiersChannelAndRefusesWhenNoneIsLeft()
         {
-            Fresh((a, b) => { Put(a, 2, "H8COPY 8F"); Put(b, 0, "H8OLD 8F"); });
+            Fresh((a, b) =>
+            {
+                Put(a, 2, "H8COPY 8F");
+                Put(a, 3, "H8MORE 8F");
+                Put(b, 0, "H8OLD 8F");
+                for (int s = 2; s < Amplifier.PresetCount; s++)
+                    Put(b, s, "H8FULL" + s);
+            });
             Open("dataGridRoom", 0);
             app.Ui(() => C<ListBox>("listBoxPresets").SelectedIndex = 2);
             Click("buttonCopy");
@@ -227,6 +234,18 @@ namespace Cinema.Tests
             Open("dataGridRoom", 1);
             Click("buttonPaste1");
             Close();
+            Assert.Equal(Slot(0, 2), Slot(1, 1));
+            Assert.Equal(new byte[] { 0, 1 }, app.Mem(1, a => a.Eeprom, Amplifier.AddrPresetN, 2));
+            // slot 1 was the second amplifier's last free one
+            Open("dataGridRoom", 0);
+            app.Ui(() => C<ListBox>("listBoxPresets").SelectedIndex = 3);
+            Click("buttonCopy");
+            Close();
+            Open("dataGridRoom", 1);
+            int m = app.Messages.Count;
+            Click("buttonPaste0");
+            Close();
+            Assert.Equal(new[] { "Paste preset H8MORE 8F: WriteError" }, MessagesAfter(m));
             Assert.Equal(Slot(0, 2), Slot(1, 1));
             Assert.Equal(new byte[] { 0, 1 }, app.Mem(1, a => a.Eeprom, Amplifier.AddrPresetN, 2));
         }
