@@ -243,7 +243,7 @@ namespace Cinema
         bool IpSettingsError = false;
         foreach (var ipset in IPset.GetIPs())
           if (ip == ipset) IpSettingsError = true;
-        if (!IpSettingsError)
+        if (IpSettingsError)
         {
           PCconOn = false;
           Log.Show("Error 030. Can't connect to amplifier (ip setings error). " + e.Message);
@@ -457,11 +457,11 @@ namespace Cinema
       int start = Functions.IndexOf(data, PacketHead);
       if (start == -1)
         return packet;
-      if (start + 20 > data.Length)
+      if (start + 20 >= data.Length)
         return packet;
-      if (start + 22 + data[20] > data.Length)
+      if (start + 23 + data[start + 20] > data.Length)
         return packet;
-      int len = 23 + data[20];
+      int len = 23 + data[start + 20];
       packet = Functions.Cut(data, start, len);
       return packet;
     }
@@ -558,15 +558,15 @@ namespace Cinema
     static void __TCPnet_End() { }
 
     /// <summary>
-    /// Alias is cut to 10 characters and stored as length byte + UTF-8 at 13982 (0x3688 + 22).
-    /// Non-ASCII characters can make the stored bytes longer than 10.
+    /// Alias is cut to 10 UTF-8 bytes (whole characters) and stored as length byte + UTF-8 at
+    /// 13982 (0x3688 + 22), so it never runs into preset slot 0 at 13993.
     /// </summary>
     public static bool WriteAlias(Device dev)
     {
       int devNumb = dev.GetHashCode();
       string alias = dev.Alias;
-      if (alias.Length > 10)
-        alias = alias.Substring(0, 10);
+      while (System.Text.Encoding.UTF8.GetByteCount(alias) > 10)
+        alias = alias.Substring(0, alias.Length - 1);
       byte[] aliasData = System.Text.Encoding.UTF8.GetBytes(alias);
       aliasData = Functions.BytesAdd((new byte[] { (byte)aliasData.Length }), aliasData);
       Log.Add("WriteAlias dev=" + dev + " alias=" + alias);
@@ -576,13 +576,16 @@ namespace Cinema
     }
 
     /// <summary>
-    /// The 3-character type and the name are stored together as length byte + UTF-8. Channel 0 is
-    /// at 13960 (0x3688) and channel 1 at 13971 (+11), matching the offsets ParceChTypeName reads.
+    /// The 3-character type and the name are stored together as length byte + UTF-8, cut to the
+    /// block's 10 bytes. Channel 0 is at 13960 (0x3688) and channel 1 at 13971 (+11), matching the
+    /// offsets ParceChTypeName reads.
     /// </summary>
     public static bool WriteChTypeName(Device.Channel chan)
     {
       string temp = "";
       temp = chan.Type + chan.Name;
+      while (System.Text.Encoding.UTF8.GetByteCount(temp) > 10)
+        temp = temp.Substring(0, temp.Length - 1);
       Log.Add(string.Format("WriteChTypeName D={0} C={1} N={2}", chan.Device.Id, chan.Id, temp));
       byte[] newNameBin = System.Text.Encoding.UTF8.GetBytes(temp);
       newNameBin = Functions.BytesAdd((new byte[] { (byte)newNameBin.Length }), newNameBin);

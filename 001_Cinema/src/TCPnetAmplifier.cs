@@ -80,7 +80,8 @@ namespace Cinema
           Log.Add("SendSelector dev=" + dev + " cN=" + n + " SelectorMode=");
         // EEPROM copy of the DSP selector, at the indirect address n*4 + 70.
         int eepromAddr = (dev.CL[n].ADDR_DSP_SELECT_ADAU[0] * 256 + dev.CL[n].ADDR_DSP_SELECT_ADAU[1]) * 4 + 70;
-        WriteEEPROM(dev.Id, eepromAddr, new byte[] { 0x00, 0x00, 0x00, (byte)selector });
+        if (WriteEEPROM(dev.Id, eepromAddr, new byte[] { 0x00, 0x00, 0x00, (byte)selector }))
+          return true;
       }
       return false;
     }

@@ -73,10 +73,10 @@ namespace Cinema
       }
 
       DialogResult res;
-      do
-      {
-        res = MessageBox.Show("Preset reading error. Retry?", "Error", MessageBoxButtons.RetryCancel);
-      } while (res != DialogResult.Cancel);
+      res = MessageBox.Show("Preset reading error. Retry?", "Error", MessageBoxButtons.RetryCancel);
+      // Retry reads the preset again (three more tries); Cancel returns null.
+      if (res == DialogResult.Retry)
+        return GetPresetData(devId, presetN);
       return presetData;
     }
 
@@ -398,7 +398,7 @@ namespace Cinema
         if (Interface.ConnectionCancel)
           return ExitStatus.ConnectionError;
         TCPnet.Answer answer = TCPnet.ReadDevice(dev.Id, TCPnet.Chip.EEPROM_0xA0, AddrEQ);
-        if (answer == null)
+        if (answer == null || answer.Error == true)
         {
           Log.Show("Error 017. Read AdrEQ device " + dev.Id);
           return ExitStatus.ReadError;
@@ -420,7 +420,7 @@ namespace Cinema
 
         Log.Add("косвенные адреса");
         answer = TCPnet.ReadDevice(dev.Id, TCPnet.Chip.EEPROM_0xA0, AddrAddr);
-        if (answer == null)
+        if (answer == null || answer.Error == true)
         {
           Log.Show("Error 018. Read AdrAddr device " + dev.Id);
           return ExitStatus.ReadError;

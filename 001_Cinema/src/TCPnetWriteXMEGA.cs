@@ -41,7 +41,7 @@ namespace Cinema
       int element;
       if (Interface.CinemaMode)
       {
-        pair = chan.PairNo / 2;
+        pair = chan.PairNo;
         element = chan.NoInPair;
       }
       else

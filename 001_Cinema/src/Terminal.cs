@@ -498,15 +498,18 @@ namespace Cinema
                             continue;
                         }
 
-                        // The first packet is read before the lock is taken. The count is checked
+                        // The first packet is read and removed under one lock. The count is checked
                         // again inside the lock in case another reader emptied the list.
-                        byte[] array = TCPnet.Data[0];
+                        byte[] array;
                         lock (TCPnet.Data)
                         {
-                            if (TCPnet.Data.Count > 0)
+                            if (TCPnet.Data.Count == 0)
                             {
-                                TCPnet.Data.RemoveAt(0);
+                                continue;
                             }
+
+                            array = TCPnet.Data[0];
+                            TCPnet.Data.RemoveAt(0);
                         }
 
                         if (Terminal.PackType(array) != TCPnet.WriteMode.T)

@@ -45,12 +45,15 @@ namespace Cinema
             // The loop ends only when Interface.AppExit is set. Stop does nothing.
             while (!Interface.AppExit)
             {
-                // The priority message goes before the next normal one on each pass. Count and the
-                // read happen outside the lock, and only the removal is locked.
+                // The priority message goes before the next normal one on each pass. The read and
+                // the removal are locked, and only the message sent is removed, so a newer one put
+                // in the slot while sending stays for the next pass.
                 if (QueueFast.Count > 0)
                 {
-                    TCPnet.Send(QueueFast[0]);
-                    lock (QueueFast) QueueFast.RemoveAt(0);
+                    byte[] fast;
+                    lock (QueueFast) fast = QueueFast[0];
+                    TCPnet.Send(fast);
+                    lock (QueueFast) QueueFast.Remove(fast);
                     TCPnet.WaitData(1);
                 }
                 if (Queue.Count > 0)

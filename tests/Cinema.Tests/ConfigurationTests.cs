@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Text;
 using System.Windows.Forms;
@@ -168,6 +169,47 @@ namespace Cinema.Tests
             Assert.Equal("System\n", Tree("treeViewFileConfig"));
             File.Delete(file);
             Reconnect(false);
+        }
+
+        [Fact]
+        public void PresetThatCannotBeReadIsReadAgainOnRetry()
+        {
+            Reconnect(false);
+            int was = app.Messages.Count;
+            string[] After()
+            {
+                lock (app.Messages)
+                    return app.Messages.Skip(was).ToArray();
+            }
+            lock (app.Amps.Sync)
+            {
+                for (int i = 11; i < Amplifier.PresetSize; i++)
+                    app.Amps.Amplifiers[1].Eeprom[Amplifier.AddrPresets + i] = (byte)(i * 3);
+                app.Amps.Amplifiers[1].Id = 0x55;   // the second amplifier no longer answers
+            }
+            app.Answer = DialogResult.Ignore;       // the user ignores each connection error
+            IAsyncResult read = app.Form.BeginInvoke((Action)(() => app.Click("buttonConfig")));
+            try
+            {
+                // Three boxes for its selector read, then three for each of the preset's two reads, three times.
+                AppHost.WaitFor(() => After().Count(m => m == "Connection Error!") == 21, 120000);
+                lock (app.Amps.Sync)
+                    app.Amps.Amplifiers[1].Id = 1;  // it answers again, and the user picks Retry
+                app.Answer = DialogResult.Retry;
+                AppHost.WaitFor(() => read.IsCompleted);
+                Assert.Single(After(), "Preset reading error. Retry?");
+                Assert.Equal(app.Mem(1, a => a.Eeprom, Amplifier.AddrPresets + 11, Amplifier.PresetSize - 11),
+                    app.Get<Configuration>("AmpConfig").AMPlist[1].PL[0].BinData.Skip(11));
+            }
+            finally
+            {
+                app.Answer = DialogResult.Cancel;
+                AppHost.WaitFor(() => read.IsCompleted);
+                app.Answer = DialogResult.Yes;
+                lock (app.Amps.Sync)
+                    app.Amps.Amplifiers[1].Id = 1;
+                Reconnect(false);
+            }
         }
 
         [Fact]

@@ -142,13 +142,15 @@ namespace Cinema.Tests
             Open("dataGridRoom", 0);
             app.Ui(() =>
             {
-                C<TextBox>("textBoxAlias").Text = "H8 HALL";
-                C<TextBox>("textBoxName0").Text = "Main";
+                C<TextBox>("textBoxAlias").Text = "ЗАЛ ДЮНЫ";
+                C<TextBox>("textBoxName0").Text = "Сцена";
                 C<ComboBox>("comboBoxType1").SelectedItem = "LFE";
             });
             Click("buttonSave");
             AppHost.WaitFor(() => opened.IsCompleted);
-            Assert.Equal("\u0007L  Main\u0003LFE\u0007H8 HALL", Encoding.ASCII.GetString(app.Mem(0, a => a.Eeprom, Amplifier.AddrNames, 33)).Replace("\0", ""));
+            // Each text keeps to its 10 bytes, in whole characters, clear of the next block.
+            Assert.Equal("\u0009L  Сце\u0003LFE\u0009ЗАЛ Д", Encoding.UTF8.GetString(app.Mem(0, a => a.Eeprom, Amplifier.AddrNames, 33)).Replace("\0", ""));
+            Assert.Equal(new byte[11], Slot(0, 0).Take(11));
             DataGridView room = app.Get<DataGridView>("dataGridRoom");
             AppHost.WaitFor(() => app.Ui(() => (string)room[5, 0].Value) == "LFE");
         }

@@ -193,6 +193,29 @@ namespace Cinema.Tests
         }
 
         [Fact]
+        public void EqRead_AmplifierThatFallsSilentStopsTheReadWithItsError()
+        {
+            app.Connect();
+            int was = app.Messages.Count;
+            lock (app.Amps.Sync)
+                app.Amps.Amplifiers[1].Id = 0x55;   // the second amplifier no longer answers
+            app.Answer = DialogResult.Ignore;       // the user ignores each connection error
+            try
+            {
+                Assert.Equal(ExitStatus.ReadError, app.Ui(() => TCPnet.ReadDeviceParameters(null)));
+                lock (app.Messages)
+                    Assert.Contains("Error 017. Read AdrEQ device 1", app.Messages.Skip(was));
+            }
+            finally
+            {
+                app.Answer = DialogResult.Yes;
+                lock (app.Amps.Sync)
+                    app.Amps.Amplifiers[1].Id = 1;
+                app.Click("buttonNetwork");
+            }
+        }
+
+        [Fact]
         public void OneGroupNoise_PlaysOnlyTheGroupThenStopRestores()
         {
             Group(1);

@@ -113,13 +113,56 @@ namespace Cinema.Tests
         [Fact]
         public void ConnectByTypedIpShowsOneRowPerAmplifier()
         {
+            // The second amplifier's channels use slot 0, which holds a preset of the catalogue.
+            lock (app.Amps.Sync)
+                System.Text.Encoding.ASCII.GetBytes("\u0008SCR12 8F").CopyTo(app.Amps.Amplifiers[1].Eeprom, FakeAmp.Amplifier.AddrPresets);
+            try
+            {
+                app.Click("buttonNetwork");
+                app.Ui(() => app.Get<ComboBox>("comboBoxIP").Text = AppHost.Ip);
+                app.Click("buttonConnect");
+                DataGridView room = app.Get<DataGridView>("dataGridRoom");
+                AppHost.WaitFor(() => Interface.ConnectedToGroup && app.Ui(() => room.Rows.Count) == 2 && "AMP2".Equals(Row(room, 1)[3]));
+                Assert.Equal(new object[] { 1, 0, AmpModels.DC600, "AMP1", "L  ", "R  ", 1, 2, "01 00 00 00 00 01", "-", "- " }, Row(room, 0));
+                Assert.Equal(new object[] { 2, 1, AmpModels.DC600, "AMP2", "C  ", "LFE", 1, 2, "01 00 00 00 00 02", "-", "- " }, Row(room, 1));
+                Assert.Equal(new[] { null, null, "SCR12", "SCR12" }, TCPnet.DeviceList.Values.SelectMany(d => d.CL).Select(c => c.Speaker));
+            }
+            finally
+            {
+                app.StartAmps();
+            }
+        }
+
+        [Fact]
+        public void FailedConnectBlamesTheIpSettingsOnlyForThisPcsOwnAddress()
+        {
+            string[] After(int n)
+            {
+                lock (app.Messages)
+                    return app.Messages.Skip(n).ToArray();
+            }
+            const string retry = "Connection error count exceeded try limit. Retry connect or cancel ?";
             app.Click("buttonNetwork");
-            app.Ui(() => app.Get<ComboBox>("comboBoxIP").Text = AppHost.Ip);
+            int was = app.Messages.Count;
+            app.Ui(() => app.Get<ComboBox>("comboBoxIP").Text = "192.0.2.2");   // the peer, where no amplifier listens
             app.Click("buttonConnect");
-            DataGridView room = app.Get<DataGridView>("dataGridRoom");
-            AppHost.WaitFor(() => Interface.ConnectedToGroup && app.Ui(() => room.Rows.Count) == 2 && "AMP2".Equals(Row(room, 1)[3]));
-            Assert.Equal(new object[] { 1, 0, AmpModels.DC600, "AMP1", "L  ", "R  ", 1, 2, "01 00 00 00 00 01", "-", "- " }, Row(room, 0));
-            Assert.Equal(new object[] { 2, 1, AmpModels.DC600, "AMP2", "C  ", "LFE", 1, 2, "01 00 00 00 00 02", "-", "- " }, Row(room, 1));
+            Assert.Contains("Error 024. Device not responce TCP request.", After(was));
+            Assert.DoesNotContain(After(was), m => m.StartsWith("Error 030") || m == retry);
+            app.Amps.Stop();
+            try
+            {
+                app.Click("buttonNetwork");
+                was = app.Messages.Count;
+                app.Ui(() => app.Get<ComboBox>("comboBoxIP").Text = AppHost.Ip);
+                app.Click("buttonConnect");
+                Assert.Contains(After(was), m => m.StartsWith("Error 030. Can't connect to amplifier (ip setings error)."));
+                Assert.Contains(retry, After(was));
+                Assert.DoesNotContain("Error 024. Device not responce TCP request.", After(was));
+            }
+            finally
+            {
+                app.StartAmps();
+            }
         }
 
         [Fact]
