@@ -64,6 +64,9 @@ namespace Cinema.Tests
             {
                 if (f == Form || !f.Visible || seen.Contains(f)) continue;
                 seen.Add(f);
+                // A dialog shown again before the next tick (Form4 in one drag after another) is new again.
+                f.VisibleChanged -= Unseen;
+                f.VisibleChanged += Unseen;
                 if (f.GetType().Name == "MessageBoxForm")
                 {
                     lock (Messages) Messages.Add((string)f.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f));
@@ -73,6 +76,12 @@ namespace Cinema.Tests
                     OnDialog(f);
             }
             seen.RemoveWhere(f => !f.Visible);
+        }
+
+        private void Unseen(object sender, EventArgs e)
+        {
+            if (!((Form)sender).Visible)
+                seen.Remove((Form)sender);
         }
 
         public T Get<T>(string name)
