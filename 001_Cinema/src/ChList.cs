@@ -128,6 +128,7 @@ namespace Cinema
                     // whole group.
                     case DrawControll.CopySouces.Reset:
                         eq.Reset();
+                        dev.SaveEQ(cN);
                         SetEQ(groupTypeN, eq.Data());
                         break;
                 }

@@ -59,7 +59,7 @@ namespace Cinema
             return ChannelTypes.selectors.IndexOf(value) / 3;
         }
 
-        public static string Types => "L  R  C  LFELSSRSSLRSRRSAN1AN2";
+        public static string Types => _types;
 
         public static string TypesArray
         {

@@ -506,8 +506,8 @@ namespace Cinema
 		{
 			set
 			{
-				// Accepts -1 (no active band) up to 6 inclusive; values outside are ignored.
-				if (-1 <= value && value <= 6) //max bands count 6
+				// Accepts -1 (no active band) or an existing band index; values outside are ignored.
+				if (-1 <= value && value < BandCount())
 				{
 					bandN = value;
 					Marker.BandN = bandN;
@@ -594,7 +594,7 @@ namespace Cinema
 		public static void Grafik(Control contr, PointF[] afc, Color c)
 		{
 			if (contr.Width == 0 || contr.Height == 0) return;
-			Graphics graph = Draw.GetGraph(contr);
+			Graphics graph = BufferOn ? gbuf : Draw.GetGraph(contr);
 
 			int panelWidth = contr.Width;
 			int panelHeight = contr.Height;
@@ -649,7 +649,9 @@ namespace Cinema
 			if (BufferOn)
 			{
 				// A fresh bitmap each redraw keeps the buffer the size of the panel after
-				// resizing.
+				// resizing; the previous one is released first.
+				gbuf?.Dispose();
+				buf?.Dispose();
 				buf = new Bitmap(contr.Width, contr.Height);
 				gbuf = Graphics.FromImage(buf);
 				gbuf.Clear(Color.White);
@@ -804,6 +806,9 @@ namespace Cinema
 			// marker; it only grabs it.
 			control_MouseMove(sender, e);
 
+			// A hidden marker (no active band) cannot be grabbed.
+			if (!Marker.Visible) return;
+
 			if (Marker.TouchSensor.Contains(e.Location))
 				Marker.Hold = true;
 
@@ -872,7 +877,7 @@ namespace Cinema
 
 		private static void ShowBuffer()
 		{
-			GetGraph(Draw.EqPanel).DrawImageUnscaled(buf, 0, 0);
+			using (Graphics graph = GetGraph(Draw.EqPanel)) graph.DrawImageUnscaled(buf, 0, 0);
 		}
 
 		private static void control_MouseMove(Object sender, MouseEventArgs e)

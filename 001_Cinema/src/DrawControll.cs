@@ -446,8 +446,8 @@ namespace Cinema {
 						termData.Save();
 			}
 			Draw.Clear();
-			// Indexes ChList[0] with no check; reached with a selected group that matched no
-			// channel, this throws.
+			// No item selected, or a group that matched no channel, leaves nothing to load.
+			if (ChList.Count() == 0) return;
 			Draw.AmpFW = ChList[0].Device.Pasport.Fw;
 			// Copies band i of the first channel in the group into the drawing; the curve and edit
 			// fields always show ChList[0], so a group with differing channels displays only that
@@ -499,6 +499,7 @@ namespace Cinema {
 		}
 
 		private static void ShowDelay() {
+			if (ChList.Count() == 0) return;
 			DText.Text = (AppConfig.Data.SystemUnit == SystemUnits.Metric) ? ChList[0].Chan.Delay.Meter.ToString("f2") : ChList[0].Chan.Delay.Feet.ToString("f2");
 		}
 

@@ -469,9 +469,8 @@ namespace Cinema
                 return bandN;
             }
             set {
-                // Values from -1 to 6 are accepted, and the marker rejects any index that is not a
-                // real band.
-                if (value >= -1 && value <= 6)
+                // Only -1 or an existing band index is accepted, the same rule as the marker.
+                if (value >= -1 && value < BandCount())
                 {
                     bandN = value;
                     Marker.BandN = bandN;
@@ -584,6 +583,9 @@ namespace Cinema
             {
                 // A fresh bitmap is made on every redraw so it always matches the current panel
                 // size. Everything drawn afterwards goes into it until ShowBuffer copies it out.
+                // The previous one is released first.
+                gbuf?.Dispose();
+                buf?.Dispose();
                 buf = new Bitmap(contr.Width, contr.Height);//Create new
                 gbuf = Graphics.FromImage(buf);
                 gbuf.Clear(Color.White);
@@ -724,6 +726,8 @@ namespace Cinema
             // the band. Dragging only takes effect from the next move event.
             control_MouseMove(sender, e);
 
+            // A hidden marker (no active band) cannot be grabbed.
+            if (!Marker.Visible) return;
             // The three touch areas can overlap, so one press may set both the centre hold and an
             // edge hold.
             if (Marker.TouchSensor.Contains(e.Location)) Marker.Hold = true;
@@ -761,7 +765,7 @@ namespace Cinema
             // The order matters: clear first, then the border and grid, then the band curves, then
             // the combined curve, and the marker last so it stays on top.
             Clear(EqPanel);
-            Graphics graph = Graphics.FromHwnd(EqPanel.Handle);
+            Graphics graph = BufferOn ? gbuf : Graphics.FromHwnd(EqPanel.Handle);
             Border(EqPanel, Color.Black, 2);
             Grid(EqPanel, Color.Black, 1);
             for (int x = 0; x < DrawEQ.BandCount; x++)
@@ -786,7 +790,7 @@ namespace Cinema
 
         private void ShowBuffer()
         {
-            GetGraph(EqPanel).DrawImageUnscaled(buf, 0, 0);
+            using (Graphics graph = GetGraph(EqPanel)) graph.DrawImageUnscaled(buf, 0, 0);
         }
 
         private void control_MouseMove(object sender, MouseEventArgs e)

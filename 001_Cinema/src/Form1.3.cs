@@ -73,7 +73,8 @@ namespace Cinema
             DrawControll.Init(panelEQ, listBoxEQchan, comboBox2, comboBox3, textBoxEQ_Type,textBoxEQ_F, textBoxEQ_G, textBoxEQ_GG, textBoxEQ_Q, textBoxEQ_Delay, checkBoxEQ_Inv, panel3, panel4, panel5, panel6, panel7, panel8);
             listBoxEQchan.Items.Clear();
             listBoxEQchan.Items.AddRange(DrawControll.TypeList.ToArray());
-            listBoxEQchan.SelectedIndex = 0;
+            // With no group connected yet the list is empty and nothing is selected.
+            if (listBoxEQchan.Items.Count > 0) listBoxEQchan.SelectedIndex = 0;
             // Removing the handler before adding it keeps one subscription when the section is
             // opened again; otherwise each visit would add another call per event.
             DrawControll.DrawControllEvent -= DrawControllEventHandler;
@@ -775,6 +776,8 @@ namespace Cinema
 
         private void dataGridMapCinema_DoubleClick(object sender, EventArgs e)
         {
+            // A grid with no rows (none filled yet) has no current row.
+            if (dataGridMapCinema.CurrentRow == null) return;
             int row = dataGridMapCinema.CurrentRow.Index;
             int col = dataGridMapCinema.CurrentCell.ColumnIndex;
             // The current row and cell are read before the ReadingData check.
@@ -798,6 +801,7 @@ namespace Cinema
 
         private void dataGridMapCommon_DoubleClick(object sender, EventArgs e)
         {
+            if (dataGridMapCommon.CurrentRow == null) return;
             int row = dataGridMapCommon.CurrentRow.Index;
             int col = dataGridMapCommon.CurrentCell.ColumnIndex;
             if (Interface.ReadingData) return;

@@ -78,6 +78,7 @@ namespace Cinema
                 if (Val < Min) { Val = Min; }
 
                 step = (float)(BasePanel.Height - Slider.Height) / (Max - Min);
+                SetValue(Val);
             }
         }
         public int Maximum
@@ -90,6 +91,7 @@ namespace Cinema
                 if (Val > Max) { Val = Max; }
 
                 step = (float)(BasePanel.Height - Slider.Height) / (Max - Min);
+                SetValue(Val);
             }
         }
         public event EventHandler Scroll;
@@ -100,8 +102,8 @@ namespace Cinema
         {
             Rectangle rect = new Rectangle(0, SliderPosY, Slider.Width, Slider.Height);
 
-            // Without a disabled image the control is painted, and then treated, as enabled.
-            if (SliderDisabled == null) { enable = true; }
+            // Without a disabled image a disabled control is painted with the slider image.
+            if (SliderDisabled == null) { SliderDisabled = Slider; }
             e.Graphics.DrawImage(enable ? Slider : SliderDisabled, rect);
         }
 

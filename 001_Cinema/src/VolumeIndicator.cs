@@ -107,7 +107,7 @@ namespace Cinema
                 {
                     WarnPanel.Size = new Size(ColorPanel.Size.Width, (int)(ColorPanel.Size.Height * warnK));
                     OverPanel.Size = new Size(ColorPanel.Size.Width, (int)(BasePanel.Size.Height * owerK));
-                    ActivePanel.Size = new Size(ColorPanel.Size.Width, ColorPanel.Size.Height * val / 100);
+                    ActivePanel.Size = new Size(ColorPanel.Size.Width, ColorPanel.Size.Height - ColorPanel.Size.Height * val / 100);
                 }
                 else
                 {

@@ -157,6 +157,24 @@ namespace Cinema.Tests
         }
 
         [Fact]
+        public void BeforeConnecting_PageOpensWithNoGroupAndTakesDelayAndDragQuietly()
+        {
+            app.Connect();
+            app.Click("buttonNetwork");
+            app.Raise("dataGridView1", "OnClick");      // the module picked, not connected
+            app.Click("buttonEQ");
+            Assert.Equal(0, app.Ui(() => app.Get<ListBox>("listBoxEQchan").Items.Count));
+            Key("textBoxEQ_Delay", "2");
+            // no active band, as before any group is loaded: the hidden marker's side handle is not grabbed
+            app.Ui(() => Draw.ActiveBandNum = -1);
+            Rectangle r = app.Ui(() => Draw.Marker.TouchSensorR);
+            Point p = new Point(r.X + r.Width / 2, Math.Max(1, r.Y + r.Height / 2));
+            app.Raise("panelEQ", "OnMouseDown", M(p.X, p.Y));
+            app.Raise("panelEQ", "OnMouseMove", M(p.X + 5, p.Y));
+            app.Raise("panelEQ", "OnMouseUp", M(p.X + 5, p.Y));
+        }
+
+        [Fact]
         public void ChannelGain_Form5WritesTheChosenChannel()
         {
             Group(1);

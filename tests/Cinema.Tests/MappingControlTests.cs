@@ -84,6 +84,14 @@ namespace Cinema.Tests
             Drag("dataGridMapCinema", 2, 4);    // and back to C; LFE follows it
             Assert.Equal(new[] { "C  ", "LFE" }, new[] { TypeName(1, 0), TypeName(1, 1) });
             Assert.Equal(new[] { 4, 5 }, new[] { Mark(g, 2), Mark(g, 3) });
+
+            // onto L again with an EQ of its own, and Reset: the moved channel keeps the cleared EQ
+            app.Ui(() => { TCPnet.Device.Channel c = TCPnet.DeviceList[1].CL[0]; c.EQ.BandList[0].G = 6; TCPnet.WriteEQ(c.Device, 0); });
+            app.OnDialog = f => ((Button)f.Controls["buttonReset"]).PerformClick();
+            Drag("dataGridMapCinema", 2, 2);
+            app.OnDialog = null;
+            Assert.Equal(Equalizer.ZeroData, app.Mem(1, a => a.Eeprom, Amplifier.AddrEq, 24));
+            Drag("dataGridMapCinema", 2, 4);
         }
 
         [Fact]
@@ -106,6 +114,13 @@ namespace Cinema.Tests
         {
             Fresh();
             Control(false);
+            // The module picked but not connected: the page has no rows, and a double-click opens nothing.
+            app.Click("buttonNetwork");
+            app.Raise("dataGridView1", "OnClick");
+            app.Click("buttonMaping");
+            Assert.Equal(0, Ui("dataGridMapCommon", c => ((DataGridView)c).Rows.Count));
+            app.Raise("dataGridMapCommon", "OnDoubleClick");
+            app.Connect();
             app.Click("buttonMaping");
             Assert.Equal("tabMapCommon", Ui("tabControl1", c => ((TabControl)c).SelectedTab.Name));
             DataGridView g = app.Get<DataGridView>("dataGridMapCommon");
