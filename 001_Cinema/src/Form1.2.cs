@@ -382,7 +382,9 @@ namespace Cinema
             }
 			DataGridViewCellStyle style = new DataGridViewCellStyle();
 			style.BackColor = Color.Gainsboro;
-			dataGridMapCinema.Rows[0].Cells[0].Style = style;
+			// With no amplifier connected the grid has no rows to mark.
+			if (dataGridMapCinema.Rows.Count > 0)
+				dataGridMapCinema.Rows[0].Cells[0].Style = style;
 
 			SortOff(dataGridMapCinema);
             ColoriseGridCinema();
@@ -727,8 +729,9 @@ namespace Cinema
                         flag = true;
                 }
             }
-            // Conflict colouring is applied only when the first device reports cinema mode.
-            if (!TCPnet.DeviceList[0].TData.CinemaMode)
+            // Conflict colouring is applied only when the first device reports cinema mode, so
+            // not without a connected group.
+            if (TCPnet.DeviceList.Count == 0 || !TCPnet.DeviceList[0].TData.CinemaMode)
                 return;
             for (int i = 0; i < TCPnet.DeviceList.Count; i++)
             {

@@ -99,6 +99,13 @@ namespace Cinema.Tests
         {
             Fresh();
             Control(true);
+            // The module picked but not connected: the page has no rows, and a double-click opens nothing.
+            app.Click("buttonNetwork");
+            app.Raise("dataGridView1", "OnClick");
+            app.Click("buttonMaping");
+            Assert.Equal(0, Ui("dataGridMapCinema", c => ((DataGridView)c).Rows.Count));
+            app.Raise("dataGridMapCinema", "OnDoubleClick");
+            app.Connect();
             app.Click("buttonMaping");
             DataGridView g = app.Get<DataGridView>("dataGridMapCinema");
             Drag("dataGridMapCinema", 0, 10);   // L of the first amplifier onto AN1
