@@ -50,6 +50,17 @@ namespace Cinema.Tests
             return app.Ui(() => Enumerable.Range(2, 10).Single(c => !string.IsNullOrEmpty((string)g[c, row].Value)));
         }
 
+        /// <summary>The module picked but not connected: the page has no rows, and a double-click opens nothing. Then connects.</summary>
+        private void NotConnectedGridOpensNothing(string grid)
+        {
+            app.Click("buttonNetwork");
+            app.Raise("dataGridView1", "OnClick");
+            app.Click("buttonMaping");
+            Assert.Equal(0, Ui(grid, c => ((DataGridView)c).Rows.Count));
+            app.Raise(grid, "OnDoubleClick");
+            app.Connect();
+        }
+
         /// <summary>Picks up the mark of a grid row and drops it on another column, as a drag with the mouse does.</summary>
         private void Drag(string grid, int row, int toCol)
         {
@@ -99,13 +110,7 @@ namespace Cinema.Tests
         {
             Fresh();
             Control(true);
-            // The module picked but not connected: the page has no rows, and a double-click opens nothing.
-            app.Click("buttonNetwork");
-            app.Raise("dataGridView1", "OnClick");
-            app.Click("buttonMaping");
-            Assert.Equal(0, Ui("dataGridMapCinema", c => ((DataGridView)c).Rows.Count));
-            app.Raise("dataGridMapCinema", "OnDoubleClick");
-            app.Connect();
+            NotConnectedGridOpensNothing("dataGridMapCinema");
             app.Click("buttonMaping");
             DataGridView g = app.Get<DataGridView>("dataGridMapCinema");
             Drag("dataGridMapCinema", 0, 10);   // L of the first amplifier onto AN1
@@ -121,13 +126,7 @@ namespace Cinema.Tests
         {
             Fresh();
             Control(false);
-            // The module picked but not connected: the page has no rows, and a double-click opens nothing.
-            app.Click("buttonNetwork");
-            app.Raise("dataGridView1", "OnClick");
-            app.Click("buttonMaping");
-            Assert.Equal(0, Ui("dataGridMapCommon", c => ((DataGridView)c).Rows.Count));
-            app.Raise("dataGridMapCommon", "OnDoubleClick");
-            app.Connect();
+            NotConnectedGridOpensNothing("dataGridMapCommon");
             app.Click("buttonMaping");
             Assert.Equal("tabMapCommon", Ui("tabControl1", c => ((TabControl)c).SelectedTab.Name));
             DataGridView g = app.Get<DataGridView>("dataGridMapCommon");
