@@ -161,11 +161,10 @@ namespace Cinema
 					get { return Encoding.UTF8.GetString(Functions.Cut(BinData, 1, NameSize)); }
 					set
 					{
-						string v = value;
 						// Names longer than 10 bytes in UTF-8 are cut by whole characters to fit,
 						// because only 10 bytes are reserved after the length byte, which holds
 						// the byte count. A Cyrillic letter takes 2 bytes, for example.
-						while (Encoding.UTF8.GetByteCount(v) > 10) { v = v.Substring(0, v.Length - 1); }
+						string v = Functions.CutUtf8(value, 10);
 						BinData[0] = (byte)Encoding.UTF8.GetByteCount(v);
 						BinData = Functions.Update(BinData, Encoding.UTF8.GetBytes(v), 1);
 					}

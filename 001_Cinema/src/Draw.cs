@@ -614,10 +614,7 @@ namespace Cinema
 				A[i].Y = GainToY(afc[i].Y, panelHeight, Scale);
 			}
 
-			if (BufferOn)
-				gbuf.DrawCurve(new Pen(c, 2), A);
-			else
-				graph.DrawCurve(new Pen(c, 2), A);
+			graph.DrawCurve(new Pen(c, 2), A);
 
 		}
 

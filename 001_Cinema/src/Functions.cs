@@ -199,6 +199,17 @@ namespace Cinema
         }
 
         /// <summary>
+        /// Text cut by whole characters until its UTF-8 bytes fit in maxBytes (a Cyrillic letter
+        /// takes 2), for the length-byte + UTF-8 name blocks of the amplifier.
+        /// </summary>
+        public static string CutUtf8(string text, int maxBytes)
+        {
+            while (Encoding.UTF8.GetByteCount(text) > maxBytes)
+                text = text.Substring(0, text.Length - 1);
+            return text;
+        }
+
+        /// <summary>
         /// Name for keyword tests: upper-case letters and digits only.
         /// </summary>
         public static string Cleen(string text)

@@ -564,9 +564,7 @@ namespace Cinema
     public static bool WriteAlias(Device dev)
     {
       int devNumb = dev.GetHashCode();
-      string alias = dev.Alias;
-      while (System.Text.Encoding.UTF8.GetByteCount(alias) > 10)
-        alias = alias.Substring(0, alias.Length - 1);
+      string alias = Functions.CutUtf8(dev.Alias, 10);
       byte[] aliasData = System.Text.Encoding.UTF8.GetBytes(alias);
       aliasData = Functions.BytesAdd((new byte[] { (byte)aliasData.Length }), aliasData);
       Log.Add("WriteAlias dev=" + dev + " alias=" + alias);
@@ -583,9 +581,7 @@ namespace Cinema
     public static bool WriteChTypeName(Device.Channel chan)
     {
       string temp = "";
-      temp = chan.Type + chan.Name;
-      while (System.Text.Encoding.UTF8.GetByteCount(temp) > 10)
-        temp = temp.Substring(0, temp.Length - 1);
+      temp = Functions.CutUtf8(chan.Type + chan.Name, 10);
       Log.Add(string.Format("WriteChTypeName D={0} C={1} N={2}", chan.Device.Id, chan.Id, temp));
       byte[] newNameBin = System.Text.Encoding.UTF8.GetBytes(temp);
       newNameBin = Functions.BytesAdd((new byte[] { (byte)newNameBin.Length }), newNameBin);
