@@ -14,7 +14,7 @@ namespace FakeAmp
         public const byte ChipCs8416 = 0x20, ChipAdau = 0x68, ChipXmega = 0x77, ChipEeprom = 0xA0;
         public const int Unaddressed = 0x80;
 
-        // EEPROM addresses the program uses (001_Cinema/src, see protocol.md 2.6).
+        // EEPROM addresses the program uses (Cinema/src, see protocol.md 2.6).
         public const int AddrEq = 0x2200, AddrVolume = 0x2230, AddrPresetN = 0x2234, AddrGenerator = 0x2238;
         public const int AddrDSelector = 0x223C, AddrDelay = 0x2243, AddrGroupGain = 0x2262;
         public const int AddrIndirect = 0x23A2, AddrOffset = 0x3680, AddrNames = 0x3688;

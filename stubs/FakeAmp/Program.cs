@@ -1,7 +1,7 @@
 // FakeAmp: a stand-in for the amplifiers' Ethernet module (UDP port 1500) and the amplifiers on
 // its MAG-NET bus (TCP), for tests and trials of the Cinema program. It is not the real device:
 // it keeps each device's memory and answers every request from that memory, as far as the
-// program's code (001_Cinema/src, see protocol.md) shows the device's behaviour.
+// program's code (Cinema/src, see protocol.md) shows the device's behaviour.
 using System;
 using System.Threading;
 
