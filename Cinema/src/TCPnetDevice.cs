@@ -56,7 +56,7 @@ namespace Cinema
       /// Returns the passport fields that differ; an empty list means same firmware, hardware and
       /// model.
       /// </summary>
-      public List<Parameters> Сompatible(Device dev)
+      public List<Parameters> Compatible(Device dev)
       {
         List<Parameters> ret = new List<Parameters>();
         if (this.Pasport.Fw != dev.Pasport.Fw) ret.Add(Parameters.FW);

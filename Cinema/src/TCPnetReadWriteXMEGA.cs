@@ -10,7 +10,7 @@ namespace Cinema
     /// Values are the ASCII codes of the command letters that appear at byte 9 of a request and
     /// byte 18 of an answer.
     /// </summary>
-    public enum WriteMode { F = 70, Х = 88, W = 87, T = 84, R = 82, Е = 69, S = 83 };
+    public enum WriteMode { F = 70, X = 88, W = 87, T = 84, R = 82, E = 69, S = 83 };
     /// <summary>
     /// Values are the chip codes placed at byte 12 of a request.
     /// </summary>
