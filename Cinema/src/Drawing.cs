@@ -2186,13 +2186,13 @@ namespace Cinema
 
         private void RightClick(Point click)
         {
-            Selection point = PointOn(click);
-            if (point.Entity == null) { return; }
+            Selection selection = PointOn(click);
+            if (selection.Entity == null) { return; }
             MenuList.Items.Clear();
-            switch (point.Entity.Type)
+            switch (selection.Entity.Type)
             {
                 case ObjectTypes.Amplifier:
-                    foreach (Bridge bridge in point.Entity.Bridges)
+                    foreach (Bridge bridge in selection.Entity.Bridges)
                     {
                         MenuList.Items.Add((bridge.On ? "Un" : "") + "Bridge " + bridge.Name);
                     }
@@ -2225,7 +2225,7 @@ namespace Cinema
             }
             MenuList.Location = new Point(Math.Min(click.X, MainPanel.Width - MenuList.Width), click.Y);
             MenuList.Height = MenuList.ItemHeight * MenuList.Items.Count + 4;
-            MenuList.Tag = point.Entity;
+            MenuList.Tag = selection.Entity;
             MenuList.Visible = true;
         }
 
@@ -2242,9 +2242,9 @@ namespace Cinema
 
             foreach (Entity amp in Data.AmpList)
             {
-                foreach (Port by in amp.Ports)
+                foreach (Port candidate in amp.Ports)
                 {
-                    if (PointInRange(AbsLocation(by), click, Range) && by.Enable) { port = by; }
+                    if (PointInRange(AbsLocation(candidate), click, Range) && candidate.Enable) { port = candidate; }
                 }
                 foreach (Bridge bridge in amp.Bridges)
                 {
@@ -2255,18 +2255,18 @@ namespace Cinema
 
             foreach (Entity connetor in Data.ConnectorList)
             {
-                foreach (Port by in connetor.Ports)
+                foreach (Port candidate in connetor.Ports)
                 {
-                    if (PointInRange(AbsLocation(by), click, Range) && by.Enable) { port = by; }
+                    if (PointInRange(AbsLocation(candidate), click, Range) && candidate.Enable) { port = candidate; }
                 }
                 if (Geometry.PointInRect(click, new Rectangle(connetor.Location, connetor.Size))) { entity = connetor; }
             }
 
             foreach (Group group in Data.GroupList)
             {
-                foreach (Port by in group.Ports())
+                foreach (Port candidate in group.Ports())
                 {
-                    if (PointInRange(AbsLocation(by), click, Range) && by.Enable) { port = by; }
+                    if (PointInRange(AbsLocation(candidate), click, Range) && candidate.Enable) { port = candidate; }
                 }
                 if (Geometry.PointInRect(click, new Rectangle(group.Location, group.Size))) { entity = group; }
             }

@@ -1853,7 +1853,7 @@ namespace Cinema
             this.buttonWSpeakers.Size = new System.Drawing.Size(110, 30);
             this.buttonWSpeakers.TabIndex = 1;
             this.buttonWSpeakers.Text = "Speakers";
-            this.buttonWSpeakers.Click += new System.EventHandler(this.buttonWCinemaMode_Click);
+            this.buttonWSpeakers.Click += new System.EventHandler(this.buttonWSpeakers_Click);
             this.buttonWConnections.Location = new System.Drawing.Point(5, 75);
             this.buttonWConnections.Name = "buttonWConnections";
             this.buttonWConnections.Size = new System.Drawing.Size(110, 30);

@@ -115,14 +115,14 @@ namespace Cinema
             ChList.CopyParameters(deviceSouce, sourceN, tagN, ChannelSouceSelectHandle);
 
             int sourceTypeN = ChannelTypes.TypeN(SouceChan.Type);
-            int dilatTypeN = ChannelTypes.TypeN(SouceChan.PairedCh.Type);
+            int pairedTypeN = ChannelTypes.TypeN(SouceChan.PairedCh.Type);
 
             SouceChan.Input = sourceTypeN;
 
 
             // Pairing is synchronised only when both this channel and its paired channel have type
             // numbers in 0..7. Any other type leaves the pair untouched.
-            if (0 <= sourceTypeN && sourceTypeN < 8 && 0 <= dilatTypeN && dilatTypeN < 8)
+            if (0 <= sourceTypeN && sourceTypeN < 8 && 0 <= pairedTypeN && pairedTypeN < 8)
             {
                 if (SouceChan.PairNo != SouceChan.PairedCh.PairNo)
                 {
@@ -170,11 +170,11 @@ namespace Cinema
             TCPnet.WriteChTypeName(device.CL[sourceN]);             //Запись на устройство имен и типов
 
             int sourceTypeN = sourceChan.TypeN;
-            int dilatTypeN = sourceChan.PairedCh.TypeN;
+            int pairedTypeN = sourceChan.PairedCh.TypeN;
 
             // As in the cinema grid, pair numbers are synchronised only when both type numbers
             // fall in 0..7.
-            if (0 <= sourceTypeN && sourceTypeN < 8 && 0 <= dilatTypeN && dilatTypeN < 8)
+            if (0 <= sourceTypeN && sourceTypeN < 8 && 0 <= pairedTypeN && pairedTypeN < 8)
             {
                 sourceChan.PairedCh.PairNo = sourceChan.PairNo;
                 TCPnet.WriteChTypeName(device.CL[sourceChan.PairedCh.Id]);  //Запись также для канала в паре
@@ -515,11 +515,11 @@ namespace Cinema
         {
             // A failed TryParse leaves 0 in each of these values, so bad input reads with device
             // ID 0 and address 0.
-            Int32.TryParse(textBox4.Text, out int devID);           //Широковещательный или нет адрес
-            Int32.TryParse(textBox5.Text, out int rAddress);        //Некоторые команды имеют внутренние 3 байта данных в секциях Master, Control и Channel (0-7)
+            Int32.TryParse(textBox4.Text, out int start);           //Широковещательный или нет адрес
+            Int32.TryParse(textBox5.Text, out int length);        //Некоторые команды имеют внутренние 3 байта данных в секциях Master, Control и Channel (0-7)
             Int32.TryParse(textBox18.Text, out int id);             //Адрес Младшего бита первого байта
 
-            TCPnet.Address adr = new TCPnet.Address(TCPnet.AddressMethod.Direct, devID, (byte)rAddress);
+            TCPnet.Address adr = new TCPnet.Address(TCPnet.AddressMethod.Direct, start, (byte)length);
             TCPnet.Answer answer = TCPnet.ReadDevice(id, TCPnet.Chip.EEPROM_0xA0, adr);
             Log.Add("EEPROM " + Functions.BytesToHex(answer.Data));
         }

@@ -111,22 +111,22 @@ namespace Cinema
                 }
             }
             string ip = "";
-            string name = "";
+            string port = "";
             // Returns early only when both grids are empty. With an empty device grid but a filled
-            // room grid, it connects with an empty ip and name.
+            // room grid, it connects with an empty ip and port.
             if (dataGridView1.Rows.Count == 0 && dataGridRoom.Rows.Count == 0)
                 return;
             if (dataGridView1.Rows.Count > 0)
             {
                 ip = dataGridView1[1, dataGridView1.SelectedCells[0].RowIndex].Value.ToString();
-                name = dataGridView1[2, dataGridView1.SelectedCells[0].RowIndex].Value.ToString();
+                port = dataGridView1[2, dataGridView1.SelectedCells[0].RowIndex].Value.ToString();
             }
 
-            ConnectToGroupIP(ip, name);
+            ConnectToGroupIP(ip, port);
             tabControl1.SelectTab(1);
         }
 
-        private void ConnectToGroupIP(string ip, string name)
+        private void ConnectToGroupIP(string ip, string port)
         {
             Interface.IpListAddToTop(ip);
             Interface.AmpIp = ip;
@@ -173,7 +173,7 @@ namespace Cinema
             dataGridRoom.Columns.Add("Signal", "Signal");
             dataGridRoom.Columns[10].Width = 50;
             SortOff(dataGridRoom);
-            toolStripStatusLabel1.Text = ip + " : " + name;
+            toolStripStatusLabel1.Text = ip + " : " + port;
             Interface.ConnectionCancel = false;
             if (TCPnet.Connect(ip))
             {
@@ -263,10 +263,10 @@ namespace Cinema
                         return;
                     // Byte 22 of the channel name block holds the alias length. The alias is
                     // decoded only when that length is 1 to 10; otherwise it stays empty.
-                    int startCnt = Functions.Cut(dev.ChNameBin, 22, 1)[0];
+                    int aliasLength = Functions.Cut(dev.ChNameBin, 22, 1)[0];
                     dev.Alias = "";
-                    if (0 < startCnt && startCnt <= 10)
-                        dev.Alias = Encoding.UTF8.GetString(Functions.Cut(dev.ChNameBin, 23, startCnt));
+                    if (0 < aliasLength && aliasLength <= 10)
+                        dev.Alias = Encoding.UTF8.GetString(Functions.Cut(dev.ChNameBin, 23, aliasLength));
                 }
 
                 if (Interface.ConnectionCancel)
@@ -454,9 +454,9 @@ namespace Cinema
             bool dev4a40 = false;
             string str = "√";
             int sel = dev.CL[cN].ASelector;
-            int type = dev.DSelector;
+            int dSel = dev.DSelector;
             string name = dev.CL[cN].Name;
-            str = str + "A" + sel + "D" + type;
+            str = str + "A" + sel + "D" + dSel;
             switch (dev.AmpModeADX)
             {
                 case TCPnet.Device.AmpModeADXEnum.Analog:
@@ -471,7 +471,7 @@ namespace Cinema
                         if (sel == 0 || sel == 1)
                             str = "A" + sel + "C" + cN + " (" + name + ")";
                         if (sel == 2 || sel == 3)
-                            str = "A" + sel + "D" + type + "C" + cN + " (" + name + ")";
+                            str = "A" + sel + "D" + dSel + "C" + cN + " (" + name + ")";
                     }
                     else
                         str = dev.CL[cN].Type + dev.CL[cN].Name;
@@ -615,7 +615,6 @@ namespace Cinema
             // Buttons with empty text keep their own colours.
             foreach (Control c in control.Controls)
             {
-                c.GetType().ToString();
                 switch (c.GetType().ToString())
                 {
                     case "System.Windows.Forms.StatusStrip":
@@ -701,7 +700,7 @@ namespace Cinema
             var WhiteSmoke = Color.WhiteSmoke;
             var Gainsboro = Color.Gainsboro;
             Color pink = Color.Pink;
-            Color lightGreen = Color.PaleGreen;
+            Color paleGreen = Color.PaleGreen;
             bool flag = false;
             int n = 0;
             foreach (DataGridViewRow row in dataGridMapCinema.Rows)
@@ -749,8 +748,8 @@ namespace Cinema
                     {
                         if (sel1 == j && sel2 > 1)
                         {
-                            dataGridMapCinema[j * 2, i * 2 + c].Style.BackColor = ChannelTypes.SelectorCheck(chan) ? lightGreen : pink;
-                            dataGridMapCinema[j * 2 + 1, i * 2 + c].Style.BackColor = ChannelTypes.SelectorCheck(chan) ? lightGreen : pink;
+                            dataGridMapCinema[j * 2, i * 2 + c].Style.BackColor = ChannelTypes.SelectorCheck(chan) ? paleGreen : pink;
+                            dataGridMapCinema[j * 2 + 1, i * 2 + c].Style.BackColor = ChannelTypes.SelectorCheck(chan) ? paleGreen : pink;
                         }
                     }
                 }

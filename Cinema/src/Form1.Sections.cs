@@ -501,7 +501,7 @@ namespace Cinema
             label71.Text = "";
             // 1 marks the amplifier tree and 2 the file tree. Each tree fills its own pair of
             // labels.
-            int name = tree == treeViewAmpConfig ? 1 : 2;
+            int treeN = tree == treeViewAmpConfig ? 1 : 2;
             // Walks from the selected node up to the root and highlights levels 0 to 2. A level-1
             // node fills the first label and a level-2 node the second. The root fills the first
             // label only when it is itself the selection.
@@ -510,13 +510,13 @@ namespace Cinema
                 if (node.Level < 3)
                 {
                     node.BackColor = Color.LightGreen;
-                    if (name == 1)
+                    if (treeN == 1)
                     {
                         if (tree.SelectedNode.Level == 0) label17.Text = node.Text;
                         if (node.Level == 1) label17.Text = node.Text;
                         if (node.Level == 2) label70.Text = node.Text;
                     }
-                    if (name == 2)
+                    if (treeN == 2)
                     {
                         if (tree.SelectedNode.Level == 0) label30.Text = node.Text;
                         if (node.Level == 1) label30.Text = node.Text;
@@ -658,11 +658,11 @@ namespace Cinema
         {
             if (dataGridView1.Rows.Count > 0)
             {
-                // Grid columns are MAC in 0, IP in 1 and name in 2. The row comes from the first
+                // Grid columns are MAC in 0, IP in 1 and port in 2. The row comes from the first
                 // selected cell.
                 string macAdr = dataGridView1[0, dataGridView1.SelectedCells[0].RowIndex].Value.ToString();
                 string ip = dataGridView1[1, dataGridView1.SelectedCells[0].RowIndex].Value.ToString();
-                string name = dataGridView1[2, dataGridView1.SelectedCells[0].RowIndex].Value.ToString();
+                string port = dataGridView1[2, dataGridView1.SelectedCells[0].RowIndex].Value.ToString();
                 Interface.IpListAddToTop(ip);
                 Interface.AmpIp = ip;
                 ShowIpList();

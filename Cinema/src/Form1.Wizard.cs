@@ -12,20 +12,19 @@ namespace Cinema
 		{
 			#region Load AMPs
 
-			var name = AudioSystem.Read();
-			_ = name?.Name;
+			var audioSystem = AudioSystem.Read();
 
 			// Any mode other than D51 or D71 is forced to 5.1 and read back, so the drawing's
 			// AudioSystemDesign always reflects what the system reports.
-			if(name.Command.ToUpper() != "D51" && name.Command.ToUpper() != "D71")
+			if(audioSystem.Command.ToUpper() != "D51" && audioSystem.Command.ToUpper() != "D71")
 			{
 				AudioSystem.Set(AudioSystem.Parce(TCPnet.AmpModeEnumStr.d51.ToString()).Name);
-				name = AudioSystem.Read();
+				audioSystem = AudioSystem.Read();
 			}
 
-			if(name.Command.ToUpper() == "D51")
+			if(audioSystem.Command.ToUpper() == "D51")
 				Interface.Project.Drawing.GetParameter(Cinema.Drawing.ParameterNames.AudioSystemDesign).Value = "5.1";
-			if(name.Command.ToUpper() == "D71")
+			if(audioSystem.Command.ToUpper() == "D71")
 				Interface.Project.Drawing.GetParameter(Cinema.Drawing.ParameterNames.AudioSystemDesign).Value = "7.1";
 
 			// Importing replaces every existing group, so the user must confirm before anything is
@@ -52,12 +51,12 @@ namespace Cinema
 				{
 					var sgt = ch.Type;
 					var p = gp.IndexOf(ch.Type);
-					var SpinN = 0;
-					// A match at index 0 ("L") and a missing type (-1) both leave SpinN at 0, so
+					var aesN = 0;
+					// A match at index 0 ("L") and a missing type (-1) both leave aesN at 0, so
 					// an unknown type is treated like L.
-					if(p > 0) SpinN = p / 3;
+					if(p > 0) aesN = p / 3;
 
-					var g = Interface.Project.Drawing.AddGroup(sgt, SpinN);
+					var g = Interface.Project.Drawing.AddGroup(sgt, aesN);
 
 					// ch.PresetN indexes the amplifier's own preset name table. The name picks a
 					// free speaker port in the group below.
@@ -208,7 +207,7 @@ namespace Cinema
 			if(Interface.Project.Drawing == null)
 				return;
 
-			var PresetType = (string)listBoxWampList.SelectedItem;     // preset
+			var model = (string)listBoxWampList.SelectedItem;
 
 			// New amplifiers get the next id after the highest existing one. Ids 0..31 allow at
 			// most 32 amplifiers.
@@ -220,9 +219,9 @@ namespace Cinema
 				return;
 			}
 
-			int MixType = 2;
+			int portN = 2;
 
-			Interface.Project.AddAmp(address, PresetType, MixType);
+			Interface.Project.AddAmp(address, model, portN);
 		}
 
 		private void buttonCopyVirtAMP_Click(object sender, EventArgs e)

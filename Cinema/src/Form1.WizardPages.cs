@@ -146,7 +146,7 @@ namespace Cinema
         /// </summary>
         private void panel10_MouseDown(object sender, MouseEventArgs e)
         {
-            this.MouseDown = true;
+            this.panel10IsMouseDown = true;
             var panel = (Panel) sender;
             var w = panel.Width;
             var h = panel.Height;
@@ -163,7 +163,7 @@ namespace Cinema
         }
         private void panel10_MouseUp(object sender, MouseEventArgs e)
         {
-            this.MouseDown = false;
+            this.panel10IsMouseDown = false;
             // Delays are pushed to the amplifier channels only on release, not while dragging. The
             // match is by channel type against the speaker names, ignoring case and padding.
             // Channels whose type matches no name keep their previous delay.
@@ -188,7 +188,7 @@ namespace Cinema
         }
         private void panel10_MouseMove(object sender, MouseEventArgs e)
         {
-            if (!this.MouseDown) return;
+            if (!this.panel10IsMouseDown) return;
             this.CalcDelay(sender, e);
         }
         private void CalcDelay(object sender, MouseEventArgs e)
@@ -446,7 +446,7 @@ namespace Cinema
             Log.Add("dataGridWHallParams_DataError");
             Log.Add(e.Exception.Message);
         }
-        private void buttonWCinemaMode_Click(object sender, EventArgs e)
+        private void buttonWSpeakers_Click(object sender, EventArgs e)
         {
             this.WizardSpeakers();
         }
@@ -643,8 +643,8 @@ namespace Cinema
             VirtAmpListTemp.Clear();
             for (var ampId = 0; ampId < Interface.Project.Drawing.Data.AmpList.Count; ampId++)
             {
-                var list = new VirtAmp();
-                list.VchanList = new List<VirtChan>();
+                var virtAmp = new VirtAmp();
+                virtAmp.VchanList = new List<VirtChan>();
                 var d = new object[8];
                 var amp = this.GetAmp(ampId);
                 // The loop stops at the first missing amp. Later amps, the conflict colouring and
@@ -661,8 +661,8 @@ namespace Cinema
                     d[1] = amp.Model;
                     d[2] = port.Id + 1;
                     d[6] = aesChan + 1;
-                    list.Id = amp.Id;
-                    list.Model = amp.Model;
+                    virtAmp.Id = amp.Id;
+                    virtAmp.Model = amp.Model;
                     var chan = new VirtChan();
                     chan.Id = port.Id;
                     if (port.Enable)
@@ -681,10 +681,10 @@ namespace Cinema
                         chan.SpeakerModel = port.Bridge.Port.SpeakerModel;
                         chan.PresetName = port.Bridge.Port.PresetName;
                     }
-                    list.VchanList.Add(chan);
+                    virtAmp.VchanList.Add(chan);
                     this.dataGridWampVirtual.Rows.Add(d);
                 }
-                VirtAmpListTemp.Add(list);
+                VirtAmpListTemp.Add(virtAmp);
             }
             for (var iL = 0; iL < VirtAmpListTemp.Count; iL++)
                 VirtAmpList.Add(VirtAmpListTemp[iL]);

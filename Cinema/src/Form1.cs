@@ -22,7 +22,7 @@ namespace Cinema
         private ContextMenuStrip contextMenu1;
         private bool panel2IsMouseDown;
         private Point mPos;
-        private bool MouseDown;
+        private bool panel10IsMouseDown;
         private GroupEditReturnToEnum GroupEditReturnTo;
         private Image GImage;
         private Graphics WizGbuf;

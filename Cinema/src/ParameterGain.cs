@@ -75,7 +75,7 @@ namespace Cinema
                 Answer ans = TCPnet.ReadEEPROM(DevID, AddressReg.Int, 3);
                 if (ans.Error) return;
                 bool ch = false;
-                sbyte min = -80, max = -9;
+                sbyte min = -80, minTenths = -9;
                 // The whole part is held to the range -80..6, and a value that had to be corrected
                 // is written back to the device at once.
                 if ((sbyte)ans.Data[0] > 6)
@@ -98,11 +98,11 @@ namespace Cinema
                     ans.Data[2] = 9;
                     ch = true;
                 }       
-                // Tenths below -9 are replaced by max, which is -9, and tenths above 9 are set to
+                // Tenths below -9 are replaced by minTenths, which is -9, and tenths above 9 are set to
                 // 9.
                 if ((sbyte)ans.Data[2] < -9)
                 {
-                    ans.Data[2] = (byte)max;
+                    ans.Data[2] = (byte)minTenths;
                     ch = true;
                 }
                 if (ch) TCPnet.WriteEEPROM(DevID, AddressReg.Int+2, new byte[] { ans.Data[2] });

@@ -26,13 +26,11 @@ namespace Cinema
         /// <param name="addrB">Boot address</param>
         /// <param name="addrSL">Address for SafeLoad</param>
         /// <param name="dataLength">Data length in bytes (2 or 4 default 2)</param>
-        /// <param name="highFirst">High byte is first </param>
-        public ParameterInt(string name, int devId, int addrR, int addrB,int addrSL, DataSize dataLength, bool highFirst)
+        /// <param name="lowFirst">Low byte is first </param>
+        public ParameterInt(string name, int devId, int addrR, int addrB,int addrSL, DataSize dataLength, bool lowFirst)
         {
             Bytes = new ParameterBytes(name, devId, addrR, addrB, addrSL, (int)dataLength);
-            // A highFirst argument is stored into LowFirst as it stands, and Save and Load both
-            // read it from there.
-            LowFirst = highFirst;
+            LowFirst = lowFirst;
             DataLength = dataLength;
            
         }

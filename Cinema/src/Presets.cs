@@ -1080,11 +1080,11 @@ namespace Cinema
                 return "";
             }
             var str64 = limitStr.Substring(0, 264);
-            var useless = "";
+            var tail = "";
             // Only a full 16-character tail is carried over. Input between 265 and 279 characters
             // loses its extra characters.
             if (limitStr.Length >= 280)
-                useless = limitStr.Substring(264, 16);
+                tail = limitStr.Substring(264, 16);
             var n = str64.Length / 8;
             var items = new string[n];
             for (int i = 0; i < n; i++)
@@ -1157,7 +1157,7 @@ namespace Cinema
             {
                 ret += Functions.DoubleToStr5_23(Peak_lim[i]);
             }
-            return ret + useless;
+            return ret + tail;
         }
         #endregion
 

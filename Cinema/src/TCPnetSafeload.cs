@@ -259,7 +259,7 @@ namespace Cinema
     /// </summary>
     public static bool WriteEQband(Device dev, int cN, int bandN)
     {
-      bool Answer = true;
+      bool ok = true;
       Log.Add("WriteEQbandBinData ");
       var b = new byte[4];
       b = dev.CL[cN].EQ.BandList[bandN].TFGQData();
@@ -268,7 +268,7 @@ namespace Cinema
       addr += cN * 24;
       addr += bandN * 4;
       Log.Add("WriteEEPROM1: addr=" + addr.ToString("X4") + " data=" + Functions.BytesToHex(b) + " 4 bytes");
-      Answer &= WriteEEPROM(dev.Id, addr, b);
+      ok &= WriteEEPROM(dev.Id, addr, b);
 
       byte[] ch = dev.CL[cN].ADDR_EQ_ADAU;
       addr = ch[0] * 256 + ch[1];
@@ -278,7 +278,7 @@ namespace Cinema
 
       Log.Add("ADDR_EQ_ADAU: addr=" + Functions.BytesToHex(ch));
       Log.Add("WriteEEPROM2: addr=" + addr.ToString("X4") + " data=" + Functions.BytesToHex(data) + " 4bx5");
-      Answer &= WriteEEPROM(dev.Id, addr, data);
+      ok &= WriteEEPROM(dev.Id, addr, data);
 
       // The five safeload addresses are consecutive, starting 5 parameters per band after the
       // channel's EQ base.
@@ -295,9 +295,9 @@ namespace Cinema
       g2 = Functions.BytesAdd(g2, g);
       data = dev.CL[cN].EQ.BandList[bandN].ABBin(TCPnet.Chip.ADAU___0x68);
       Log.Add("WriteSafeLoad: addr=" + Functions.BytesToHex(g2) + " data=" + Functions.BytesToHex(data) + " 5bx5");
-      Answer &= WriteSafeLoad(dev.Id, data, g2, false);
+      ok &= WriteSafeLoad(dev.Id, data, g2, false);
 
-      return Answer;
+      return ok;
     }
 
     private static readonly byte[] GetPasportData = new byte[] { (byte)'M', (byte)'A', (byte)'G', (byte)'-', (byte)'N', (byte)'E', (byte)'T', 0x01, 0x00, (byte)'S', 0x00, 0x00, (byte)'w', 0, 0, 0x01, 10, 13 };
@@ -363,17 +363,17 @@ namespace Cinema
       int data_hw = (int)pasport[10];
       int supposed_hw = Firmware.VersionTab[modelCode];
       bool outdatedHw = data_hw != supposed_hw;
-      TCPnet.Device dummy = new TCPnet.Device();
-      dummy.Pasport = new PasportClass(pasport);
-      dummy.Id = id;
-      dummy.Model = (AmpModels)Enum.Parse(typeof(AmpModels), dummy.Pasport.Model);
-      dummy.HW_serial = supposed_hw;
-      dummy.Names = new TCPnet.Device.NamesClass("Names", dummy.Id, AddrChTypeName.StartInt, 33);
-      dummy.Names.Load();
-      Log.Add("device=" + dummy.Model + " id=" + dummy.Id + " HW=" + dummy.Pasport.Hw + " Ser=" + Functions.BytesToHex(dummy.Pasport.Serial));
-      TCPnet.DeviceList.Add(dummy.Id, dummy);
+      TCPnet.Device dev = new TCPnet.Device();
+      dev.Pasport = new PasportClass(pasport);
+      dev.Id = id;
+      dev.Model = (AmpModels)Enum.Parse(typeof(AmpModels), dev.Pasport.Model);
+      dev.HW_serial = supposed_hw;
+      dev.Names = new TCPnet.Device.NamesClass("Names", dev.Id, AddrChTypeName.StartInt, 33);
+      dev.Names.Load();
+      Log.Add("device=" + dev.Model + " id=" + dev.Id + " HW=" + dev.Pasport.Hw + " Ser=" + Functions.BytesToHex(dev.Pasport.Serial));
+      TCPnet.DeviceList.Add(dev.Id, dev);
       if (outdatedHw)
-        Log.Show("Amplifier with ID=" + id + " have incorrect HW version ( HW=" + dummy.Pasport.Hw + " supposed " + Firmware.VersionTab[modelCode] + " )", "Warning !");
+        Log.Show("Amplifier with ID=" + id + " have incorrect HW version ( HW=" + dev.Pasport.Hw + " supposed " + Firmware.VersionTab[modelCode] + " )", "Warning !");
       Log.Add("Data.Count=" + Data.Count());
       return ExitStatus.Ok;
     }
