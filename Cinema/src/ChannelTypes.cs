@@ -38,15 +38,13 @@ namespace Cinema
                 "L  ", "R  ", "C  ", "LFE", "LSS", "RSS", "LRS", "RRS", "AN1", "AN2"
             };
 
-        private static string _types = "L  R  C  LFELSSRSSLRSRRSAN1AN2";
+        private static string _types = BaseTypes;
 
         public static bool SelectorCheck(Device.Channel chan)
         {
             // Looks up the channel type among the eight selectable three-character entries. Types
             // not found there give -1 / 3 = 0, the same as "L  ".
-            int num = "L  R  C  LFELSSRSSLRSRRS".IndexOf(chan.Type) / 3;
-            int num2 = ChannelTypes.SelectorN(chan);
-            return num == num2;
+            return "L  R  C  LFELSSRSSLRSRRS".IndexOf(chan.Type) / 3 == ChannelTypes.SelectorN(chan);
         }
 
         public static int SelectorN(Device.Channel chan)
@@ -54,9 +52,8 @@ namespace Cinema
             // Builds a two-digit code: DSelector/2 is the tens digit and ASelector the units. For
             // example, DSelector 4 with ASelector 3 gives "23", which is at index 9, so the result
             // is 3.
-            int num = chan.Device.DSelector / 2 * 10 + chan.ASelector;
-            string value = num.ToString();
-            return ChannelTypes.selectors.IndexOf(value) / 3;
+            int code = chan.Device.DSelector / 2 * 10 + chan.ASelector;
+            return ChannelTypes.selectors.IndexOf(code.ToString()) / 3;
         }
 
         public static string Types => _types;
@@ -77,7 +74,7 @@ namespace Cinema
 
         public static void Reset()
         {
-            _types = "L  R  C  LFELSSRSSLRSRRSAN1AN2";
+            _types = BaseTypes;
         }
 
         /// <summary>
@@ -110,13 +107,13 @@ namespace Cinema
 
         public static int TypeN(string type)
         {
-            int num = _types.IndexOf((type + "   ").Substring(0, 3));
-            if (num == -1)
+            int index = _types.IndexOf((type + "   ").Substring(0, 3));
+            if (index == -1)
             {
-                return num;
+                return index;
             }
 
-            return num / 3;
+            return index / 3;
         }
 
         public static int Count => _types.Length / 3;
@@ -128,7 +125,7 @@ namespace Cinema
 
         public static bool BaseTypesContains(string type)
         {
-            return "L  R  C  LFELSSRSSLRSRRSAN1AN2".Contains((type + "   ").Substring(0, 3));
+            return BaseTypes.Contains((type + "   ").Substring(0, 3));
         }
 
         public static bool TypesContains(string type)

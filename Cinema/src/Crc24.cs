@@ -9,7 +9,7 @@ namespace Cinema
 	{
 		private const int Crc24Init = 0xb704ce;
 		private const int Crc24Poly = 0x1864cfb;
-		private int crc = 0xb704ce;
+		private int crc = Crc24Init;
 
 		public Crc24()
 		{

@@ -87,49 +87,49 @@ namespace Cinema
                 byte b = 0;
                 if (this.Mute0_Off.Value)
                 {
-                    b |= (byte)1u;
+                    b |= 1;
                 }
 
                 if (this.Mute1_Off.Value)
                 {
-                    b |= (byte)2u;
+                    b |= 2;
                 }
 
                 if (this.Standby.Value)
                 {
-                    b |= (byte)4u;
+                    b |= 4;
                 }
 
                 if (this.Led1.Value)
                 {
-                    b |= (byte)8u;
+                    b |= 8;
                 }
 
                 if (this.Led2.Value)
                 {
-                    b |= (byte)16u;
+                    b |= 16;
                 }
 
                 if (this.EnergySave.Value)
                 {
-                    b |= (byte)32u;
+                    b |= 32;
                 }
 
                 if (this.Sleep.Value)
                 {
-                    b |= (byte)64u;
+                    b |= 64;
                 }
 
                 if (this.Signal.Value)
                 {
-                    b |= (byte)128u;
+                    b |= 128;
                 }
 
                 Log.Add("Control bits=" + b.ToString("x2"));
                 return TCPnet.WriteDevice(
                     this.dev.Id,
                     TCPnet.WriteMode.W,
-                    (TCPnet.Chip)119,
+                    TCPnet.Chip.XMEGA__0x77,
                     TCPnet.AddrRegistr0.StartInt,
                     new[]
                         {
@@ -146,14 +146,14 @@ namespace Cinema
             /// </summary>
             public void ProcessData(byte[] data)
             {
-                TCPnet.Device.Channel cs0 = this.dev.CL[0];
-                TCPnet.Device.Channel cs = this.dev.CL[1];
-                int num = (int)data[0];
-                this.Mute0_Off.Init((num & 1) == 1);
-                cs0.Mute_inv.Init(this.Mute0_Off.Value);
-                this.Mute1_Off.Init((num & 2) == 2);
-                cs.Mute_inv.Init(this.Mute1_Off.Value);
-                this.Standby.Init((num & 4) == 4);
+                TCPnet.Device.Channel ch0 = this.dev.CL[0];
+                TCPnet.Device.Channel ch1 = this.dev.CL[1];
+                int value = data[0];
+                this.Mute0_Off.Init((value & 1) == 1);
+                ch0.Mute_inv.Init(this.Mute0_Off.Value);
+                this.Mute1_Off.Init((value & 2) == 2);
+                ch1.Mute_inv.Init(this.Mute1_Off.Value);
+                this.Standby.Init((value & 4) == 4);
                 // Standby is passed on only while the terminal is running, so reading a packet
                 // does not change the polling mode once the terminal has stopped.
                 if (Terminal.TermOn)
@@ -161,53 +161,53 @@ namespace Cinema
                     Terminal.SBmode(this.dev, this.Standby.Value);
                 }
 
-                this.Led1.Init((num & 8) == 8);
-                this.Led2.Init((num & 16) == 16);
-                this.EnergySave.Init((num & 32) == 32);
-                this.Sleep.Init((num & 64) == 64);
-                this.Signal.Init((num & 128) == 128);
-                num = (int)data[1];
-                this.EventScreen = (num & 1) == 1;
-                this.CinemaMode = (num & 2) == 2;
+                this.Led1.Init((value & 8) == 8);
+                this.Led2.Init((value & 16) == 16);
+                this.EnergySave.Init((value & 32) == 32);
+                this.Sleep.Init((value & 64) == 64);
+                this.Signal.Init((value & 128) == 128);
+                value = data[1];
+                this.EventScreen = (value & 1) == 1;
+                this.CinemaMode = (value & 2) == 2;
                 // Each reading is two bytes, low byte first, minus the channel's calibration
                 // offset. For example, bytes 0x20 and 0x01 with offset 8 give 32 + 256 - 8 = 280.
-                num = (int)data[2] + (int)data[3] * 256 - cs0.OffSet_V;
-                this.V0 = num;
+                value = data[2] + data[3] * 256 - ch0.OffSet_V;
+                this.V0 = value;
                 // Readings below 15 are replaced by -100 so the average is pulled clearly
                 // negative. V0 and V1 keep the offset-corrected value before this substitution.
-                if (num < 15)
+                if (value < 15)
                 {
-                    num = -100;
+                    value = -100;
                 }
 
-                cs0.V.Add((double)num);
-                num = (int)data[4] + (int)data[5] * 256 - cs0.OffSet_I;
+                ch0.V.Add(value);
+                value = data[4] + data[5] * 256 - ch0.OffSet_I;
                 // Current uses a threshold of 75 instead of 15. The stored value is the corrected
                 // count divided by 2.4, so a count of 240 gives 100.
-                if (num < 75)
+                if (value < 75)
                 {
-                    num = -100;
+                    value = -100;
                 }
 
-                cs0.I.Add((double)num / 2.4);
-                num = (int)data[6] + (int)data[7] * 256 - cs.OffSet_V;
-                this.V1 = num;
-                if (num < 15)
+                ch0.I.Add(value / 2.4);
+                value = data[6] + data[7] * 256 - ch1.OffSet_V;
+                this.V1 = value;
+                if (value < 15)
                 {
-                    num = -100;
+                    value = -100;
                 }
 
-                cs.V.Add((double)num);
-                num = (int)data[8] + (int)data[9] * 256 - cs.OffSet_I;
-                if (num < 75)
+                ch1.V.Add(value);
+                value = data[8] + data[9] * 256 - ch1.OffSet_I;
+                if (value < 75)
                 {
-                    num = -100;
+                    value = -100;
                 }
 
-                cs.I.Add((double)num / 2.4);
+                ch1.I.Add(value / 2.4);
                 // Bytes 10 and 11 are the raw temperature reading, low byte first; the result goes
                 // into a running average rather than being used alone.
-                this.T.Add((double)this.NTC_temperature((int)data[10] + (int)data[11] * 256));
+                this.T.Add(this.NTC_temperature(data[10] + data[11] * 256));
             }
 
             /// <summary>
@@ -216,39 +216,38 @@ namespace Cinema
             /// </summary>
             private int NTC_temperature(int ADCtemp)
             {
-                int num = 0;
-                int num2 = 3955;
-                int num3 = -5;
-                int num4 = 0;
-                num = ADCtemp;
-                if (num > 3955)
+                int adc = ADCtemp;
+                int threshold = 3955;
+                int degrees = -5;
+                int index = 0;
+                if (adc > 3955)
                 {
-                    num = 3955;
+                    adc = 3955;
                 }
-                else if (num < 580)
+                else if (adc < 580)
                 {
-                    num = 580;
+                    adc = 580;
                 }
 
                 // First loop: each step goes up 5 degrees and moves the threshold down by one
                 // coarse table entry, until the threshold is at or below the reading.
-                while (num2 > num)
+                while (threshold > adc)
                 {
-                    num3 += 5;
-                    num2 -= Terminal.Data.NtcNoLineTable[num4++];
+                    degrees += 5;
+                    threshold -= Terminal.Data.NtcNoLineTable[index++];
                 }
 
                 // Second loop: it steps back one degree at a time using the finer table at the
                 // current index, until the threshold is at or above the reading. The +3 then
                 // applies a fixed correction. An input of exactly 3955 gives -5 + 3 = -2.
-                while (num2 < num)
+                while (threshold < adc)
                 {
-                    num3--;
-                    num2 += Terminal.Data.NtcLineTable[num4];
+                    degrees--;
+                    threshold += Terminal.Data.NtcLineTable[index];
                 }
 
-                num3 += 3;
-                return num3;
+                degrees += 3;
+                return degrees;
             }
 
             /// <summary>
@@ -500,7 +499,7 @@ namespace Cinema
 
                         // The first packet is read and removed under one lock. The count is checked
                         // again inside the lock in case another reader emptied the list.
-                        byte[] array;
+                        byte[] packet;
                         lock (TCPnet.Data)
                         {
                             if (TCPnet.Data.Count == 0)
@@ -508,18 +507,18 @@ namespace Cinema
                                 continue;
                             }
 
-                            array = TCPnet.Data[0];
+                            packet = TCPnet.Data[0];
                             TCPnet.Data.RemoveAt(0);
                         }
 
-                        if (Terminal.PackType(array) != TCPnet.WriteMode.T)
+                        if (Terminal.PackType(packet) != TCPnet.WriteMode.T)
                         {
                             continue;
                         }
 
                         Terminal.LastPacketTime = DateTime.Now;
                         // The payload is 12 bytes starting at offset 21 of the packet.
-                        Terminal.Device.TData.ProcessData(Functions.Cut(array, 21, 12));
+                        Terminal.Device.TData.ProcessData(Functions.Cut(packet, 21, 12));
                         if (Terminal.DataRecevedEvent != null)
                         {
                             Terminal.DataRecevedEvent(Terminal.Device);
@@ -545,10 +544,9 @@ namespace Cinema
                 return result;
             }
 
-            int num = (int)data[18];
             try
             {
-                result = (TCPnet.WriteMode)num;
+                result = (TCPnet.WriteMode)data[18];
             }
             catch
             {
