@@ -684,7 +684,6 @@ namespace Cinema
 				// Selectors accumulates "-" + device selector, then the selector of each channel,
 				// for every amplifier in device order.
 				Selectors += "-" + dev.DSelector;
-				var h = dev.GetHashCode();
 				AMP amp = new AMP();
 				CinemaMode = dev.TData.CinemaMode;
 				amp.CinemaMode = CinemaMode;
@@ -880,7 +879,6 @@ namespace Cinema
 				Interface.Test = dev.Alias;
 				Log.Add("1  dev.Alias=" + dev.Alias);
 
-				var h = dev.GetHashCode();
 				// Записываем Alias
 				dev.Alias = amp.Alias;
 				TCPnet.WriteAlias(dev);
@@ -1190,9 +1188,7 @@ namespace Cinema
 			List<string> result = new List<string>();
 			FolderBrowserDialog fbd = new FolderBrowserDialog();
 			fbd.Description = "Select folder with preset " + preset;
-			DialogResult dialog = fbd.ShowDialog();
-
-			if (dialog != DialogResult.OK) { return result.ToArray(); }
+			if (fbd.ShowDialog() != DialogResult.OK) { return result.ToArray(); }
 
 			string[] files = Directory.GetFiles(fbd.SelectedPath, "*.*", SearchOption.AllDirectories);
 

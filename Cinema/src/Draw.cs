@@ -142,7 +142,7 @@ namespace Cinema
 			public void SetRealQuality(float qual)
 			{
 				PointF A = Equalizer.GetQualityNear(qual, Cinema.Draw.DrawEQ.BandList[Cinema.Draw.bandN].Type, Cinema.Draw.AmpFW);
-				float Kq = 1f - (float)A.X / 24f;
+				float Kq = 1f - A.X / 24f;
 				quality = GetQualityPixels(Kq);
 
 			}
@@ -494,8 +494,7 @@ namespace Cinema
 		public static void Set1Quality(float qual) //qual range 0..1
 		{
 			if (bandN < 0) return;
-			PointF A = Equalizer.Q1toQReal(qual, DrawEQ.BandList[bandN].Type, AmpFW);
-			DrawEQ.BandList[bandN].Qn = (int)A.X;
+			DrawEQ.BandList[bandN].Qn = (int)Equalizer.Q1toQReal(qual, DrawEQ.BandList[bandN].Type, AmpFW).X;
 			Show.Text = Show.Text ?? "";
 			DrawEQ.BandList[bandN].CalculateAB_AFC();
 			DrawEQ.Update();
@@ -583,7 +582,7 @@ namespace Cinema
 
 		public static float GetActiveG()
 		{
-			return (float)DrawEQ.BandList[bandN].G;
+			return DrawEQ.BandList[bandN].G;
 		}
 
 		public static float GetActiveQ()
@@ -608,9 +607,7 @@ namespace Cinema
 			PointF[] A = new PointF[(afc.Length)];
 			for (int i = 0; i < n; i++) //GRAPH POINTS
 			{
-				long X = (int)(i * fK);
-
-				A[i].X = X;
+				A[i].X = (int)(i * fK);
 				A[i].Y = GainToY(afc[i].Y, panelHeight, Scale);
 			}
 
@@ -682,58 +679,58 @@ namespace Cinema
 			A.Add(new Point(0, EqPanel.Height / 2));
 			A.Add(new Point(0, 0));
 
-			int x, y, yo;
+			int freq, fn, yo;
 			bool toHigh = true;
 
 			// Vertical lines at 40..100 Hz, 200..1000 Hz and 2..10 kHz, placed at the nearest
 			// response point.
-			for (x = 40; x <= 100; x = x + 10)
+			for (freq = 40; freq <= 100; freq = freq + 10)
 			{
-				y = Equalizer.FnNear(x, DrawEQ.AFC);
+				fn = Equalizer.FnNear(freq, DrawEQ.AFC);
 
 				if (toHigh) yo = 0;
 				else        yo = EqPanel.Height;
 
-				A.Add(new Point(y, yo));
+				A.Add(new Point(fn, yo));
 				toHigh = !toHigh;
 
 				if (toHigh) yo = 0;
 				else        yo = EqPanel.Height;
 
-				A.Add(new Point(y, yo));
+				A.Add(new Point(fn, yo));
 			}
 
 
-			for (x = 200; x <= 1000; x = x + 100)
+			for (freq = 200; freq <= 1000; freq = freq + 100)
 			{
-				y = Equalizer.FnNear(x, Draw.DrawEQ.AFC);
+				fn = Equalizer.FnNear(freq, Draw.DrawEQ.AFC);
 
 				if (toHigh) yo = 0;
 				else        yo = EqPanel.Height;
 
-				A.Add(new Point(y, yo));
+				A.Add(new Point(fn, yo));
 				toHigh = !toHigh;
 
 				if (toHigh) yo = 0;
 				else        yo = EqPanel.Height;
 
-				A.Add(new Point(y, yo));
+				A.Add(new Point(fn, yo));
 			}
 
-			for (x = 2000; x <= 10000; x = x + 1000)
+			for (freq = 2000; freq <= 10000; freq = freq + 1000)
 			{
-				y = Equalizer.FnNear(x, Draw.DrawEQ.AFC);
+				fn = Equalizer.FnNear(freq, Draw.DrawEQ.AFC);
 
 				if (toHigh) yo = 0;
 				else        yo = EqPanel.Height;
 
-				A.Add(new Point(y, yo));
+				A.Add(new Point(fn, yo));
 				toHigh = !toHigh;
 
 				if (toHigh) yo = 0;
 				else        yo = EqPanel.Height;
 
-				A.Add(new Point(y, yo));
+				A.Add(new Point(fn, yo));
 			}
 
 			if (toHigh) yo = 0;
@@ -936,7 +933,7 @@ namespace Cinema
 			if (scale == 0) return 0;
 			// Height 200, scale 24, gain 12 gives y 50; gain outside plus or minus scale falls
 			// outside the panel.
-			return (int)(PanelHeight * ((float)scale - (float)G) / (2 * scale));
+			return (int)(PanelHeight * ((float)scale - G) / (2 * scale));
 		}
 
 		private static void Tick(Object sender, EventArgs e)

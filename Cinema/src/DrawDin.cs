@@ -451,11 +451,9 @@ namespace Cinema
         public void Set1Quality(float qual)
         {
             if (bandN < 0) return;
-            PointF Qarn;
             // A 0..1 fraction from the handle drag is converted to a Qn index for the band's type
             // and AmpFW.
-            Qarn = Equalizer.Q1toQReal(qual, DrawEQ.BandList[bandN].Type, AmpFW);
-            DrawEQ.BandList[bandN].Qn = (int)Qarn.X;
+            DrawEQ.BandList[bandN].Qn = (int)Equalizer.Q1toQReal(qual, DrawEQ.BandList[bandN].Type, AmpFW).X;
             Show.Text = Show.Text ?? "";
             
             DrawEQ.BandList[bandN].CalculateAB_AFC();
@@ -508,7 +506,7 @@ namespace Cinema
             Point cp = Point.Empty;//marker center Point
             if (bandN == -1) return cp;
             cp.X = FreqToX(DrawEQ.BandList[bandN].Freq());
-            cp.Y = GainToY((float)(DrawEQ.BandList[bandN].G), EqPanel.Height, Scale);
+            cp.Y = GainToY(DrawEQ.BandList[bandN].G, EqPanel.Height, Scale);
             return cp;
         }
         /// <summary>
@@ -519,7 +517,7 @@ namespace Cinema
             Point cp = Point.Empty;//marker center Point
             if (bandN == -1) return cp;
             cp.X = FreqToX(DrawEQ.BandList[bandN].Freq());
-            cp.Y = GainToY((float)(DrawEQ.BandList[bandN].G), EqPanel.Height, Scale);
+            cp.Y = GainToY(DrawEQ.BandList[bandN].G, EqPanel.Height, Scale);
             cp.Y = (cp.Y + EqPanel.Height / 2) / 2;
             return cp;
         }
@@ -540,7 +538,7 @@ namespace Cinema
         }
         public float GetActiveG()
         {
-            return (float)DrawEQ.BandList[bandN].G;
+            return DrawEQ.BandList[bandN].G;
         }
 
         public float GetActiveQ()
@@ -564,8 +562,7 @@ namespace Cinema
             PointF[] PF = new PointF[afc.Length];
             for (int i = 0; i < count; i++)
             {
-                long x = (int)(i * xr);
-                PF[i].X = x;
+                PF[i].X = (int)(i * xr);
                 PF[i].Y = GainToY(afc[i].Y, SizeH, Scale);
             }
             graph.DrawCurve(new Pen(c, 2), PF);

@@ -1344,7 +1344,7 @@ namespace Cinema
         /// </summary>
         public void SetGroupSpeakerCount(SpeakerGroupTypes type, int count)
         {
-            var group = (Group)GetGroup(type);
+            var group = GetGroup(type);
             if (group == null) { return; }
             if (group.Speakers.Count != count)
             {
@@ -1395,7 +1395,7 @@ namespace Cinema
 
         private void CreateSpeaker(SpeakerGroupTypes type, int id, Point location, Size size)
         {
-            Group group = (Group)GetGroup(type);
+            Group group = GetGroup(type);
             if (group == null) { return; }
             if (id < 0) { return; }
             if (id >= group.Speakers.Count) { return; }
@@ -1862,7 +1862,7 @@ namespace Cinema
         {
             for (int id2 = 0; id2 < Data.GroupList.Count; id2++)
             {
-                Group group = (Group)Data.GroupList[id2];
+                Group group = Data.GroupList[id2];
                 if (group.Id == id)
                 {
                     Data.GroupList.Remove(group);
@@ -2271,8 +2271,7 @@ namespace Cinema
                 if (Geometry.PointInRect(click, new Rectangle(group.Location, group.Size))) { entity = group; }
             }
 
-            var selection = new Selection(port, nod, entity) { ShiftPoint = Data.ShiftPoint };
-            return selection;
+            return new Selection(port, nod, entity) { ShiftPoint = Data.ShiftPoint };
         }
 
         private void panel_MouseUp(object sender, MouseEventArgs e)
@@ -2491,8 +2490,7 @@ namespace Cinema
                             connectedEntity.Active = true;
                             MarkedConnectedEntity = connectedEntity;
                         }
-                        Point loc = selection.Port.Node.OtherNode().Location;
-                        MarkList.Add(loc);
+                        MarkList.Add(selection.Port.Node.OtherNode().Location);
                     }
                     MarkList.Add(Geometry.PointSum(selection.Port.Entity.Location, selection.Port.Location));
                 }
@@ -3696,7 +3694,7 @@ namespace Cinema
                 {
                     for (int i = Ports.Count; i > outCount + 1; i--)
                     {
-                        var port = Ports[(int)(Ports.Count - 1)];
+                        var port = Ports[Ports.Count - 1];
                         if (port.Node != null)
                         {
                             port.Node.Line.Delete();

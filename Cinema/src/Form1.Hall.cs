@@ -491,8 +491,7 @@ namespace Cinema
             SpeakerSelectionBegin = e.Location;
             SpeakerSelectionRect = Rectangle.Empty;
 
-            Keys keys = ModifierKeys;
-            if (keys != Keys.Control)
+            if (ModifierKeys != Keys.Control)
             {
                 ClearSpeakerSelection();
             }

@@ -280,9 +280,7 @@ namespace Cinema
             trackBarControlVolume.Value = MasterVolume.Value;
 
             AudioSystem.System info = AudioSystem.Read();
-            string str = info == null ? null : info.Name;
-
-            labelAudioSystem.Text = str;
+            labelAudioSystem.Text = info == null ? null : info.Name;
             // Volume and the audio system label update even with no devices. Everything below
             // reads device 0 and would fail on an empty list.
             if (TCPnet.DeviceList.Count == 0) return;
@@ -311,8 +309,7 @@ namespace Cinema
 
         private void trackBar1_ValueChanged(object sender, EventArgs e)
         {
-            int val = trackBarControlVolume.Value;
-            label3.Text = (val / 10.0).ToString("f1");
+            label3.Text = (trackBarControlVolume.Value / 10.0).ToString("f1");
         }
 
         private void buttonDeviceIP_Click(object sender, EventArgs e)

@@ -267,8 +267,7 @@ namespace Cinema
 			// channel is written.
 			TCPnet.MakroCinemaMode(true);
 
-			var en = Interface.Project.Drawing.GetParameter(Cinema.Drawing.ParameterNames.AudioSystemDesign).Value;
-			switch(en)
+			switch(Interface.Project.Drawing.GetParameter(Cinema.Drawing.ParameterNames.AudioSystemDesign).Value)
 			{
 				case "5.1":
 				TCPnet.MakroAudioMode(TCPnet.AmpModeEnumStr.d51);

@@ -873,8 +873,7 @@ namespace Cinema
                 }
                 Log.Add("Ok");
             }
-            bool b = TCPnet.WritePresetToDevice(dev, PresetBin.Body, presetN, pName.ToUpper());
-            if (b)
+            if (TCPnet.WritePresetToDevice(dev, PresetBin.Body, presetN, pName.ToUpper()))
             {
                 // Updates the local name cache only after the device write succeeds, so
                 // PresetFreeN stays in step with the device.
@@ -911,8 +910,7 @@ namespace Cinema
                 if (preset.MF.Length > 1)
                     ret.Add(preset.MF);
             }
-            var aret = ret.ToArray().Distinct().ToArray();
-            return aret;
+            return ret.ToArray().Distinct().ToArray();
         }
         /// <summary>
         /// Refuses to clear a cell that either channel is currently using. Otherwise it writes a

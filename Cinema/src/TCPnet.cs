@@ -563,7 +563,6 @@ namespace Cinema
     /// </summary>
     public static bool WriteAlias(Device dev)
     {
-      int devNumb = dev.GetHashCode();
       string alias = Functions.CutUtf8(dev.Alias, 10);
       byte[] aliasData = System.Text.Encoding.UTF8.GetBytes(alias);
       aliasData = Functions.BytesAdd((new byte[] { (byte)aliasData.Length }), aliasData);

@@ -22,7 +22,7 @@ namespace Cinema
           IPInterfaceProperties adapterProperties = n.GetIPProperties();
           Connection c = new Connection() {
             Description = n.Description,
-            Status = (bool)(n.OperationalStatus == OperationalStatus.Up),
+            Status = n.OperationalStatus == OperationalStatus.Up,
             MAC = "" + (n.GetPhysicalAddress())
           };
           UnicastIPAddressInformationCollection unicastIPInfo = adapterProperties.UnicastAddresses;

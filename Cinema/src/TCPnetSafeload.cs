@@ -238,8 +238,8 @@ namespace Cinema
 
     public static bool WriteDelay(Device dev)
     {
-      int data0 = (int)(dev.CL[0].Delay.Ms * 48);
-      int data1 = (int)(dev.CL[1].Delay.Ms * 48);
+      int data0 = dev.CL[0].Delay.Ms * 48;
+      int data1 = dev.CL[1].Delay.Ms * 48;
       byte[] data = new byte[] { Functions.LowByte(data0), Functions.HighByte(data0), Functions.LowByte(data1), Functions.HighByte(data1) };
       return false;
     }

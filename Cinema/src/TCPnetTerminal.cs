@@ -66,7 +66,7 @@ namespace Cinema
       Log.Add(string.Format("RequestTerminal {0}", mode));
 
       TCPnet.BlockN++;
-      TCPnet.Send(Functions.Update(Functions.Update(Functions.Update(TCPnet.TerminalData, new byte[] { (byte)(int)mode }, 16), new byte[] { (byte)devN }, 8), new byte[] { TCPnet.BlockN }, 15));
+      TCPnet.Send(Functions.Update(Functions.Update(Functions.Update(TCPnet.TerminalData, new byte[] { (byte)mode }, 16), new byte[] { (byte)devN }, 8), new byte[] { TCPnet.BlockN }, 15));
       return TCPnet.BlockN;
     }
 

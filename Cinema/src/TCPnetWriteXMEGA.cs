@@ -59,7 +59,7 @@ namespace Cinema
       for (int loop = 0; loop < 5; loop++)
       {
         if (write
-             & WriteDevice(chan.Device.Id, WriteMode.W, Chip.CS8416_0x20, TCPnet.AddrDigSelector, new byte[] { (byte)DSelectorMode }, false)
+             & WriteDevice(chan.Device.Id, WriteMode.W, Chip.CS8416_0x20, TCPnet.AddrDigSelector, new byte[] { DSelectorMode }, false)
              & WriteEEPROM(chan.Device.Id, start, AddrData))
           return true;
       }

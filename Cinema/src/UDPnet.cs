@@ -676,8 +676,8 @@ namespace Cinema
 			udev.RoomName = udev.connection.CloudPack.DeviceId.Trim();
 			// Pad bytes 0xff and 0x00 become spaces and then all spaces are removed. A room name
 			// therefore never contains a space, even an inner one.
-			udev.RoomName = udev.RoomName.Replace((char)0xff, (char)' ');
-			udev.RoomName = udev.RoomName.Replace((char)0x00, (char)' ');
+			udev.RoomName = udev.RoomName.Replace((char)0xff, ' ');
+			udev.RoomName = udev.RoomName.Replace((char)0x00, ' ');
 			udev.RoomName = udev.RoomName.Replace(" ", "");
 			return true;
 		}

@@ -183,8 +183,7 @@ namespace Cinema
         {
             // Inverse of SetPosition: Max maps to Y 0, and each unit below Max adds step pixels
             // downward.
-            float PosValSl0 = (val - Max) * step;
-            SetPosition(-(int)PosValSl0);
+            SetPosition(-(int)((val - Max) * step));
         }
         private void Move(int val)
         {
