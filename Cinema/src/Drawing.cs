@@ -729,7 +729,7 @@ namespace Cinema
                     group.Color = Color.Gray;
                 }
                 group.Size = new Size(80, group.PortSpace * (group.Ports().Count + 1));
-                group.Location = new Point(500, py);
+                group.Location = new Point(PositionGroupX, py);
                 py += ((group.Speakers.Count + 1) * group.PortSpace) + 150;
                 group.UpdateGroupPorts();
             }

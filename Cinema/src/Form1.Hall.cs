@@ -620,11 +620,11 @@ namespace Cinema
             // next redraw.
             foreach (var speaker in SelectedSpeakersOld)
             {
-                WizGbuf.DrawRectangle(new Pen(speaker.BackColor, border), Geometry.RectangleFrame(speaker.Location, speaker.Size, false, 2));
+                WizGbuf.DrawRectangle(new Pen(speaker.BackColor, border), Geometry.RectangleFrame(speaker.Location, speaker.Size, false, border));
             }
             foreach (var speaker in SelectedSpeakersNew)
             {
-                WizGbuf.DrawRectangle(new Pen(Color.Magenta, border), Geometry.RectangleFrame(speaker.Location, speaker.Size, false, 2));
+                WizGbuf.DrawRectangle(new Pen(Color.Magenta, border), Geometry.RectangleFrame(speaker.Location, speaker.Size, false, border));
             }
             SelectedSpeakersOld.Clear();
             SelectedSpeakersOld.AddRange(SelectedSpeakersNew);

@@ -877,7 +877,7 @@ namespace Cinema
             Hint = "Click ''Search'' to update amplifier list.";
             // Going back to Network resets connection state and the passport, so the other
             // sections must reconnect through ConnectToGroup.
-            tabControl1.SelectTab(0);
+            tabControl1.SelectTab((int)MainTabs.tabSearch);
         }
 
         private void buttonRoom_Click(object sender, EventArgs e)

@@ -123,7 +123,7 @@ namespace Cinema
             }
 
             ConnectToGroupIP(ip, port);
-            tabControl1.SelectTab(1);
+            tabControl1.SelectTab((int)MainTabs.tabRoom);
         }
 
         private void ConnectToGroupIP(string ip, string port)

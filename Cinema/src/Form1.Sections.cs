@@ -232,7 +232,7 @@ namespace Cinema
             TCPnet.PCconOn = false;
             ButtonActivate(buttonRoom);
             ActivateTab(TabState.Group);
-            tabControl1.SelectTab(1);
+            tabControl1.SelectTab((int)MainTabs.tabRoom);
 
             Log.Add(" --- before ConnectToGroupIP " + time.Delta());
             // Connecting stops here when the amplifier type can't be found. Timing is logged only

@@ -689,7 +689,7 @@ namespace Cinema
       // The digital selector is a single EEPROM byte at 0x223C. Analog selectors are read through
       // each channel's indirect address.
       Answer answer = ReadDevice(dev.Id, TCPnet.Chip.EEPROM_0xA0, Addr_DSelector);
-      if (answer == null || answer.Error == true || answer.Data == null || answer.Command == 0x46)
+      if (answer == null || answer.Error == true || answer.Data == null || answer.Command == (byte)WriteMode.F)
       {
         Log.Add("ReadDevice Error");
         return false;
@@ -701,7 +701,7 @@ namespace Cinema
       }
       TCPnet.Address addr_CHan0dselect = new TCPnet.Address(AddressMethod.Indirect, dev.CL[0].ADDR_DSP_SELECT_ADAU, 4);
       answer = ReadDevice(dev.Id, TCPnet.Chip.EEPROM_0xA0, addr_CHan0dselect);
-      if (answer == null || answer.Command == 0x46 || answer.Error == true)
+      if (answer == null || answer.Command == (byte)WriteMode.F || answer.Error == true)
       {
         Log.Add("ReadDevice Error");
         return false;
@@ -713,7 +713,7 @@ namespace Cinema
 
       TCPnet.Address addr_CHan1dselect = new TCPnet.Address(AddressMethod.Indirect, dev.CL[1].ADDR_DSP_SELECT_ADAU, 4);
       answer = ReadDevice(dev.Id, TCPnet.Chip.EEPROM_0xA0, addr_CHan1dselect);
-      if (answer == null || answer.Command == 0x46 || answer.Error == true)
+      if (answer == null || answer.Command == (byte)WriteMode.F || answer.Error == true)
       {
         Log.Add("ReadDevice Error");
         return false;

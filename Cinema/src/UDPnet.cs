@@ -458,7 +458,7 @@ namespace Cinema
 
 						byte[] data = con.Data[0];
 						lock (con.Data) { con.Data.RemoveAt(0); }
-						if (data != null && data.Length == 36)
+						if (data != null && data.Length == (int)SendAnswer.SendSearch)
 						{
 							byte[] ba_mac = Functions.Cut(data, 9, 6);
 							string macStr = Functions.BytesToMac(ba_mac);
@@ -904,10 +904,8 @@ namespace Cinema
 						return false;
 					}
 					UDPLog.Add($"SetServerMode: port WorkMode: {(WorkMode)udev.connection.Port1Pack.WorkMode}");
-					// Work mode values follow the WorkMode enum: 2 is UDP_Server and 3 is
-					// TCP_Server.
-					if (udev.connection.Port1Pack.WorkMode == 2) { return true; }
-					udev.connection.Port1Pack.WorkMode = 2;
+					if (udev.connection.Port1Pack.WorkMode == (int)WorkMode.UDP_Server) { return true; }
+					udev.connection.Port1Pack.WorkMode = (int)WorkMode.UDP_Server;
 					MultiSend_Wait(udev.connection, WriteBin(HeadWritePortData, udev.Mac, "admin", "pass", udev.connection.Port1Pack.Data), SendMode.WritePort);
 					//проверяем - может науйдена та же ошибка 
 					if (Answer(Request.Port) == 2)
@@ -936,8 +934,8 @@ namespace Cinema
 				case WorkMode.TCP_Server:
 					if (!ReadDevice(udev)) return false;
 					UDPLog.Add($"SetServerMode: port WorkMode: {(WorkMode)udev.connection.Port1Pack.WorkMode}");
-					if (udev.connection.Port1Pack.WorkMode == 3) { return true; }
-					udev.connection.Port1Pack.WorkMode = 3;
+					if (udev.connection.Port1Pack.WorkMode == (int)WorkMode.TCP_Server) { return true; }
+					udev.connection.Port1Pack.WorkMode = (int)WorkMode.TCP_Server;
 					MultiSend_Wait(udev.connection, WriteBin(HeadWritePortData, udev.Mac, "admin", "pass", udev.connection.Port1Pack.Data), SendMode.WritePort);
 					//проверяем - может науйдена та же ошибка 
 					if (Answer(Request.Port) == 2)
@@ -1115,7 +1113,7 @@ namespace Cinema
 						switch (udev.connection.remotePort)
 						{
 							case 1500:
-								if (udev.connection.Data[0].Length == 130)
+								if (udev.connection.Data[0].Length == (int)SendAnswer.SendRead_1500)
 								{
 									udev.connection.BasicPack.Data = Functions.Cut(udev.connection.Data[0], 0, 67);
 									udev.connection.Port1Pack.Data = Functions.Cut(udev.connection.Data[0], 67, 63);
@@ -1130,7 +1128,7 @@ namespace Cinema
 								udev.connection.Data.RemoveAt(0);
 								break;
 							case 1901:
-								if (udev.connection.Data[0].Length == 256)
+								if (udev.connection.Data[0].Length == (int)SendAnswer.SendRead_1901)
 								{
 									udev.connection.BasicPack.Data = Functions.Cut(udev.connection.Data[0], 0, 67);
 									udev.connection.Port1Pack.Data = Functions.Cut(udev.connection.Data[0], 67, 63);
@@ -1174,7 +1172,7 @@ namespace Cinema
 				switch (udev.connection.remotePort)
 				{
 					case 1500:
-						if (udev.connection.Data[0].Length == 130)
+						if (udev.connection.Data[0].Length == (int)SendAnswer.SendRead_1500)
 						{
 							// The first 67 bytes are the basic pack and the next 63 the port-1
 							// pack. On port 1500 that is 67 + 63 = 130, the whole reply.
@@ -1191,7 +1189,7 @@ namespace Cinema
 						}
 						break;
 					case 1901:
-						if (udev.connection.Data[0].Length == 256)
+						if (udev.connection.Data[0].Length == (int)SendAnswer.SendRead_1901)
 						{
 							udev.connection.BasicPack.Data = Functions.Cut(udev.connection.Data[0], 0, 67);
 							udev.connection.BasicPackOk = true;
