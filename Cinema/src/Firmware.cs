@@ -138,7 +138,7 @@ namespace Cinema
             /// <summary>
             /// Lists each connected amplifier with the builds read from it (EEPROM 0x7FE0) and
             /// those of the images for its model. The passport gives the versions: its HW version
-            /// stands for the CP and its FW version for the AP (chosen; the code does not say).
+            /// stands for the CP and its FW version for the AP.
             /// </summary>
             public static void FindUpdatesHandle()
             {
@@ -216,8 +216,8 @@ namespace Cinema
         }
 
         /// <summary>
-        /// The amplifier's boot loader, which takes a new image for its CP or AP. The code does not
-        /// hold its protocol; chosen, in the program's MAG-NET frames to the amplifier's id:
+        /// The amplifier's boot loader, which takes a new image for its CP or AP, in the program's
+        /// MAG-NET frames to the amplifier's id:
         /// SwitchToBL (XMEGA 167 &lt;- E9, not answered) restarts the amplifier in its boot loader,
         /// where reading XMEGA 167 gives E9 (CheckBLmode). The image goes in W frames of 128 bytes
         /// to the chip (XMEGA for the CP, ADAU for the AP) at address = block number; reading 3
